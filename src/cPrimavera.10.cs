@@ -262,13 +262,13 @@ namespace SolsaVio
         }
 
         /// <summary>
-        /// Returns the description from the first row of dtMTV; sCod and iTerminal do not narrow
-        /// the lookup.
+        /// Returns the description from the first row of dtMTV for visit type sCod that applies to
+        /// every terminal (TER 0) or to iTerminal, as pVisitas selects it.
         /// </summary>
         public static string pGetVisitaValue(string sCod, DataTable dtMTV, int iTerminal)
         {
             DataRow[] oDataRowArray;
-            oDataRowArray = dtMTV.Select();
+            oDataRowArray = dtMTV.Select(string.Format("{0}COD = '{1}' AND {0}TER IN(0,{2})", "MTV", sCod, iTerminal));
             if (oDataRowArray.Length > 0)
                 return oDataRowArray[0]["MTVDSC"].ToString();
             return "";

@@ -264,13 +264,9 @@ namespace SolsaVio
                                             }
                                         }
                                     }
-
+                                    CamposUtili.Insere(objStd);
+                                    objStd = null;
                                 }
-                                // This insert sits outside the CDU_ branch. After a standard
-                                // property has been set, objStd is still null, so null is passed
-                                // to Insere.
-                                CamposUtili.Insere(objStd);
-                                objStd = null;
                             }
                         }
                     }

@@ -41,7 +41,7 @@ namespace SolsaVio
                 cDriver.pLoadSalesmanSync(out sMsg);
                 // The maps must be loaded before pGetCamposUtilizadorTable is called, because that
                 // call reads the maps for sTable.
-                cDriver.pLoadFieldMaps(sMSSProductVersion, MSSDatabase.cDatabase.ERPs.Processman, true);
+                cDriver.pLoadFieldMaps(sMSSProductVersion, MSSDatabase.cDatabase.ERPs.Primavera_V10, true);
 
                 // sMsg is overwritten here, so any message from loading the salesman table is
                 // lost. A null or empty map result returns false with no exception.
@@ -276,7 +276,7 @@ namespace SolsaVio
             try
             {
                 cDriver.pLoadSalesmanSync(out sMsg);
-                cDriver.pLoadFieldMaps(sMSSProductVersion, MSSDatabase.cDatabase.ERPs.Processman, true);
+                cDriver.pLoadFieldMaps(sMSSProductVersion, MSSDatabase.cDatabase.ERPs.Primavera_V10, true);
 
                 DataRow[] dtMapCab = cDriver.pGetCamposUtilizadorTable(sTable, out sMsg); 
 
@@ -463,7 +463,7 @@ namespace SolsaVio
             {
                 //Carregar tabela de vendedores
                 cDriver.pLoadSalesmanSync(out sMsg);
-                cDriver.pLoadFieldMaps(sMSSProductVersion, MSSDatabase.cDatabase.ERPs.Processman, true);
+                cDriver.pLoadFieldMaps(sMSSProductVersion, MSSDatabase.cDatabase.ERPs.Primavera_V10, true);
 
                 DataRow[] dtMapLin = cDriver.pGetCamposUtilizadorTable(sTable, out sMsg);
 

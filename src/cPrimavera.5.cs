@@ -331,9 +331,8 @@ namespace SolsaVio
                         PriDoc.CondPag = sCondFatura;
 
                     // The commercial name is used when it differs from the fiscal one. Otherwise
-                    // the name sent by the app is used. This dereferences objPriCliente, so a new
-                    // document for a prospect fails here.
-                    if ((objPriCliente.Nome != objPriCliente.NomeFiscal) && (objPriCliente.Nome != ""))
+                    // (and for a prospect) the name sent by the app is used.
+                    if ((objPriCliente != null) && (objPriCliente.Nome != objPriCliente.NomeFiscal) && (objPriCliente.Nome != ""))
                         PriDoc.Nome = objPriCliente.Nome;
                     else
                         PriDoc.Nome = sFtNome;
@@ -951,13 +950,13 @@ namespace SolsaVio
                             PriDocSoft = PrimaveraApp.Vendas.Documentos.Edita(sCompany, sOLTipo, sOLSerie, sOLNum);
                             PriLinSoft = PriDocSoft.Linhas.GetEdita(iOLLinha);
                             // On the first line of a credit note, the origin reference and issue
-                            // reason are filled in. The reference points to this document's own
+                            // reason are filled in. The reference points to the origin document's
                             // type, series and number.
                             if (iContaNL == 1 && (PrimaveraApp.Vendas.TabVendas.DaValorAtributo(dtDCC["DCCTPD"].ToString(), "SAFTTipoDocumento") == "NC"))
                             {
-                                PriDoc.RefTipoDocOrig = PriDoc.Tipodoc;
-                                PriDoc.RefSerieDocOrig = PriDoc.Serie;
-                                PriDoc.RefDocOrig = PriDoc.NumDoc.ToString();
+                                PriDoc.RefTipoDocOrig = PriDocSoft.Tipodoc;
+                                PriDoc.RefSerieDocOrig = PriDocSoft.Serie;
+                                PriDoc.RefDocOrig = PriDocSoft.NumDoc.ToString();
 
                                 PriDoc.MotivoEmissao = cDatabase.pGetParValue("CFGPRIMotivoNC");
                                 if (PriDoc.MotivoEmissao != "")

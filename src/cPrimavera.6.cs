@@ -364,10 +364,10 @@ namespace SolsaVio
                                 if (MSSDUtils.cConversions.sysStringToDouble(drRCP["RCPVLC"].ToString()) > 0 && drRCP["RCPDTC"].ToString() != "")
                                 {
                                     dDataVencimento = MSSDUtils.cConversions.sysMSSDateToDateTime(drRCP["RCPDTC"].ToString());
-                                    oTitulo.DataVenc = dDataVencimento;
                                     break;
                                 }
                             }
+                            oTitulo.DataVenc = dDataVencimento;
 
                             oTitulos.Insere(oTitulo);
 
@@ -626,9 +626,10 @@ namespace SolsaVio
             }
             catch (Exception e)
             {
-                // Exceptions are caught here instead of being rethrown, and no rollback is issued
-                // in the shown code. Every failure becomes sMsg with a false return.
+                // Exceptions are caught here instead of being rethrown, and the transaction is
+                // rolled back. Every failure becomes sMsg with a false return.
                 sMsg = e.Message;
+                PrimaveraApp.DesfazTransaccao();
             }
 
             if (sMsg == "") return true;

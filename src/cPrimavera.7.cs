@@ -323,7 +323,7 @@ namespace SolsaVio
                             if (stNumCC_CCorrente_Lin_CCorrente == string.Empty)
                             {
                                 //Banco
-                                string sBanco_CCorrenteNumCCCBanco = PrimaveraApp.Tesouraria.Parametros.Edita().ContaCaixaSugestao;
+                                string sBanco_CCorrenteNumCCCBanco = PrimaveraApp.Tesouraria.Parametros.Edita().ContaOrdemSugestao;
                                 if (sBanco_CCorrenteNumCCCBanco == string.Empty)
                                 {
                                     throw new Exception(string.Format("Conta Banco para o vendedor [{0}] não definida.", sSalesMan));

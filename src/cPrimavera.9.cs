@@ -52,17 +52,14 @@ namespace SolsaVio
                 if (PrimaveraApp.Compras.Documentos.Existe(sFilial, sTipoDoc, sSerie, iNumero))
                 {
                     CmpDocumento = PrimaveraApp.Compras.Documentos.Edita(sFilial, sTipoDoc, sSerie, iNumero);
-                    // When the document already exists it is cancelled straight away, before the
-                    // cancel flag is even checked. The date/signature check below therefore runs
-                    // against a document that is already marked cancelled.
-                    PrimaveraApp.Compras.Documentos.AnulaDocumento(sFilial, sTipoDoc, sSerie, iNumero, dtDCC["DCCMTA"].ToString());//também ocorre na quinta validação
                     bIsEditMode = true;
-                    // Anulado was read by Edita before the cancellation above, so this branch can
-                    // still run and return true. The return leaves the method without calling
-                    // TerminaTransaccao, and bTransactionOpened stays true.
+                    // An existing document sent with DCCANU "S" is only cancelled, and the
+                    // cancellation is committed before returning.
                     if (!CmpDocumento.Anulado && dtDCC["DCCANU"].ToString() == "S")
                     {
                         PrimaveraApp.Compras.Documentos.AnulaDocumento(sFilial, sTipoDoc, sSerie, iNumero, dtDCC["DCCMTA"].ToString());
+                        PrimaveraApp.TerminaTransaccao();
+                        bTransactionOpened = false;
                         return true;
                     }
                     // Re-import is only allowed when the stored date and signature match the
@@ -262,6 +259,7 @@ namespace SolsaVio
                     //colocado aqui para fazer reset ao lote que vem da linha de documento anterior
                     sLote = "";
                     sNumeroSerie = "";
+                    NumerosSerie = null;
                     string sArtigo = drDCL["DCLART"].ToString();
                     artigo = PrimaveraApp.Base.Artigos.Edita(sArtigo);
                     //verificar antes de avançar para as outros ifs se o artigo 
@@ -499,9 +497,8 @@ namespace SolsaVio
                         PrimaveraApp.Compras.Documentos.AdicionaLinha(CmpDocumento, sArtigo, ref dQuantidade, ref sArmazem, ref sLocalizacao, dPrecUnit, dTaxaDesc, sLote, dFldVariavelA, dFldVariavelB, dFldVariavelC, 0, 0, 0, 0, bBloqPrecUnit, bIncluiValorIvaDoPrecoUnitario);
                     }
 
-                    // Assumes the line just added sits at position iNumLinha. iNumLinha goes up by
-                    // one per source line, but observation lines added further down also count in
-                    // Linhas. The two only line up when no extra lines were inserted.
+                    // The line just added sits at position iNumLinha: iNumLinha goes up by one per
+                    // source line and per observation line added further down.
                     LinhaDoc = CmpDocumento.Linhas.GetEdita(iNumLinha);
 
                     LinhaDoc.FactorConv = 1;
@@ -539,9 +536,8 @@ namespace SolsaVio
                     LinhaDoc.CodIva = sCodIva;
 
 
-                    // NumerosSerie is not reset between lines. Once a line has filled it, the next
-                    // lines are given the same collection again, unless sNumeroSerie builds a new
-                    // one.
+                    // NumerosSerie is reset for every line, so a line gets only its own serial
+                    // numbers.
                     if (NumerosSerie != null && NumerosSerie.NumItens > 0)
                     {
                         LinhaDoc.NumerosSerie = NumerosSerie;
@@ -649,6 +645,7 @@ namespace SolsaVio
                         if (drDCL["DCLOBS"].ToString() != "")
                         {
                             BasBE100.BasBETiposGcp.compTipoLinhaEspecial opcao = BasBE100.BasBETiposGcp.compTipoLinhaEspecial.teObservacoes1;
+                            iNumLinha++;
                             PrimaveraApp.Compras.Documentos.AdicionaLinhaEspecial(CmpDocumento, opcao, 0, drDCL["DCLOBS"].ToString());
                         }
                     }

@@ -185,10 +185,10 @@ namespace SolsaVio
                     // Site
                     strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
                     myObjPriCLI.EnderecoWeb = strValue;
-                    // For new and edited customers alike, CLIACL field 10 equal to "A" keeps the
+                    // For new and edited customers alike, CLIACL field 9 equal to "A" keeps the
                     // sales-app creation timestamp. Otherwise the creation date becomes the
                     // current time, also when editing.
-                    if (cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 10, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "") == "A")
+                    if (cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 9, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "") == "A")
                         myObjPriCLI.DataCriacao = cConversions.sysLORREVEXDateTimeToDateTime(dtCLI["CLIDTC"].ToString() + dtCLI["CLIHRC"].ToString());
                     else myObjPriCLI.DataCriacao = DateTime.Now;
                     // Tabela preco
@@ -571,8 +571,8 @@ namespace SolsaVio
                     myObjLinhaNota.ID = PrimaveraApp.DSO.Plat.FuncoesGlobais.CriaGuid(true);
                     myObjLinhaNota.DataCriacao = DateTime.Now;
                     myObjLinhasNota.Insere(myObjLinhaNota);
-                    myObjPriCNT.LinhasNota = myObjLinhasNota;
                 }
+                myObjPriCNT.LinhasNota = myObjLinhasNota;
 
                 StdBECampos CamposUtil = new StdBECampos();
                 StdBECampos CamposUtilDef = myObjPriCNT.CamposUtil;
@@ -675,9 +675,9 @@ namespace SolsaVio
                 // Site
                 strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
                 myObjPriFRN.EnderecoWeb = strValue;
-                // As with customers, CLIACL field 10 equal to "A" keeps the app's creation
+                // As with customers, CLIACL field 9 equal to "A" keeps the app's creation
                 // timestamp, and any other value stamps the current time.
-                if (cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 10, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "") == "A")
+                if (cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 9, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "") == "A")
                     myObjPriFRN.DataCriacao = cConversions.sysLORREVEXDateTimeToDateTime(dtCLI["CLIDTC"].ToString() + dtCLI["CLIHRC"].ToString());
                 else myObjPriFRN.DataCriacao = DateTime.Now;
                 // Observações

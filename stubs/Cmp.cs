@@ -102,8 +102,15 @@ namespace ICmpBS100
         public new void Actualiza(CmpBEDocumentoCompra doc)
         {
             if (string.IsNullOrEmpty(doc.Filial)) doc.Filial = Erp.Base.Filiais.CodigoFilial;
-            if (Le(doc.Filial, doc.Tipodoc, doc.Serie, doc.NumDoc) == null)
+            CmpBEDocumentoCompra guardado = Le(doc.Filial, doc.Tipodoc, doc.Serie, doc.NumDoc);
+            if (guardado == null)
                 doc.NumDoc = Erp.Base.Series.AtribuiNumero("C", doc.Tipodoc, doc.Serie, doc.NumDoc);
+            else if (guardado.Anulado)
+            {
+                // Only AnulaDocumento cancels: saving a stored document keeps its cancellation.
+                doc.Anulado = true;
+                doc.MotivoAnulacao = guardado.MotivoAnulacao;
+            }
             base.Actualiza(doc);
         }
 
