@@ -176,8 +176,6 @@ namespace ErpBS100
             Registos[ChaveDe(Chave(registo))] = (T)registo.Clona();
         }
 
-        public void Remove(params object[] chave) { Registos.Remove(ChaveDe(chave)); }
-
         /// <summary>The named property of the stored record; the last argument names it.</summary>
         public dynamic DaValorAtributo(params object[] argumentos)
         {

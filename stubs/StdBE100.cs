@@ -60,7 +60,6 @@ namespace StdBE100
         public T GetEdita(int indice) { return Itens[indice - 1]; }
         public void Remove(int indice) { Itens.RemoveAt(indice - 1); }
         public void RemoveTodos() { Itens.Clear(); }
-        public T this[int indice] { get { return GetEdita(indice); } }
         public IEnumerator<T> GetEnumerator() { return Itens.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return Itens.GetEnumerator(); }
     }
@@ -85,7 +84,7 @@ namespace StdBE100
         }
     }
 
-    /// <summary>The rows of a query: Inicio/Seguinte move through them, Valor reads a column.</summary>
+    /// <summary>The rows of a query: Valor reads a column of the current row.</summary>
     public class StdBELista
     {
         private readonly DataTable Tabela;
@@ -95,9 +94,6 @@ namespace StdBE100
 
         public bool Vazia() { return Tabela.Rows.Count == 0; }
         public void Inicio() { Linha = 0; }
-        public void Seguinte() { Linha++; }
-        public bool NoFim() { return Linha >= Tabela.Rows.Count; }
-        public int NumLinhas() { return Tabela.Rows.Count; }
 
         public dynamic Valor(string coluna)
         {

@@ -56,8 +56,8 @@ namespace SolsaVio.Tests
             CmpBEDocumentoCompra doc = Compra1;
             Assert.Equal(("F", "F1", "Fornecedor Um", "2", "abc", false), (doc.TipoEntidade, doc.Entidade, doc.Nome, doc.CondPag, doc.Assinatura, doc.Anulado));
             Assert.Equal(2, doc.Linhas.NumItens);
-            Assert.Equal(("A1", 2.0, 10.0, "A1", "23"), (doc.Linhas[1].Artigo, doc.Linhas[1].Quantidade, doc.Linhas[1].PrecUnit, doc.Linhas[1].Armazem, doc.Linhas[1].CodIva));
-            Assert.Equal(("A2", 3.0, 5.0), (doc.Linhas[2].Artigo, doc.Linhas[2].Quantidade, doc.Linhas[2].Desconto2));
+            Assert.Equal(("A1", 2.0, 10.0, "A1", "23"), (doc.Linhas.GetEdita(1).Artigo, doc.Linhas.GetEdita(1).Quantidade, doc.Linhas.GetEdita(1).PrecUnit, doc.Linhas.GetEdita(1).Armazem, doc.Linhas.GetEdita(1).CodIva));
+            Assert.Equal(("A2", 3.0, 5.0), (doc.Linhas.GetEdita(2).Artigo, doc.Linhas.GetEdita(2).Quantidade, doc.Linhas.GetEdita(2).Desconto2));
             Assert.Equal(2, Erp.Base.Series.ProximoNumero("C", "VFA", "2024", false));
         }
 
@@ -85,8 +85,8 @@ namespace SolsaVio.Tests
             Assert.True(EnviaCompra(Compra(), Linhas("DCL", LinhaCompra(1, "S1"), LinhaCompra(2, "A1")), dct, out string sMsg), sMsg);
 
             CmpBEDocumentoCompra doc = Compra1;
-            Assert.Equal(new[] { "NS1", "NS2" }, doc.Linhas[1].NumerosSerie.Select(n => n.NumeroSerie));
-            Assert.Equal(0, doc.Linhas[2].NumerosSerie.NumItens);
+            Assert.Equal(new[] { "NS1", "NS2" }, doc.Linhas.GetEdita(1).NumerosSerie.Select(n => n.NumeroSerie));
+            Assert.Equal(0, doc.Linhas.GetEdita(2).NumerosSerie.NumItens);
         }
 
         [Fact]
@@ -96,8 +96,8 @@ namespace SolsaVio.Tests
 
             CmpBEDocumentoCompra doc = Compra1;
             Assert.Equal(3, doc.Linhas.NumItens);
-            Assert.Equal(("60", "Entregar de manhã", null, 0.0), (doc.Linhas[2].TipoLinha, doc.Linhas[2].Descricao, doc.Linhas[2].CodIva, doc.Linhas[2].Desconto2));
-            Assert.Equal(("A2", "06", 5.0), (doc.Linhas[3].Artigo, doc.Linhas[3].CodIva, doc.Linhas[3].Desconto2));
+            Assert.Equal(("60", "Entregar de manhã", null, 0.0), (doc.Linhas.GetEdita(2).TipoLinha, doc.Linhas.GetEdita(2).Descricao, doc.Linhas.GetEdita(2).CodIva, doc.Linhas.GetEdita(2).Desconto2));
+            Assert.Equal(("A2", "06", 5.0), (doc.Linhas.GetEdita(3).Artigo, doc.Linhas.GetEdita(3).CodIva, doc.Linhas.GetEdita(3).Desconto2));
         }
 
         [Fact]
@@ -113,7 +113,7 @@ namespace SolsaVio.Tests
             Assert.True(EnviaCompra(Compra("N", "DCCTX1=Obra 7"), Linhas("DCL", LinhaCompra(1, "A1", "DCLCMP=Caixa azul")), null, out string sMsg), sMsg);
 
             Assert.Equal("Obra 7", Compra1.CamposUtil["CDU_Obra"].Valor);
-            Assert.Equal("Caixa azul", Compra1.Linhas[1].Descricao);
+            Assert.Equal("Caixa azul", Compra1.Linhas.GetEdita(1).Descricao);
         }
 
         [Fact]
@@ -139,8 +139,8 @@ namespace SolsaVio.Tests
             Assert.True(cPrimavera.pDocStock(Transferencia("1"), LinhaTransferencia("1"), dct, null, drVendedor, null, sVersao, out string sMsg), sMsg);
 
             Assert.True(Erp.Inventario.ArtigosLotes.Existe("A1", "L1"));
-            InvBELinhaOrigemTransf origem = Erp.Inventario.Transferencias.Edita("TRF", 1, "000", "2024").LinhasOrigem[1];
-            Assert.Equal(("L1", "L1"), (origem.Lote, origem.LinhasDestino[1].Lote));
+            InvBELinhaOrigemTransf origem = Erp.Inventario.Transferencias.Edita("TRF", 1, "000", "2024").LinhasOrigem.GetEdita(1);
+            Assert.Equal(("L1", "L1"), (origem.Lote, origem.LinhasDestino.GetEdita(1).Lote));
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace SolsaVio.Tests
             Assert.Equal(Liquidacao("5").ID, oDoc.IdDocOrigem);
             Assert.Equal(150, oDoc.TotalDebito);
             Assert.Equal("Documento de Conta Corrente RE Nº 5/2024", oDoc.Observacoes);
-            TesBELinhaDocTesouraria oNumerario = oDoc.Linhas[1], oCheque = oDoc.Linhas[2];
+            TesBELinhaDocTesouraria oNumerario = oDoc.Linhas.GetEdita(1), oCheque = oDoc.Linhas.GetEdita(2);
             Assert.Equal(("NUM", "CX", 100.0), (oNumerario.MovimentoBancario, oNumerario.Conta, oNumerario.Debito));
             Assert.Equal(("CHQ", "CX", 50.0), (oCheque.MovimentoBancario, oCheque.Conta, oCheque.Debito));
             Assert.Equal(("BPI", "123", true), (oCheque.BalcaoCheque, oCheque.Numero, oCheque.PreDatado));
@@ -151,7 +151,7 @@ namespace SolsaVio.Tests
             drVendedor["USRContaCheque"] = "";
 
             Assert.True(cPrimavera.pRecibo(Cabecalho("5"), DuasFaturas(), new[] { Linha("RCP", "RCPTIP=CC", "RCPVLO=150") }, drVendedor, null, sVersao, out string sMsg), sMsg);
-            Assert.Equal("ORD", Erp.Tesouraria.Documentos.Todos.Single().Linhas[1].Conta);
+            Assert.Equal("ORD", Erp.Tesouraria.Documentos.Todos.Single().Linhas.GetEdita(1).Conta);
 
             drVendedor["USRContaNumer"] = "CX9";
             Assert.False(cPrimavera.pRecibo(Cabecalho("6"), DuasFaturas(), new[] { Linha("RCP", "RCPTIP=NUM", "RCPVLD=150") }, drVendedor, null, sVersao, out sMsg));

@@ -74,7 +74,7 @@ namespace SolsaVio.Tests
             Assert.Equal(7, Erp.Base.Series.Edita("V", "FA", "A").Numerador);
 
             Assert.Equal(2, doc.Linhas.NumItens);
-            VndBELinhaDocumentoVenda l1 = doc.Linhas[1], l2 = doc.Linhas[2];
+            VndBELinhaDocumentoVenda l1 = doc.Linhas.GetEdita(1), l2 = doc.Linhas.GetEdita(2);
             Assert.Equal(("A1", "A1 da app", 2.0, 50.0, "23", 23.0), (l1.Artigo, l1.Descricao, l1.Quantidade, l1.PrecUnit, l1.CodIva, l1.TotalIva));
             Assert.Equal(("A2", 1.0, 6.0, 3.0), (l2.Artigo, l2.Quantidade, (double)(float)l2.TaxaIva, l2.TotalIva));
 
@@ -106,7 +106,7 @@ namespace SolsaVio.Tests
 
             VndBEDocumentoVenda doc = Documento();
             Assert.Equal(2, doc.Linhas.NumItens);
-            VndBELinhaDocumentoVenda linha = doc.Linhas[1], desconto = doc.Linhas[2];
+            VndBELinhaDocumentoVenda linha = doc.Linhas.GetEdita(1), desconto = doc.Linhas.GetEdita(2);
             Assert.Equal(("10", "40"), (linha.TipoLinha, desconto.TipoLinha));
             Assert.Equal((12.3, "23", 23.0), (desconto.PrecUnit, desconto.CodIva, (double)(float)desconto.TaxaIva));
             Assert.Equal(2.3, desconto.TotalIva, 6);
@@ -161,7 +161,7 @@ namespace SolsaVio.Tests
             Assert.Equal(("FA", "A", "7"), (nc.RefTipoDocOrig, nc.RefSerieDocOrig, nc.RefDocOrig));
             Assert.Equal(("M1", "Devolução"), (nc.MotivoEmissao, nc.DescricaoMotivoEmissao));
             Assert.Equal(1, nc.Linhas.NumItens);
-            Assert.Equal((Documento().Linhas[2].IdLinha, "A2", 1.0), (nc.Linhas[1].IdLinhaOrigemCopia, nc.Linhas[1].Artigo, nc.Linhas[1].Quantidade));
+            Assert.Equal((Documento().Linhas.GetEdita(2).IdLinha, "A2", 1.0), (nc.Linhas.GetEdita(1).IdLinhaOrigemCopia, nc.Linhas.GetEdita(1).Artigo, nc.Linhas.GetEdita(1).Quantidade));
         }
 
         [Fact]
@@ -182,13 +182,13 @@ namespace SolsaVio.Tests
 
             DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "A1", "4", "50", "23", "200", "46"));
             Assert.True(Integra(Cabecalho("DCCVLI=200", "DCCVIV=46", "DCCTDC=246"), dcl, out sMsg), sMsg);
-            Assert.Equal((1, 4.0, 246.0), (Documento().Linhas.NumItens, Documento().Linhas[1].Quantidade, Documento().TotalDocumento));
+            Assert.Equal((1, 4.0, 246.0), (Documento().Linhas.NumItens, Documento().Linhas.GetEdita(1).Quantidade, Documento().TotalDocumento));
 
             dcl = Linhas("DCL", LinhaFatura(1, "A2", "9", "50", "6", "450", "27"));
             Assert.False(Integra(Cabecalho("DCCSIG=outra", "DCCVLI=450", "DCCVIV=27", "DCCTDC=477"), dcl, out sMsg));
             Assert.Equal("O documento já existe com uma data e/ou uma hash diferente, por isso não é possível re-integrar!", sMsg);
             VndBEDocumentoVenda doc = Documento();
-            Assert.Equal(("assinatura1", 1, "A1", 4.0, 246.0), (doc.Assinatura, doc.Linhas.NumItens, doc.Linhas[1].Artigo, doc.Linhas[1].Quantidade, doc.TotalDocumento));
+            Assert.Equal(("assinatura1", 1, "A1", 4.0, 246.0), (doc.Assinatura, doc.Linhas.NumItens, doc.Linhas.GetEdita(1).Artigo, doc.Linhas.GetEdita(1).Quantidade, doc.TotalDocumento));
         }
 
         [Fact]
