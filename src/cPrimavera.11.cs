@@ -228,6 +228,7 @@ namespace SolsaVio
 
                                 myProc.Seccao = parconfig.SeccaoPorDefeito;
                                 myProc.Serie = sSerie;
+                                myProc.NumProcesso = iNumDoc;
 
                                 myProc.Origem = parconfig.OrigemPorDefeito;
                                 myProc.Prioridade = parconfig.PrioridadePorDefeito;

@@ -65,8 +65,6 @@ namespace SolsaVio
 				// otherwise the method returns true without writing anything.
 				if (dtAGD["AGDPRS"].ToString() == "A")
 				{
-					// The parameter key is read exactly as written here, including its trailing
-					// space.
 					if (MSSDatabase.cDatabase.pGetParValue("CFGIntegraAGDAuto ") == "1" && MSSDatabase.cDatabase.pGetParValue("CFGAGDAutoERPCode") != "")
 					{
 						// Caso a actividade esteja no SGC e tenha ficado paraa integração Automatica	

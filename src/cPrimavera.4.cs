@@ -192,10 +192,8 @@ namespace SolsaVio
                             else if (rowsLot.Length == 1)
                             {
                                 drDCL = rowsLot[0];
-                                // The parameter key includes a trailing space and must match the
-                                // stored key exactly. With "0" DCTLOT is the lot and DCTNSR the
-                                // serial; otherwise DCTLOT holds the serial and the lot, if any,
-                                // comes from DCTOBS.
+                                // With "0" DCTLOT is the lot and DCTNSR the serial; otherwise
+                                // DCTLOT holds the serial and the lot, if any, comes from DCTOBS.
                                 if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
                                 {
                                     sLoteSaida = drDCL["DCTLOT"].ToString();

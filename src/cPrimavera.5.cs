@@ -119,7 +119,7 @@ namespace SolsaVio
                         bEmTransaccao = false;
                         return true;
                     }
-                    else if ((DateTime.Compare(PriDoc.DataDoc, cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString())) != 0) || (dtDCC["DCCSIG"].ToString() != PriDoc.Assinatura))
+                    else if ((DateTime.Compare(PriDoc.DataDoc, cConversions.sysMSSDateTimeToDateTime(dtDCC["DCCDTA"].ToString() + dtDCC["DCCHOR"].ToString())) != 0) || (dtDCC["DCCSIG"].ToString() != PriDoc.Assinatura))
                     {
                         throw new Exception("O documento já existe com uma data e/ou uma hash diferente, por isso não é possível re-integrar!");
                     }
@@ -671,8 +671,6 @@ namespace SolsaVio
 
                             else if (drDocLinSN.Length == 1)
                             {
-                                // The parameter key is read with a trailing space, so it must be
-                                // stored with that exact name.
                                 if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
                                 { sClLote = dlinha["DCTLOT"].ToString(); } //pesquisar o campo de Lote
                                 else

@@ -449,6 +449,7 @@ namespace SolsaVio
                     oDocumentoTransf.EstadoDestino = sEstadoSelecionado;
 
                     oDocumentoTransf.DataDoc = dDataDoc;
+                    oDocumentoTransf.NumDoc = iNumDoc;
                     oDocumentoTransf.Modulo = "M";
                     oDocumentoTransf.TipoEntidadeDestino = sTipoEntidade;
                     oDocumentoTransf.EntidadeDestino = sEntidade;

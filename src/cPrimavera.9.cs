@@ -303,10 +303,9 @@ namespace SolsaVio
                             else if (drDCTs.Length == 1)
                             {
                                 drDCT = (DataRow)drDCTs[0];
-                                // The parameter name includes a trailing space and has to stay
-                                // exactly like that to match the stored key. With "0", DCTLOT is
-                                // the lot and DCTNSR is the serial number. With any other value,
-                                // DCTLOT is the serial number and DCTOBS becomes the lot.
+                                // With "0", DCTLOT is the lot and DCTNSR is the serial number. With
+                                // any other value, DCTLOT is the serial number and DCTOBS becomes
+                                // the lot.
                                 if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
                                 {
                                     sLote = drDCT["DCTLOT"].ToString();

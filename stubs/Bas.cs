@@ -365,8 +365,7 @@ namespace IBasBS100
 
         public BasBEContacto EditaID(string sID)
         {
-            BasBEContacto contacto = LeID(sID);
-            return contacto == null ? null : (BasBEContacto)contacto.Clona();
+            return Copia(LeID(sID));
         }
 
         public new void Actualiza(BasBEContacto contacto)

@@ -265,7 +265,7 @@ namespace ICctBS100
         {
             foreach (CctBEPendente oPendente in Todos)
                 if (string.Equals(oPendente.IDHistorico, sIDHistorico, StringComparison.OrdinalIgnoreCase) && string.Equals(oPendente.Estado, sEstado, StringComparison.OrdinalIgnoreCase))
-                    return (CctBEPendente)oPendente.Clona();
+                    return Copia(oPendente);
             return null;
         }
     }

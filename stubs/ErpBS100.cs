@@ -1,6 +1,8 @@
 // Stand-in for the ERP's API (a host program, not rebuilt): the ERP session, the companies it
 // opens and the engines' shared record keeping. A company's records live in memory for the
-// process; Consulta runs on the company's own in-memory SQLite database.
+// process; Consulta runs on the company's own in-memory SQLite database, which holds the ERP's
+// query tables that src reads (empty but for the sales document types), and each record read back
+// carries every user field that the company defines for its type.
 namespace ErpBS100
 {
     using System;
@@ -12,7 +14,7 @@ namespace ErpBS100
     using Microsoft.Data.Sqlite;
     using StdBE100;
 
-    /// <summary>The data of one company: records by table and key, and its query database.</summary>
+    /// <summary>The data of one company: records by table and key, user fields by record type, and its query database.</summary>
     public class ErpBSEmpresa
     {
         public readonly string Codigo;
@@ -20,12 +22,53 @@ namespace ErpBS100
         public string MoedaBase = "EUR";
         internal Dictionary<string, Dictionary<string, StdBERegisto>> Tabelas = new Dictionary<string, Dictionary<string, StdBERegisto>>();
         private Dictionary<string, Dictionary<string, StdBERegisto>> Inicial;
+        private readonly Dictionary<Type, List<StdBECampo>> CamposUtilizador = new Dictionary<Type, List<StdBECampo>>();
 
         public ErpBSEmpresa(string sCodigo)
         {
             Codigo = sCodigo;
             BaseDados = new SqliteConnection("Data Source=:memory:");
             BaseDados.Open();
+            ExecutaSql("CREATE TABLE DocumentosVenda (Documento TEXT, SAFTTipoDocumento TEXT);" +
+                "CREATE TABLE ArtigoArmazem (Artigo TEXT, Armazem TEXT, Lote TEXT, StkActual REAL);" +
+                "CREATE TABLE Clientes (Cliente TEXT, TotalDeb REAL, EncomendasPendentes REAL);" +
+                "CREATE TABLE Moedas (Moeda TEXT, Venda REAL);" +
+                "CREATE TABLE Pendentes (Entidade TEXT, TipoEntidade TEXT, ValorPendente REAL, Cambio REAL, DataVenc TEXT);" +
+                "CREATE TABLE STP_Processos (ID TEXT);" +
+                "CREATE TABLE STP_Intervencoes (ID TEXT, ProcessoID TEXT);" +
+                "CREATE TABLE STP_ArtigosIntervencao (IntervencaoID TEXT, LinhaStkID TEXT, NumLinha INTEGER);");
+        }
+
+        /// <summary>Runs SQL, with its named parameters, on the company's query database.</summary>
+        public void ExecutaSql(string sSql, params (string sNome, object valor)[] parametros)
+        {
+            using (SqliteCommand comando = BaseDados.CreateCommand())
+            {
+                comando.CommandText = sSql;
+                foreach ((string sNome, object valor) in parametros) comando.Parameters.AddWithValue(sNome, valor ?? DBNull.Value);
+                comando.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Adds a user field to the records of type T, as the ERP's administrator adds a column to its table.</summary>
+        public void DefineCampoUtil<T>(string sNome, StdBETipos.EnumTipoCampo tipo) where T : StdBERegisto
+        {
+            if (!CamposUtilizador.TryGetValue(typeof(T), out List<StdBECampo> campos))
+                CamposUtilizador[typeof(T)] = campos = new List<StdBECampo>();
+            campos.Add(new StdBECampo { Nome = sNome, Tipo = tipo });
+        }
+
+        /// <summary>Gives the record, and each record of its collections, every user field of its type: empty where none is stored.</summary>
+        internal void CompletaCamposUtil(StdBERegisto registo)
+        {
+            if (CamposUtilizador.TryGetValue(registo.GetType(), out List<StdBECampo> campos))
+                foreach (StdBECampo campo in campos)
+                    if (!registo.CamposUtil.Any(c => c.Nome == campo.Nome))
+                        registo.CamposUtil.Insere(new StdBECampo { Nome = campo.Nome, Tipo = campo.Tipo, Valor = "" });
+            foreach (PropertyInfo propriedade in registo.GetType().GetProperties())
+                if (propriedade.GetIndexParameters().Length == 0 && propriedade.PropertyType != typeof(StdBECampos) && propriedade.GetValue(registo) is IEnumerable<StdBERegisto> linhas)
+                    foreach (StdBERegisto linha in linhas)
+                        CompletaCamposUtil(linha);
         }
 
         internal Dictionary<string, StdBERegisto> Tabela(string sTabela)
@@ -167,8 +210,16 @@ namespace ErpBS100
 
         public T Edita(params object[] chave)
         {
-            T registo = Le(chave);
-            return registo == null ? null : (T)registo.Clona();
+            return Copia(Le(chave));
+        }
+
+        /// <summary>A copy of a stored record, as the ERP reads it back: with every user field of its type.</summary>
+        protected T Copia(T registo)
+        {
+            if (registo == null) return null;
+            T copia = (T)registo.Clona();
+            Erp.Empresa.CompletaCamposUtil(copia);
+            return copia;
         }
 
         public void Actualiza(T registo)

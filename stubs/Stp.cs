@@ -199,7 +199,7 @@ namespace IStpBS100
 
             StpBEAnexos anexos = new StpBEAnexos();
             foreach (StpBEAnexo anexo in lista)
-                anexos.Insere((StpBEAnexo)anexo.Clona());
+                anexos.Insere(Copia(anexo));
             return anexos;
         }
 
@@ -268,7 +268,7 @@ namespace IStpBS100
         {
             foreach (StpBEProcesso processo in Todos)
                 if (string.Equals(processo.ID, sID, StringComparison.OrdinalIgnoreCase))
-                    return (StpBEProcesso)processo.Clona();
+                    return Copia(processo);
             return null;
         }
 

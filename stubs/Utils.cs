@@ -173,9 +173,10 @@ namespace MSSDatabase
             }
         }
 
+        /// <summary>Keys compare as the back office's SQL Server compares them: trailing blanks and letter case aside.</summary>
         public static string pGetParValue(string sChave)
         {
-            DataTable tabela = RunQuery("SELECT PARValue FROM BOParameters WHERE PARKey = @chave", ("@chave", sChave));
+            DataTable tabela = RunQuery("SELECT PARValue FROM BOParameters WHERE RTRIM(PARKey) = RTRIM(@chave) COLLATE NOCASE", ("@chave", sChave));
             return tabela.Rows.Count > 0 ? tabela.Rows[0][0].ToString() : "";
         }
 

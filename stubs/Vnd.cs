@@ -313,6 +313,14 @@ namespace IVndBS100
     public class VndBSTabVendas : ErpBSMotor<VndBETabVenda>
     {
         public VndBSTabVendas(ErpBS erp) : base(erp, "VndBS.TabVendas", r => new object[] { r.Documento }) { }
+
+        /// <summary>The sales document types are the query table DocumentosVenda too: its row is written with the type.</summary>
+        public new void Actualiza(VndBETabVenda tabVenda)
+        {
+            base.Actualiza(tabVenda);
+            Erp.Empresa.ExecutaSql("DELETE FROM DocumentosVenda WHERE Documento = @documento; INSERT INTO DocumentosVenda (Documento, SAFTTipoDocumento) VALUES (@documento, @saft)",
+                ("@documento", tabVenda.Documento), ("@saft", tabVenda.SAFTTipoDocumento));
+        }
     }
 
     public class VndBSVendedores : ErpBSMotor<VndBEVendedor>

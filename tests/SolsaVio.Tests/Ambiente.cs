@@ -89,17 +89,6 @@ namespace SolsaVio.Tests
                 ("@codigo", sCodigo), ("@vndcli", sVndCli), ("@direction", sDirection), ("@armazem", sArmazem), ("@categ", sCateg), ("@estado", sEstado));
         }
 
-        /// <summary>Runs SQL on the company's query database (the tables that Consulta reads).</summary>
-        protected void Sql(string sSql, params (string, object)[] parametros)
-        {
-            using (var comando = Empresa.BaseDados.CreateCommand())
-            {
-                comando.CommandText = sSql;
-                foreach ((string sNome, object valor) in parametros) comando.Parameters.AddWithValue(sNome, valor);
-                comando.ExecuteNonQuery();
-            }
-        }
-
         /// <summary>Rows of an app table: every column that src/ reads, "" unless given as "COLUNA=valor".</summary>
         protected static DataRow[] Linhas(string sTabela, params string[][] linhas)
         {

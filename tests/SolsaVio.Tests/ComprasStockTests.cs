@@ -103,10 +103,7 @@ namespace SolsaVio.Tests
         [Fact]
         public void pDocCompras_PreencheOsCamposDosMapasDoCabecalhoEDasLinhas()
         {
-            StdBECampos campos = new StdBECampos();
-            campos.Insere(new StdBECampo { Nome = "CDU_Obra", Tipo = StdBETipos.EnumTipoCampo.ettiTexto, Valor = "" });
-            Erp.Compras.Documentos.Actualiza(new CmpBEDocumentoCompra { Filial = "000", Tipodoc = "VFA", Serie = "2024", NumDoc = 1, TipoEntidade = "F", Entidade = "F1",
-                DataDoc = new System.DateTime(2024, 1, 15), Assinatura = "abc", CamposUtil = campos });
+            Empresa.DefineCampoUtil<CmpBEDocumentoCompra>("CDU_Obra", StdBETipos.EnumTipoCampo.ettiTexto);
             Mapa("DCC", 1, "DCCTX1", "CabecCompras.CDU_Obra");
             Mapa("DCL", 1, "DCLCMP", "LinhasCompras.Descricao");
 
@@ -133,7 +130,7 @@ namespace SolsaVio.Tests
         public void pDocStock_CriaOLoteQueAindaNaoExiste()
         {
             Parametro("CFGCriaLoteDoc", "1");
-            Parametro("CFGLoteAsSerialNumber ", "0");
+            Parametro("CFGLoteAsSerialNumber", "0");
             DataTable dct = Linhas("DCT", new[] { "DCTEXR=2024", "DCTTPD=TRF", "DCTSER=2024", "DCTNDC=1", "DCTLIN=1", "DCTLOT=L1", "DCTDVL=20251231" })[0].Table;
 
             Assert.True(cPrimavera.pDocStock(Transferencia("1"), LinhaTransferencia("1"), dct, null, drVendedor, null, sVersao, out string sMsg), sMsg);

@@ -15,13 +15,6 @@ namespace SolsaVio.Tests
             return Linha("CLI", new[] { "CLITIP=" + sTipo, "CLICOD=" + sCodigo, "CLIPRC=1", "CLITDC=0" }.Concat(campos).ToArray());
         }
 
-        private static StdBECampos Campos(params StdBECampo[] campos)
-        {
-            StdBECampos colecao = new StdBECampos();
-            foreach (StdBECampo campo in campos) colecao.Insere(campo);
-            return colecao;
-        }
-
         [Fact]
         public void pCliente_CriaOClienteComOsSeusCampos()
         {
@@ -127,9 +120,9 @@ namespace SolsaVio.Tests
         {
             Mapa("CLI", 1, "CLIVIS", "Clientes.CDU_Visitas");
             Mapa("CLI", 2, "CLINOT", "Clientes.Observacoes");
-            StdBECampo Definicao() => new StdBECampo { Nome = "CDU_Visitas", Tipo = StdBETipos.EnumTipoCampo.ettiInteiro, Valor = 0 };
-            Erp.Base.Clientes.Actualiza(new BasBECliente { Cliente = "C1", CamposUtil = Campos(Definicao()) });
-            Erp.Base.Fornecedores.Actualiza(new BasBEFornecedor { Fornecedor = "77", CamposUtil = Campos(Definicao()) });
+            Empresa.DefineCampoUtil<BasBECliente>("CDU_Visitas", StdBETipos.EnumTipoCampo.ettiInteiro);
+            Empresa.DefineCampoUtil<BasBEFornecedor>("CDU_Visitas", StdBETipos.EnumTipoCampo.ettiInteiro);
+            Erp.Base.Fornecedores.Actualiza(new BasBEFornecedor { Fornecedor = "77" });
 
             Assert.True(cPrimavera.pCliente(Cli("C", "C1", "CLIVIS=7", "CLINOT=Mapeada"), drVendedor, null, sVersao, out string sMsg), sMsg);
             Assert.True(cPrimavera.pFornecedor(Cli("F", "F.77", "CLIVIS=7", "CLINOT=Mapeada"), drVendedor, null, sVersao, out sMsg), sMsg);

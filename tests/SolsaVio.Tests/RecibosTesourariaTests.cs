@@ -93,16 +93,18 @@ namespace SolsaVio.Tests
         }
 
         [Fact]
-        public void pDocTesourariaTrans_TransfereOsChequesELancaATransferencia()
+        public void pDocTesourariaTrans_TransfereOsChequesSobORCCNDCELancaATransferenciaUmaSoVez()
         {
             Erp.PagamentosRecebimentos.TabCCorrentes.Actualiza(new CctBETabCCorrente { Documento = "CH", TipoDocumento = "5", LigaBNC = true, Estado = "CHQ", TipoConta = "CCH" });
             TipoDocumento("CH");
             DataRow dtRCP = Linha("RCP", "RCPTIP=CHQ", "RCPVLC=150", "RCPDTC=20240315", "RCPBAN=BPI", "RCPNMC=77");
 
-            Assert.True(cPrimavera.pRecibo(Cabecalho("1", "RCCTPD=CH"), DuasFaturas(), new[] { dtRCP }, drVendedor, null, sVersao, out string sMsg), sMsg);
+            Assert.True(cPrimavera.pRecibo(Cabecalho("8", "RCCTPD=CH"), DuasFaturas(), new[] { dtRCP }, drVendedor, null, sVersao, out string sMsg), sMsg);
+            Assert.False(cPrimavera.pRecibo(Cabecalho("8", "RCCTPD=CH"), DuasFaturas(), new[] { dtRCP }, drVendedor, null, sVersao, out sMsg));
+            Assert.Equal("O documento já existe.", sMsg);
 
             CctBEDocumentoTransf oTransf = Erp.PagamentosRecebimentos.Transferencias.Todos.Single();
-            Assert.Equal(("CCH", "CHQ", 150.0), (oTransf.TipoContaDestino, oTransf.EstadoDestino, oTransf.TotalDoc));
+            Assert.Equal((8, "CCH", "CHQ", 150.0), (oTransf.NumDoc, oTransf.TipoContaDestino, oTransf.EstadoDestino, oTransf.TotalDoc));
             Assert.Equal(new[] { "H1", "H2" }, oTransf.DocumentosTransferir.Select(l => l.IDHistorico));
             TesBEDocumentoTesouraria oDoc = Erp.Tesouraria.Documentos.Todos.Single();
             Assert.Equal(oTransf.ID, oDoc.IdDocOrigem);

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using BasBE100;
 using CrmBE100;
+using StdBE100;
 using TesBE100;
 using VndBE100;
 using Xunit;
@@ -15,8 +16,6 @@ namespace SolsaVio.Tests
         {
             TipoDocumento("FA");
             Erp.Vendas.TabVendas.Actualiza(new VndBETabVenda { Documento = "FA", SAFTTipoDocumento = "FT" });
-            Sql("CREATE TABLE DocumentosVenda (Documento TEXT, SAFTTipoDocumento TEXT)");
-            Sql("INSERT INTO DocumentosVenda VALUES (@doc, @saft)", ("@doc", "FA"), ("@saft", "FT"));
             Erp.Base.Artigos.Actualiza(new BasBEArtigo { Artigo = "A1", Descricao = "Parafuso", UnidadeBase = "UN" });
             Erp.Base.Artigos.Actualiza(new BasBEArtigo { Artigo = "A2", Descricao = "Porca", UnidadeBase = "UN" });
             Erp.Base.Clientes.Actualiza(new BasBECliente { Cliente = "C1", Nome = "Cliente Um", NomeFiscal = "Cliente Um", CondPag = "2" });
@@ -134,14 +133,20 @@ namespace SolsaVio.Tests
         }
 
         [Fact]
-        public void pDocVendas_CampoDaLinhaPeloMapaDCL()
+        public void pDocVendas_CamposDoCabecalhoEDasLinhasPelosMapas()
         {
+            Empresa.DefineCampoUtil<VndBEDocumentoVenda>("CDU_Obra", StdBETipos.EnumTipoCampo.ettiTexto);
+            Empresa.DefineCampoUtil<VndBELinhaDocumentoVenda>("CDU_Caixas", StdBETipos.EnumTipoCampo.Integer);
+            Mapa("DCC", 1, "DCCOBR", "CabecDoc.CDU_Obra");
             Mapa("DCL", 15, "DCLOBS", "LinhasDoc.Descricao");
-            DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "A1", "2", "50", "23", "100", "23"), LinhaFatura(2, "A2", "1", "50", "6", "50", "3", "DCLOBS=Porca inox M8"));
-            Assert.True(Integra(Cabecalho(), dcl, out string sMsg), sMsg);
+            Mapa("DCL", 16, "DCLCXS", "LinhasDoc.CDU_Caixas");
+            DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "A1", "2", "50", "23", "100", "23", "DCLCXS=3"), LinhaFatura(2, "A2", "1", "50", "6", "50", "3", "DCLOBS=Porca inox M8", "DCLCXS="));
+            Assert.True(Integra(Cabecalho("DCCOBR=Obra 7"), dcl, out string sMsg), sMsg);
 
             VndBEDocumentoVenda doc = Documento();
+            Assert.Equal("Obra 7", doc.CamposUtil["CDU_Obra"].Valor);
             Assert.Equal(new[] { "A1 da app", "Porca inox M8" }, doc.Linhas.Select(l => l.Descricao).ToArray());
+            Assert.Equal(new object[] { 3, "" }, doc.Linhas.Select(l => (object)l.CamposUtil["CDU_Caixas"].Valor).ToArray());
         }
 
         [Fact]
@@ -149,7 +154,6 @@ namespace SolsaVio.Tests
         {
             TipoDocumento("NC");
             Erp.Vendas.TabVendas.Actualiza(new VndBETabVenda { Documento = "NC", SAFTTipoDocumento = "NC" });
-            Sql("INSERT INTO DocumentosVenda VALUES (@doc, @saft)", ("@doc", "NC"), ("@saft", "NC"));
             Parametro("CFGPRIMotivoNC", "M1");
             Erp.Base.MotivosEstorno.Actualiza(new BasBEMotivoEstorno { Motivo = "M1", Descricao = "Devolução" });
             Assert.True(Integra(Cabecalho(), LinhasFatura(), out string sMsg), sMsg);
@@ -178,14 +182,14 @@ namespace SolsaVio.Tests
         [Fact]
         public void pDocVendas_ReintegracaoComAMesmaAssinaturaRefazAsLinhasEComOutraERecusada()
         {
-            Assert.True(Integra(Cabecalho(), LinhasFatura(), out string sMsg), sMsg);
+            Assert.True(Integra(Cabecalho("DCCHOR=1030"), LinhasFatura(), out string sMsg), sMsg);
 
             DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "A1", "4", "50", "23", "200", "46"));
-            Assert.True(Integra(Cabecalho("DCCVLI=200", "DCCVIV=46", "DCCTDC=246"), dcl, out sMsg), sMsg);
+            Assert.True(Integra(Cabecalho("DCCHOR=1030", "DCCVLI=200", "DCCVIV=46", "DCCTDC=246"), dcl, out sMsg), sMsg);
             Assert.Equal((1, 4.0, 246.0), (Documento().Linhas.NumItens, Documento().Linhas.GetEdita(1).Quantidade, Documento().TotalDocumento));
 
             dcl = Linhas("DCL", LinhaFatura(1, "A2", "9", "50", "6", "450", "27"));
-            Assert.False(Integra(Cabecalho("DCCSIG=outra", "DCCVLI=450", "DCCVIV=27", "DCCTDC=477"), dcl, out sMsg));
+            Assert.False(Integra(Cabecalho("DCCHOR=1030", "DCCSIG=outra", "DCCVLI=450", "DCCVIV=27", "DCCTDC=477"), dcl, out sMsg));
             Assert.Equal("O documento já existe com uma data e/ou uma hash diferente, por isso não é possível re-integrar!", sMsg);
             VndBEDocumentoVenda doc = Documento();
             Assert.Equal(("assinatura1", 1, "A1", 4.0, 246.0), (doc.Assinatura, doc.Linhas.NumItens, doc.Linhas.GetEdita(1).Artigo, doc.Linhas.GetEdita(1).Quantidade, doc.TotalDocumento));
@@ -199,8 +203,7 @@ namespace SolsaVio.Tests
             cliente.LimiteCredValor = true;
             cliente.Limitecredito = 1000;
             Erp.Base.Clientes.Actualiza(cliente);
-            Sql("CREATE TABLE clientes (Cliente TEXT, TotalDeb REAL, EncomendasPendentes REAL)");
-            Sql("INSERT INTO clientes VALUES (@cliente, @deb, @enc)", ("@cliente", "C1"), ("@deb", 850.0), ("@enc", 50.0));
+            Empresa.ExecutaSql("INSERT INTO Clientes (Cliente, TotalDeb, EncomendasPendentes) VALUES (@cliente, @deb, @enc)", ("@cliente", "C1"), ("@deb", 850.0), ("@enc", 50.0));
             string sAcl = "DCCACL=" + AclCom((30, "S"), (38, "V1"));
 
             Assert.True(Integra(Cabecalho(sAcl), LinhasFatura(), out string sMsg), sMsg);
@@ -213,6 +216,19 @@ namespace SolsaVio.Tests
             Assert.Equal("Código do artigo A9 não encontrado no Primavera", sMsg);
             Assert.Null(Documento(iNumero: 8));
             Assert.True(Erp.Base.Clientes.Edita("C1").LimiteCredValor);
+        }
+
+        [Fact]
+        public void pDocVendas_EncomendaReservaAQuantidadeAteAoStockDoArmazem()
+        {
+            TipoDocumento("ECL", sArmazem: "3", sCateg: "2");
+            Parametro("CFGReservaQtdEncOrc", "1");
+            foreach ((string sArtigo, double dStock) in new[] { ("A1", 1.0), ("A2", 5.0) })
+                Empresa.ExecutaSql("INSERT INTO ArtigoArmazem (Artigo, Armazem, Lote, StkActual) VALUES (@artigo, 'ARM1', '', @stock)", ("@artigo", sArtigo), ("@stock", dStock));
+
+            Assert.True(Integra(Cabecalho("DCCTPD=ECL", "DCCARO=ARM1"), LinhasFatura(), out string sMsg), sMsg);
+
+            Assert.Equal(new[] { ("ARM1", 1.0), ("ARM1", 1.0) }, Documento("ECL").Linhas.Select(l => (l.Armazem, l.QuantReservada)).ToArray());
         }
 
         [Fact]

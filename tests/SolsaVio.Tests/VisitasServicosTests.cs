@@ -133,20 +133,20 @@ namespace SolsaVio.Tests
         {
             Erp.CRM.TiposActividade.Actualiza(new CrmBETipoActividade { TipoActividade = "AUTO", Descricao = "Automática" });
             Parametro("CFGAGDAutoERPCode", "AUTO");
-            Parametro("CFGIntegraAGDAuto", "1");
+            Parametro("CFGIntegraAGDAuto", "0");
             DataRow drAGD = Linha("AGD", "AGDPRS=A", "AGDACL=" + Acl("", "A"), "AGDDSC=Ligar ao cliente", "AGDDTI=20250301");
 
             Assert.True(cPrimavera.pAgenda(drAGD, drVendedor, null, sVersao, out string sMsg), sMsg);
             Assert.Empty(Erp.CRM.Actividades.Todos);
 
-            Parametro("CFGIntegraAGDAuto ", "1");
+            Parametro("CFGIntegraAGDAuto", "1");
             Assert.True(cPrimavera.pAgenda(drAGD, drVendedor, null, sVersao, out sMsg), sMsg);
             Assert.Equal(Erp.CRM.TiposActividade.Edita("AUTO").ID, Actividade().IDTipoActividade);
         }
 
         private DataRow Servico()
         {
-            return Linha("SRV", "SRVEXR=2025", "SRVSER=SRVX.A1", "SRVNDC=1", "SRVCLI=C1", "SRVSTP=AVARIA", "SRVDPB=Não aquece", "SRVRPT=Reparada",
+            return Linha("SRV", "SRVEXR=2025", "SRVSER=SRVX.A1", "SRVNDC=4", "SRVCLI=C1", "SRVSTP=AVARIA", "SRVDPB=Não aquece", "SRVRPT=Reparada",
                 "SRVDTI=20250301", "SRVHRI=0900", "SRVDTF=20250301", "SRVHRF=1100", "SRVSTS=F", "SRVMOR=Rua A", "SRVLOC=Porto", "SRVCPT=4000-001");
         }
 
@@ -156,27 +156,29 @@ namespace SolsaVio.Tests
         }
 
         [Fact]
-        public void pServicos_GravaEquipamentoProcessoAnexoEIntervencao()
+        public void pServicos_GravaEquipamentoProcessoAnexoEIntervencaoEReenviadoEditaOMesmoProcesso()
         {
             Erp.Base.Clientes.Actualiza(new BasBE100.BasBECliente { Cliente = "C1" });
             Directory.CreateDirectory(sToPC);
-            File.WriteAllText(Path.Combine(sToPC, "2025_SRVX.A1_1_1.jpg"), "foto");
+            File.WriteAllText(Path.Combine(sToPC, "2025_SRVX.A1_4_1.jpg"), "foto");
             DataRow[] dtSIT = Linhas("SIT", new[] { "SITLIN=1", "SITACL=" + Acl("", "", "", "", "", "MAN", "", "", "60", "90"), "SITDTI=20250301", "SITHRI=0900", "SITDTF=20250301", "SITHRF=1030", "SITRLI=Trocado o queimador" });
 
             Assert.True(cPrimavera.pServicos(Servico(), Equipamento(), dtSIT, null, null, drVendedor, null, sVersao, iTerminal, out string sMsg), sMsg);
+            Assert.True(cPrimavera.pServicos(Servico(), Equipamento(), dtSIT, null, null, drVendedor, null, sVersao, iTerminal, out sMsg), sMsg);
 
             StpBEObjecto equipamento = Erp.ServicosTecnicos.Objectos.Edita("EQ1");
             Assert.Equal(("Caldeira", "SN1", "C1", "Rua A", "Porto", "4000-001", "T1"), (equipamento.Descricao, equipamento.NumSerie, equipamento.Cliente, equipamento.InstMorada, equipamento.InstLocal, equipamento.InstCPostal, equipamento.InstTecnico));
             Assert.Equal(new DateTime(2024, 1, 1), equipamento.InstData);
 
-            StpBEProcesso processo = Erp.ServicosTecnicos.Processos.EditaCodigo("SRVX/000/A1/1");
+            StpBEProcesso processo = Assert.Single(Erp.ServicosTecnicos.Processos.Todos);
+            Assert.Equal(4, processo.NumProcesso);
             Assert.Equal((equipamento.ID, "C1", "AVARIA", "T1"), (processo.ObjectoID, processo.Cliente, processo.TipoProcesso, processo.Tecnico));
             Assert.Equal(("0", true, "Não aquece", "Reparada"), (processo.Estado, processo.Fechado, processo.DescricaoProblema, processo.Observacoes));
             Assert.Equal(new DateTime(2025, 3, 1, 8, 59, 0), processo.DataHoraAbertura);
             Assert.Equal(new DateTime(2025, 3, 1, 11, 0, 0), processo.DataHoraFecho);
 
             StpBEAnexo anexo = Erp.ServicosTecnicos.Anexos.Edita(processo.ID).Single();
-            Assert.Equal((1, Path.Combine(sToPC, "2025_SRVX.A1_1_1.jpg"), "utilizador"), ((int)anexo.NumLinha, anexo.Ficheiro, anexo.Login));
+            Assert.Equal((1, Path.Combine(sToPC, "2025_SRVX.A1_4_1.jpg"), "utilizador"), ((int)anexo.NumLinha, anexo.Ficheiro, anexo.Login));
 
             StpBEIntervencao intervencao = Erp.ServicosTecnicos.Intervencoes.EditaNumero(processo.ID, 1);
             Assert.Equal(("MAN", "T1", "0", "Trocado o queimador", "EUR"), (intervencao.TipoIntervencao, intervencao.Tecnico, intervencao.Estado, intervencao.DescricaoResposta, intervencao.Moeda));
