@@ -313,7 +313,7 @@ namespace IBasBS100
 
         public void CriaLote(string sArtigo, ref string sLote, string sDescricao, DateTime dDataFabrico, DateTime dDataValidade, string sArmazem, string sLocalizacao)
         {
-            Erp.Inventario.ArtigosLotes.Actualiza(new InvBE100.InvBEArtigoLote { Artigo = sArtigo, Lote = sLote });
+            Erp.Inventario.ArtigosLotes.Actualiza(new InvBE100.InvBEArtigoLote { Artigo = sArtigo, Lote = sLote, Descricao = sDescricao, DataFabrico = dDataFabrico, DataValidade = dDataValidade });
         }
 
         /// <summary>The factor of one sUnidade in the article's base unit, or 0 when none is stored.</summary>

@@ -12,7 +12,6 @@ namespace InvBE100
         public string Descricao { get; set; }
         public DateTime DataFabrico { get; set; }
         public DateTime DataValidade { get; set; }
-        public bool Activo { get; set; }
     }
 
     public class InvBEDocumentoTransf : StdBERegisto

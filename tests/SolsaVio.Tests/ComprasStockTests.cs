@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Linq;
 using BasBE100;
@@ -135,7 +136,8 @@ namespace SolsaVio.Tests
 
             Assert.True(cPrimavera.pDocStock(Transferencia("1"), LinhaTransferencia("1"), dct, null, drVendedor, null, sVersao, out string sMsg), sMsg);
 
-            Assert.True(Erp.Inventario.ArtigosLotes.Existe("A1", "L1"));
+            InvBEArtigoLote lote = Erp.Inventario.ArtigosLotes.Edita("A1", "L1");
+            Assert.Equal((new DateTime(2024, 1, 15), new DateTime(2025, 12, 31)), (lote.DataFabrico, lote.DataValidade));
             InvBELinhaOrigemTransf origem = Erp.Inventario.Transferencias.Edita("TRF", 1, "000", "2024").LinhasOrigem.GetEdita(1);
             Assert.Equal(("L1", "L1"), (origem.Lote, origem.LinhasDestino.GetEdita(1).Lote));
         }
