@@ -283,6 +283,7 @@ namespace SolsaVio
         public static bool pDocDespesa(DataRow dtDespesa, DataRow drCurrentSalesman, cSQLiteDatabase srv_database, string sLORREVEXProductVersion, out string sMsg)
         {
             sMsg = "";
+            bool Transacao = false;
             try
             {
                 throw new Exception("Integração de depesas ainda não está implementado");
@@ -291,7 +292,7 @@ namespace SolsaVio
             catch (Exception ex)
             {
                 sMsg = ex.Message;
-                PrimaveraApp.DesfazTransaccao();
+                if (Transacao) PrimaveraApp.DesfazTransaccao();
             }
             return (sMsg == "");
         }

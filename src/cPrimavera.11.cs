@@ -25,6 +25,7 @@ namespace SolsaVio
             {
                 //primeiro ve se user ja tem o Tecnico na batota
                 cDriver.pLoadSalesmanSync(out sMsg);
+                if (sMsg != "") throw new Exception(sMsg);
 
                 StpBE100.StpBEObjecto myEquip = null;
                 StpBE100.StpBEProcesso myProc = null;
@@ -379,7 +380,7 @@ namespace SolsaVio
                                 switch (dtSRV["SRVSTS"].ToString())
                                 {
                                     case "F": //Fechado
-                                        myProc.Estado = "0";
+                                        myProc.Estado = sSysProcFecho == "" ? "0" : sSysProcFecho;
                                         myProc.Fechado = true;
                                         break;
                                     case "P":

@@ -100,17 +100,16 @@ namespace SolsaVio
                                         sFieldWithValue = sFieldWithValue.Substring(sFieldWithValue.IndexOf(".") + 1, (sFieldWithValue.Length - (sFieldWithValue.IndexOf(".") + 1)));
                                         objStd = new StdBE100.StdBECampo();
                                         objStd.Nome = sFieldWithValue;
-                                        // List items are always inserted as text. A date-typed
-                                        // definition only gets its default value updated in
-                                        // CamposUtiliDef. It does not change the type of the
-                                        // inserted entry.
+                                        // List items are inserted as text, unless the definition
+                                        // in CamposUtiliDef is a date.
                                         objStd.Tipo = StdBETipos.EnumTipoCampo.ettiTexto;
                                         objStd.Valor = cStrings.sysExtractString(linhadados[sFMField].ToString(), i, cStrings.sMSSSEPACL);
                                         foreach (StdBE100.StdBECampo itemCampoUtil in CamposUtiliDef)
                                         {
                                             if (itemCampoUtil.Nome == objStd.Nome && itemCampoUtil.Tipo == StdBETipos.EnumTipoCampo.ettiData)
                                             {
-                                                CamposUtiliDef[itemCampoUtil.Nome].Valor = cConversions.sysMSSDateToDateTime(cStrings.sysExtractString(linhadados[sFMField].ToString(), i, cStrings.sMSSSEPACL));
+                                                objStd.Tipo = StdBETipos.EnumTipoCampo.ettiData;
+                                                objStd.Valor = cConversions.sysMSSDateToDateTime(cStrings.sysExtractString(linhadados[sFMField].ToString(), i, cStrings.sMSSSEPACL));
                                                 break;
                                             }
                                         }
@@ -136,10 +135,9 @@ namespace SolsaVio
                                         if (prop.Name.ToUpper() == sFieldWithValue.ToUpper())
                                         {
                                             // The branches compare the CLR type name of the
-                                            // property. Only DateTime, Decimal and Int32 can match
-                                            // real CLR names. The other branches compare against
-                                            // SQL type names. Every unmatched type falls through
-                                            // to a string assignment, and SetValue throws if the
+                                            // property. Money and Numeric are SQL type names that
+                                            // never match. Every unmatched type falls through to a
+                                            // string assignment, and SetValue throws if the
                                             // property is not a string. That error ends up in
                                             // sMsg.
                                             if (prop.PropertyType.Name.ToUpper() == "DATETIME")
@@ -147,19 +145,19 @@ namespace SolsaVio
                                                 prop.SetValue(objectmss, cConversions.sysMSSDateToDateTime(linhadados[sFMField].ToString()));
                                                 break;
                                             }
-                                            else if (prop.PropertyType.Name.ToUpper() == "FLOAT")
+                                            else if (prop.PropertyType.Name.ToUpper() == "DOUBLE")
                                             {
-                                                prop.SetValue(objectmss, cConversions.sysStringToDecimal(linhadados[sFMField].ToString()));
+                                                prop.SetValue(objectmss, cConversions.sysStringToDouble(linhadados[sFMField].ToString()));
                                                 break;
                                             }
-                                            else if (prop.PropertyType.Name.ToUpper() == "BIGINT")
+                                            else if (prop.PropertyType.Name.ToUpper() == "INT64")
                                             {
                                                 prop.SetValue(objectmss, cConversions.sysStringToInt(linhadados[sFMField].ToString()));
                                                 break;
                                             }
-                                            else if (prop.PropertyType.Name.ToUpper() == "BIT")
+                                            else if (prop.PropertyType.Name.ToUpper() == "BOOLEAN")
                                             {
-                                                prop.SetValue(objectmss, cConversions.sysStringToInt(linhadados[sFMField].ToString()));
+                                                prop.SetValue(objectmss, cConversions.sysStringToInt(linhadados[sFMField].ToString()) != 0);
                                                 break;
                                             }
                                             else if (prop.PropertyType.Name.ToUpper() == "DECIMAL")
@@ -212,10 +210,7 @@ namespace SolsaVio
                                             else if (itemCampoUtil.Tipo == StdBETipos.EnumTipoCampo.ettiFloat)
                                             {
                                                 objStd.Tipo = StdBETipos.EnumTipoCampo.ettiFloat;
-                                                // For a float-typed field the decimal result is
-                                                // narrowed to float, so a value such as 0.1 loses
-                                                // precision.
-                                                objStd.Valor = (float)cConversions.sysStringToDecimal(linhadados[sFMField].ToString());
+                                                objStd.Valor = cConversions.sysStringToDecimal(linhadados[sFMField].ToString());
                                                 break;
                                             }
                                             else if (itemCampoUtil.Tipo == StdBETipos.EnumTipoCampo.ettiLong)
@@ -416,20 +411,20 @@ namespace SolsaVio
                                                 }
 
                                             }
-                                            else if (prop.PropertyType.Name.ToUpper() == "FLOAT")
+                                            else if (prop.PropertyType.Name.ToUpper() == "DOUBLE")
                                             {
                                                 if (PriCli != null)
                                                 {
-                                                    prop.SetValue(PriCli, cConversions.sysStringToDecimal(dtLinha[sFMField].ToString()));
+                                                    prop.SetValue(PriCli, cConversions.sysStringToDouble(dtLinha[sFMField].ToString()));
                                                     break;
                                                 }
                                                 else
                                                 {
-                                                    prop.SetValue(PriPros, cConversions.sysStringToDecimal(dtLinha[sFMField].ToString()));
+                                                    prop.SetValue(PriPros, cConversions.sysStringToDouble(dtLinha[sFMField].ToString()));
                                                     break;
                                                 }
                                             }
-                                            else if (prop.PropertyType.Name.ToUpper() == "BIGINT")
+                                            else if (prop.PropertyType.Name.ToUpper() == "INT64")
                                             {
                                                 if (PriCli != null)
                                                 {
@@ -442,16 +437,16 @@ namespace SolsaVio
                                                     break;
                                                 }
                                             }
-                                            else if (prop.PropertyType.Name.ToUpper() == "BIT")
+                                            else if (prop.PropertyType.Name.ToUpper() == "BOOLEAN")
                                             {
                                                 if (PriCli != null)
                                                 {
-                                                    prop.SetValue(PriCli, cConversions.sysStringToInt(dtLinha[sFMField].ToString()));
+                                                    prop.SetValue(PriCli, cConversions.sysStringToInt(dtLinha[sFMField].ToString()) != 0);
                                                     break;
                                                 }
                                                 else
                                                 {
-                                                    prop.SetValue(PriPros, cConversions.sysStringToInt(dtLinha[sFMField].ToString()));
+                                                    prop.SetValue(PriPros, cConversions.sysStringToInt(dtLinha[sFMField].ToString()) != 0);
                                                     break;
                                                 }
 
@@ -749,27 +744,27 @@ namespace SolsaVio
                                     {
                                         if (propvend.Name.ToUpper() == sFieldWithValue.ToUpper())
                                         {
-                                            // The type is chosen from the CLR type name. Float,
-                                            // BigInt, Bit, Money and Numeric never match a CLR
-                                            // type name, so those properties receive a string.
+                                            // The type is chosen from the CLR type name. Money
+                                            // and Numeric never match a CLR type name, and other
+                                            // unmatched types receive a string.
                                             if (propvend.PropertyType.Name.ToUpper() == "DATETIME")
                                             {
                                                 propvend.SetValue(Pridoc, cConversions.sysMSSDateToDateTime(dtLinha[sFMField].ToString()));
                                                 break;
                                             }
-                                            else if (propvend.PropertyType.Name.ToUpper() == "FLOAT")
+                                            else if (propvend.PropertyType.Name.ToUpper() == "DOUBLE")
                                             {
-                                                propvend.SetValue(Pridoc, cConversions.sysStringToDecimal(dtLinha[sFMField].ToString()));
+                                                propvend.SetValue(Pridoc, cConversions.sysStringToDouble(dtLinha[sFMField].ToString()));
                                                 break;
                                             }
-                                            else if (propvend.PropertyType.Name.ToUpper() == "BIGINT")
+                                            else if (propvend.PropertyType.Name.ToUpper() == "INT64")
                                             {
                                                 propvend.SetValue(Pridoc, cConversions.sysStringToInt(dtLinha[sFMField].ToString()));
                                                 break;
                                             }
-                                            else if (propvend.PropertyType.Name.ToUpper() == "BIT")
+                                            else if (propvend.PropertyType.Name.ToUpper() == "BOOLEAN")
                                             {
-                                                propvend.SetValue(Pridoc, cConversions.sysStringToInt(dtLinha[sFMField].ToString()));
+                                                propvend.SetValue(Pridoc, cConversions.sysStringToInt(dtLinha[sFMField].ToString()) != 0);
                                                 break;
                                             }
                                             else if (propvend.PropertyType.Name.ToUpper() == "DECIMAL")

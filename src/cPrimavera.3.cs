@@ -121,10 +121,9 @@ namespace SolsaVio
                                             if (property.Name.ToUpper() == sCampoFmap.ToUpper())
                                             {
                                                 // The target type is chosen from the CLR type name
-                                                // in upper case. Only names such as DATETIME,
-                                                // DECIMAL and INT32 can match real .NET types. Any
-                                                // other type gets the raw string, and SetValue
-                                                // throws if the property is not a string.
+                                                // in upper case, such as DATETIME, DOUBLE or
+                                                // BOOLEAN. Any other type gets the raw string, and
+                                                // SetValue throws if the property is not a string.
                                                 if (property.PropertyType.Name.ToUpper() == "DATETIME")
                                                 {
                                                     // Each SetValue looks the line up again by DCLLIN
@@ -133,19 +132,19 @@ namespace SolsaVio
                                                     property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysMSSDateToDateTime(dtlinhas[j][sCampoMSS].ToString()));
                                                     break;
                                                 }
-                                                else if (property.PropertyType.Name.ToUpper() == "FLOAT")
+                                                else if (property.PropertyType.Name.ToUpper() == "DOUBLE")
                                                 {
-                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToDecimal(dtlinhas[j][sCampoMSS].ToString()));
+                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToDouble(dtlinhas[j][sCampoMSS].ToString()));
                                                     break;
                                                 }
-                                                else if (property.PropertyType.Name.ToUpper() == "BIGINT")
+                                                else if (property.PropertyType.Name.ToUpper() == "INT64")
                                                 {
                                                     property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToInt(dtlinhas[j][sCampoMSS].ToString()));
                                                     break;
                                                 }
-                                                else if (property.PropertyType.Name.ToUpper() == "BIT")
+                                                else if (property.PropertyType.Name.ToUpper() == "BOOLEAN")
                                                 {
-                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToInt(dtlinhas[j][sCampoMSS].ToString()));
+                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToInt(dtlinhas[j][sCampoMSS].ToString()) != 0);
                                                     break;
                                                 }
                                                 else if (property.PropertyType.Name.ToUpper() == "DECIMAL")
@@ -330,19 +329,19 @@ namespace SolsaVio
                                                 property.SetValue(Pridoc, cConversions.sysMSSDateToDateTime(dtLinha[sCampoMSS].ToString()));
                                                 break;
                                             }
-                                            else if (property.PropertyType.Name.ToUpper() == "FLOAT")
+                                            else if (property.PropertyType.Name.ToUpper() == "DOUBLE")
                                             {
-                                                property.SetValue(Pridoc, cConversions.sysStringToDecimal(dtLinha[sCampoMSS].ToString()));
+                                                property.SetValue(Pridoc, cConversions.sysStringToDouble(dtLinha[sCampoMSS].ToString()));
                                                 break;
                                             }
-                                            else if (property.PropertyType.Name.ToUpper() == "BIGINT")
+                                            else if (property.PropertyType.Name.ToUpper() == "INT64")
                                             {
                                                 property.SetValue(Pridoc, cConversions.sysStringToInt(dtLinha[sCampoMSS].ToString()));
                                                 break;
                                             }
-                                            else if (property.PropertyType.Name.ToUpper() == "BIT")
+                                            else if (property.PropertyType.Name.ToUpper() == "BOOLEAN")
                                             {
-                                                property.SetValue(Pridoc, cConversions.sysStringToInt(dtLinha[sCampoMSS].ToString()));
+                                                property.SetValue(Pridoc, cConversions.sysStringToInt(dtLinha[sCampoMSS].ToString()) != 0);
                                                 break;
                                             }
                                             else if (property.PropertyType.Name.ToUpper() == "DECIMAL")
@@ -519,19 +518,19 @@ namespace SolsaVio
                                                     property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysMSSDateToDateTime(dtlinhas[j][sCampoMSS].ToString()));
                                                     break;
                                                 }
-                                                else if (property.PropertyType.Name.ToUpper() == "FLOAT")
+                                                else if (property.PropertyType.Name.ToUpper() == "DOUBLE")
                                                 {
-                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToDecimal(dtlinhas[j][sCampoMSS].ToString()));
+                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToDouble(dtlinhas[j][sCampoMSS].ToString()));
                                                     break;
                                                 }
-                                                else if (property.PropertyType.Name.ToUpper() == "BIGINT")
+                                                else if (property.PropertyType.Name.ToUpper() == "INT64")
                                                 {
                                                     property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToInt(dtlinhas[j][sCampoMSS].ToString()));
                                                     break;
                                                 }
-                                                else if (property.PropertyType.Name.ToUpper() == "BIT")
+                                                else if (property.PropertyType.Name.ToUpper() == "BOOLEAN")
                                                 {
-                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToInt(dtlinhas[j][sCampoMSS].ToString()));
+                                                    property.SetValue(Pridoc.Linhas.GetEdita(cConversions.sysStringToInt(dtlinhas[j]["DCLLIN"].ToString())), cConversions.sysStringToInt(dtlinhas[j][sCampoMSS].ToString()) != 0);
                                                     break;
                                                 }
                                                 else if (property.PropertyType.Name.ToUpper() == "DECIMAL")

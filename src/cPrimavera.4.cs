@@ -23,6 +23,7 @@ namespace SolsaVio
         {
             DataRow drDCL = null;
             sMsg = "";
+            bool bEmTransaccao = false;
             try
             {
                 if (dtDCC.Table.TableName == "RCC")
@@ -44,10 +45,15 @@ namespace SolsaVio
                     }
                     return true;
                 }
+                if (sMsg != "")
+                {
+                    throw new System.Exception(sMsg);
+                }
 
                 // Everything after this runs in one ERP transaction; any exception reaches the
                 // catch, which rolls it back, so a failed line leaves no partial transfer.
                 PrimaveraApp.IniciaTransaccao();
+                bEmTransaccao = true;
 
                 string sModuloOrigem = "C"; //SV
                 string sTipoDocPri = dtDCC["DCCTPD"].ToString();
@@ -172,7 +178,7 @@ namespace SolsaVio
                             // When the item tracks serial numbers, every matching row with a
                             // serial adds one entry, so one line can carry several serials;
                             // sNserieSaida is cleared so the single-serial branch below does not
-                            // add one again.
+                            // add one again. In lot mode the first row's DCTLOT is the line's lot.
                             if (drDCL["DCTNSR"].ToString() != "" && oArtigo.TrataNumerosSerie)
                             {
                                 oNumerosSerie = new BasBE100.BasBENumerosSerie();
@@ -188,6 +194,8 @@ namespace SolsaVio
                                     }
                                 }                                
                                 sNserieSaida = "";
+                                if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
+                                    sLoteSaida = drDCL["DCTLOT"].ToString();
                             }
                             else if (rowsLot.Length == 1)
                             {
@@ -461,10 +469,11 @@ namespace SolsaVio
                 //Para actualizar os valores nos campos de gestão
                 Doc = PrimaveraApp.Inventario.Transferencias.Edita(sTipoDocPri, iNumeroPri, sFilial, sSeriePri);
 
-                // The transaction is committed before printing, so a printing failure still
-                // reaches the catch and makes the method return false even though the document is
-                // already saved.
+                // The transaction is committed before printing, so a printing failure reaches the
+                // catch with nothing to roll back: the document stays saved and the failure is
+                // reported.
                 PrimaveraApp.TerminaTransaccao();
+                bEmTransaccao = false;
 
                 //para não escrever no arquivo de erros se nao der erro global
                 sMsg = "";
@@ -478,7 +487,7 @@ namespace SolsaVio
             catch (System.Exception ex)
             {
                 sMsg = ex.Message;
-                PrimaveraApp.DesfazTransaccao();
+                if (bEmTransaccao) PrimaveraApp.DesfazTransaccao();
             }
 
             return (sMsg == "");

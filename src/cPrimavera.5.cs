@@ -65,6 +65,8 @@ namespace SolsaVio
                     throw new Exception("Erro de conferência de categoria de documento. Existem recibos configurados com categoria diferente de Recibo");
 
                 drCabecalhoPRI = cDriver.pGetDocumentByMSSCode(dtDCC["DCCTPD"].ToString(), out sMsg);
+                if (sMsg != "")
+                    throw new Exception(sMsg);
                 cDriver.pLoadSalesmanSync(out sMsg);
                 if (sMsg != "")
                     throw new Exception("Erro as configurações das sincronizações por utilizador: " + sMsg);
@@ -141,10 +143,9 @@ namespace SolsaVio
                 double dCreditSaldo = 0;
 
                 // ACL field 47 "P" marks a prospect. A leading "P." is stripped before lookup.
-                // Substring(0, 2) throws on a code shorter than two characters.
                 if (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 47, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "") == "P")
                 {
-                    if (sFtCliente.Substring(0, 2).ToUpper() == "P.")
+                    if (sFtCliente.Length >= 2 && sFtCliente.Substring(0, 2).ToUpper() == "P.")
                         sFtCliente = sFtCliente.Substring(2, sFtCliente.Length - 2);
 
                     objPriEntidadeExterna = PrimaveraApp.CRM.EntidadesExternas.Edita(sFtCliente);
@@ -647,9 +648,10 @@ namespace SolsaVio
                         {
                             dlinha = drDocLinSN[0];
                             // For items with serial numbers, every non-empty serial among the
-                            // matching rows is added. Otherwise exactly one row is allowed: it
-                            // gives a lot, or a serial when lots are configured as serial numbers.
-                            // More than one row throws.
+                            // matching rows is added, and in lot mode the first row's DCTLOT is the
+                            // lot. Otherwise exactly one row is allowed: it gives a lot, or a
+                            // serial when lots are configured as serial numbers. More than one row
+                            // throws.
                             if (dlinha["DCTNSR"].ToString() != "" && objPriArtigo.TrataNumerosSerie == true)
                             {
                                 objPriNumerosSerie = new BasBENumerosSerie();
@@ -667,6 +669,8 @@ namespace SolsaVio
 
                                 }
                                 sNSerie = "";
+                                if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
+                                    sClLote = dlinha["DCTLOT"].ToString();
                             }
 
                             else if (drDocLinSN.Length == 1)
@@ -1102,8 +1106,9 @@ namespace SolsaVio
                         }
 
 
-                        // If no process is found, objPriOT is null and this line throws. The catch
-                        // then rolls back the whole document.
+                        // If no process is found, the catch rolls back the whole document.
+                        if (objPriOT == null)
+                            throw new Exception("O processo " + sOTDoc + "/" + sCompany + "/" + sOTSerie + "/" + iOTNDoc + " não existe no ERP!");
                         StpBEIntervencao objPriOTIntv = PrimaveraApp.ServicosTecnicos.Intervencoes.EditaNumero(objPriOT.ID, cConversions.sysStringToInt(cStrings.sysExtractString(Linha["DCLACL"].ToString(), 23, cStrings.sMSSSEPACL)));
                         if (OTrec == false)
                             eFactLin = (StpBETipos.StpEstadoFacturacaoLinha)0;
@@ -1949,7 +1954,7 @@ namespace SolsaVio
                             string sSerieTesSel = PrimaveraApp.Base.Series.DaSerieDefeito("M", sSerieTes, PriDoc.DataDoc);
                             int iDocNumTes = PrimaveraApp.Base.Series.ProximoNumero("M", sSerieTes, sSerieTesSel, false) - 1;
 
-                            pDocTesouraria(PrimaveraApp.PagamentosRecebimentos.Liquidacoes.Edita(SFtiDRec, sDocCode, sSerieTesSel, iDocNumTes), dtDCC, dtDCP, drCurrentSalesman, out sMsg, PriDoc);
+                            pDocTesouraria(PrimaveraApp.PagamentosRecebimentos.Liquidacoes.Edita(SFtiDRec, sSerieTes, sSerieTesSel, iDocNumTes), dtDCC, dtDCP, drCurrentSalesman, out sMsg, PriDoc);
                             if (sMsg != "")
                                 throw new Exception(sMsg);
                         }

@@ -32,6 +32,7 @@ namespace SolsaVio
             bool bLiquidacao = false;
             bool bLiquidacaoPerda = false;
             bool bLiquidacaoCaixa = false;
+            bool bEmTransaccao = false;
             // Discount amount applied to the current line. It is reset for each line and passed by
             // ref to AdicionaLinha, which may change it.
             double dPendenteAliquidar_rounded = 0;
@@ -56,6 +57,7 @@ namespace SolsaVio
 
                 //iniciar transação para garantir que todos os objetos são iniciados para a mesma instância
                 PrimaveraApp.IniciaTransaccao();
+                bEmTransaccao = true;
 
                 string sTipoDoc = dtRCC["RCCTPD"].ToString();
                 DateTime dDataDoc = MSSDUtils.cConversions.sysMSSDateToDateTime(dtRCC["RCCDTA"].ToString());
@@ -627,10 +629,10 @@ namespace SolsaVio
             }
             catch (Exception e)
             {
-                // Exceptions are caught here instead of being rethrown, and the transaction is
+                // Exceptions are caught here instead of being rethrown, and an open transaction is
                 // rolled back. Every failure becomes sMsg with a false return.
                 sMsg = e.Message;
-                PrimaveraApp.DesfazTransaccao();
+                if (bEmTransaccao) PrimaveraApp.DesfazTransaccao();
             }
 
             if (sMsg == "") return true;

@@ -84,7 +84,7 @@ namespace SolsaVio
 
                 System.DateTime dtDocDate = System.DateTime.Now;
 
-                if (mDocLiq != null)
+                if (mDocLiq != null && DocVenda == null)
                 {
                     // The date used to pick the series comes from the header row. Without a source
                     // document it stays as the current time.
@@ -167,8 +167,8 @@ namespace SolsaVio
                 myDocumentoTesouraria.IdDocOrigem = sDocVendaGUID;
 
                 //Observacoes
-                string sObs = "Documento de " + (drTipoDocVenda != null && drTipoDocVenda["DOCCateg"].ToString() == "3" ? "Venda" : "Conta Corrente") + " " + (drTipoDocVenda != null && drTipoDocVenda["DOCCateg"].ToString() == "3" ? dtCab["DCCTPD"].ToString() : mDocLiq.Tipodoc) + " ";
-                sObs += (drTipoDocVenda != null && drTipoDocVenda["DOCCateg"].ToString() == "3" ? dtCab["DCCSER"].ToString() + "/" + dtCab["DCCNDC"].ToString() : "Nº " + mDocLiq.NumDoc.ToString() + "/" + sSerie);
+                string sObs = "Documento de " + (mDocLiq == null || (drTipoDocVenda != null && drTipoDocVenda["DOCCateg"].ToString() == "3") ? "Venda" : "Conta Corrente") + " " + (mDocLiq == null || (drTipoDocVenda != null && drTipoDocVenda["DOCCateg"].ToString() == "3") ? dtCab["DCCTPD"].ToString() : mDocLiq.Tipodoc) + " ";
+                sObs += (mDocLiq == null || (drTipoDocVenda != null && drTipoDocVenda["DOCCateg"].ToString() == "3") ? dtCab["DCCSER"].ToString() + "/" + dtCab["DCCNDC"].ToString() : "Nº " + mDocLiq.NumDoc.ToString() + "/" + mDocLiq.Serie);
                 myDocumentoTesouraria.Observacoes = sObs;
 
                 //Tipo Lancamento

@@ -61,7 +61,7 @@ namespace SolsaVio
                 // Defaults to now. The receipt date RCCDTA is used when a settlement is given, and
                 // the sale date DCCDTA overrides it when a sale is also given.
                 DateTime dt = DateTime.Now;
-                if (mDocLiq != null)
+                if (mDocLiq != null && DocVenda == null)
                     dt = sysLORREVEXDateToDateTime(dtCab["RCCDTA"].ToString());
                 if (DocVenda != null)
                     dt = sysLORREVEXDateToDateTime(dtCab["DCCDTA"].ToString());
@@ -70,21 +70,22 @@ namespace SolsaVio
                 string sSerie = PrimaveraApp.Base.Series.DaSerieDefeito("B", sDocTes, dt);
                 mDocTesouraria.Serie = sSerie;
 
-                mDocTesouraria.Data = mDocLiq.DataDoc;
-                mDocTesouraria.TipoEntidade = mDocLiq.TipoEntidade;
-                mDocTesouraria.Entidade = mDocLiq.Entidade;
-                mDocTesouraria.Filial = mDocLiq.Filial;
-                mDocTesouraria.Moeda = mDocLiq.Moeda;
-                mDocTesouraria.MoedaUEM = mDocLiq.MoedaDaUEM;
+                // Without a transfer document the sale gives the header's data and totals.
+                mDocTesouraria.Data = mDocLiq != null ? mDocLiq.DataDoc : DocVenda.DataDoc;
+                mDocTesouraria.TipoEntidade = mDocLiq != null ? mDocLiq.TipoEntidade : DocVenda.TipoEntidade;
+                mDocTesouraria.Entidade = mDocLiq != null ? mDocLiq.Entidade : DocVenda.Entidade;
+                mDocTesouraria.Filial = mDocLiq != null ? mDocLiq.Filial : DocVenda.Filial;
+                mDocTesouraria.Moeda = mDocLiq != null ? mDocLiq.Moeda : DocVenda.Moeda;
+                mDocTesouraria.MoedaUEM = mDocLiq != null ? mDocLiq.MoedaDaUEM : DocVenda.MoedaDaUEM;
                 // Category "3" headers are marked as coming from sales ("V"); all others, or no
                 // DCC header, get "M".
                 mDocTesouraria.ModuloOrigem = !(drDocument != null) || drDocument["DOCCateg"].ToString() != "3" ? "M" : "V";
-                mDocTesouraria.TotalDebito = mDocLiq.TotalDoc;
-                mDocTesouraria.ValorMovimento = mDocLiq.TotalDoc;
-                mDocTesouraria.IdDocOrigem = mDocLiq.ID;
+                mDocTesouraria.TotalDebito = mDocLiq != null ? mDocLiq.TotalDoc : DocVenda.TotalDocumento;
+                mDocTesouraria.ValorMovimento = mDocLiq != null ? mDocLiq.TotalDoc : DocVenda.TotalDocumento;
+                mDocTesouraria.IdDocOrigem = mDocLiq != null ? mDocLiq.ID : "";
                 if (drDocument != null && drDocument["DOCCateg"].ToString() == "3")
                     mDocTesouraria.IdDocOrigem = DocVenda.ID;
-                mDocTesouraria.Observacoes = drDocument == null || drDocument["DOCCateg"].ToString() != "3" ? "Documento de Conta Corrente " + mDocLiq.Tipodoc + " Nº " + mDocLiq.NumDoc.ToString() + "/" + sSerie : "Documento de Venda " + dtCab["DCCTPD"].ToString() + " " + dtCab["DCCSER"].ToString() + "/" + dtCab["DCCNDC"].ToString();
+                mDocTesouraria.Observacoes = mDocLiq != null && (drDocument == null || drDocument["DOCCateg"].ToString() != "3") ? "Documento de Conta Corrente " + mDocLiq.Tipodoc + " Nº " + mDocLiq.NumDoc.ToString() + "/" + mDocLiq.Serie : "Documento de Venda " + dtCab["DCCTPD"].ToString() + " " + dtCab["DCCSER"].ToString() + "/" + dtCab["DCCNDC"].ToString();
                 mDocTesouraria.TipoLancamento = PrimaveraApp.Base.Series.DaValorAtributo("B", sDocTes, sSerie, "TipoLancamento");
 
                 string sMsgErro = string.Empty;
@@ -118,15 +119,15 @@ namespace SolsaVio
                         string MovimentoBancario = pagamento[pagamento.Table.TableName + "TIP"].ToString();
 
                         string ContaMovBanco = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, DescricaoAtr);
-                        DateTime DataLancamento = mDocLiq.DataDoc;
+                        DateTime DataLancamento = mDocTesouraria.Data;
                         string sNumDias = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, NumeroDiasAtr).ToString();
                         double NumDias = sysStringToDouble(sNumDias);
                         // Value date is the document date plus the movement's NumDias, e.g. the
                         // 10th plus 3 gives the 13th.
-                        DateTime DataValor = mDocLiq.DataDoc.AddDays(NumDias);
-                        double CambioDoc = mDocLiq.Cambio;
-                        double CambioMAlt = mDocLiq.CambioMAlt;
-                        double CambioMBase = mDocLiq.CambioMBase;
+                        DateTime DataValor = mDocTesouraria.Data.AddDays(NumDias);
+                        double CambioDoc = mDocLiq != null ? mDocLiq.Cambio : DocVenda.Cambio;
+                        double CambioMAlt = mDocLiq != null ? mDocLiq.CambioMAlt : DocVenda.CambioMAlt;
+                        double CambioMBase = mDocLiq != null ? mDocLiq.CambioMBase : DocVenda.CambioMBase;
                         string sMapa = string.Empty, ContaLiquidez = string.Empty;
                         double ValorMovimento = 0;
                         bool bPreDatado = false;
@@ -138,7 +139,7 @@ namespace SolsaVio
 
                         // The line is added with a zero amount and an empty account. It is then
                         // fetched by its index as the last line and filled in.
-                        PrimaveraApp.Tesouraria.Documentos.AdicionaLinha(mDocTesouraria, MovimentoBancario, sMapa, mDocLiq.Moeda, ValorMovimento, mDocLiq.TipoEntidade, mDocLiq.Entidade, ContaLiquidez, ContaMovBanco, bPreDatado);
+                        PrimaveraApp.Tesouraria.Documentos.AdicionaLinha(mDocTesouraria, MovimentoBancario, sMapa, mDocTesouraria.Moeda, ValorMovimento, mDocTesouraria.TipoEntidade, mDocTesouraria.Entidade, ContaLiquidez, ContaMovBanco, bPreDatado);
                         int linha = mDocTesouraria.Linhas.NumItens;
                         TesBE100.TesBELinhaDocTesouraria linhaDocumentoTesouraria = mDocTesouraria.Linhas.GetEdita(linha);
                         linhaDocumentoTesouraria.DataMovimento = DataLancamento;

@@ -35,6 +35,7 @@ namespace SolsaVio
                 if (dtDCC.Table.TableName == "RCC") { throw (new Exception("Erro de conferência de categoria de documento. Existem recibos configurados com categoria diferente de Recibo")); }
 
                 DataRow drDocumento = cDriver.pGetDocumentByMSSCode(dtDCC["DCCTPD"].ToString(), out sMsg);
+                if (sMsg != "") { throw (new Exception(sMsg)); }
                 String sTipoDoc = dtDCC["DCCTPD"].ToString(); //tipo de documento que vem na tabela de documentos
                 String sSerie = dtDCC["DCCSER"].ToString();
                 int iNumero = Int32.Parse(dtDCC["DCCNDC"].ToString());
@@ -281,7 +282,8 @@ namespace SolsaVio
                             // When the item tracks serial numbers, every matching DCT row with a
                             // non-empty DCTNSR adds one serial number to a new collection.
                             // sNumeroSerie is then cleared, so the single-serial branch further
-                            // down does not add a second one.
+                            // down does not add a second one. In lot mode the first row's DCTLOT
+                            // is the line's lot.
                             if (drDCT["DCTNSR"].ToString() != "" && artigo.TrataNumerosSerie == true)//se artigo tratar N.Serie
                             {
                                 NumerosSerie = new BasBE100.BasBENumerosSerie();
@@ -299,6 +301,8 @@ namespace SolsaVio
                                 }
 
                                 sNumeroSerie = "";
+                                if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
+                                    sLote = drDCT["DCTLOT"].ToString();
                             }
                             else if (drDCTs.Length == 1)
                             {

@@ -78,15 +78,18 @@ namespace SolsaVio.Tests
         }
 
         [Fact]
-        public void pDocCompras_LinhaSemSerieNaoLevaOsNumerosDeSerieDaAnterior()
+        public void pDocCompras_LinhaComSeriesLevaOSeuLoteEASeguinteNaoLevaOsNumerosDeSerie()
         {
-            DataTable dct = Linhas("DCT", new[] { "DCTEXR=2024", "DCTTPD=VFA", "DCTSER=2024", "DCTNDC=1", "DCTLIN=1", "DCTNSR=NS1" },
-                new[] { "DCTEXR=2024", "DCTTPD=VFA", "DCTSER=2024", "DCTNDC=1", "DCTLIN=1", "DCTNSR=NS2" })[0].Table;
+            Parametro("CFGCriaLoteDoc", "1");
+            Parametro("CFGLoteAsSerialNumber", "0");
+            DataTable dct = Linhas("DCT", new[] { "DCTEXR=2024", "DCTTPD=VFA", "DCTSER=2024", "DCTNDC=1", "DCTLIN=1", "DCTLOT=L1", "DCTNSR=NS1" },
+                new[] { "DCTEXR=2024", "DCTTPD=VFA", "DCTSER=2024", "DCTNDC=1", "DCTLIN=1", "DCTLOT=L1", "DCTNSR=NS2" })[0].Table;
 
             Assert.True(EnviaCompra(Compra(), Linhas("DCL", LinhaCompra(1, "S1"), LinhaCompra(2, "A1")), dct, out string sMsg), sMsg);
 
             CmpBEDocumentoCompra doc = Compra1;
             Assert.Equal(new[] { "NS1", "NS2" }, doc.Linhas.GetEdita(1).NumerosSerie.Select(n => n.NumeroSerie));
+            Assert.Equal(("L1", true), (doc.Linhas.GetEdita(1).Lote, Erp.Inventario.ArtigosLotes.Existe("S1", "L1")));
             Assert.Equal(0, doc.Linhas.GetEdita(2).NumerosSerie.NumItens);
         }
 
@@ -106,12 +109,14 @@ namespace SolsaVio.Tests
         {
             Empresa.DefineCampoUtil<CmpBEDocumentoCompra>("CDU_Obra", StdBETipos.EnumTipoCampo.ettiTexto);
             Mapa("DCC", 1, "DCCTX1", "CabecCompras.CDU_Obra");
+            Mapa("DCC", 2, "DCCIVC", "CabecCompras.TrataIvaCaixa");
             Mapa("DCL", 1, "DCLCMP", "LinhasCompras.Descricao");
+            Mapa("DCL", 2, "DCLVRA", "LinhasCompras.VariavelA");
 
-            Assert.True(EnviaCompra(Compra("N", "DCCTX1=Obra 7"), Linhas("DCL", LinhaCompra(1, "A1", "DCLCMP=Caixa azul")), null, out string sMsg), sMsg);
+            Assert.True(EnviaCompra(Compra("N", "DCCTX1=Obra 7", "DCCIVC=1"), Linhas("DCL", LinhaCompra(1, "A1", "DCLCMP=Caixa azul", "DCLVRA=1.5")), null, out string sMsg), sMsg);
 
-            Assert.Equal("Obra 7", Compra1.CamposUtil["CDU_Obra"].Valor);
-            Assert.Equal("Caixa azul", Compra1.Linhas.GetEdita(1).Descricao);
+            Assert.Equal(("Obra 7", true), ((string)Compra1.CamposUtil["CDU_Obra"].Valor, Compra1.TrataIvaCaixa));
+            Assert.Equal(("Caixa azul", 1.5), (Compra1.Linhas.GetEdita(1).Descricao, Compra1.Linhas.GetEdita(1).VariavelA));
         }
 
         [Fact]
@@ -140,6 +145,14 @@ namespace SolsaVio.Tests
             Assert.Equal((new DateTime(2024, 1, 15), new DateTime(2025, 12, 31)), (lote.DataFabrico, lote.DataValidade));
             InvBELinhaOrigemTransf origem = Erp.Inventario.Transferencias.Edita("TRF", 1, "000", "2024").LinhasOrigem.GetEdita(1);
             Assert.Equal(("L1", "L1"), (origem.Lote, origem.LinhasDestino.GetEdita(1).Lote));
+
+            // An item with serial numbers takes the lot of its serial rows.
+            dct = Linhas("DCT", new[] { "DCTEXR=2024", "DCTTPD=TRF", "DCTSER=2024", "DCTNDC=2", "DCTLIN=1", "DCTLOT=L2", "DCTNSR=NS1" },
+                new[] { "DCTEXR=2024", "DCTTPD=TRF", "DCTSER=2024", "DCTNDC=2", "DCTLIN=1", "DCTLOT=L2", "DCTNSR=NS2" })[0].Table;
+            DataRow[] dcl = Linhas("DCL", new[] { "DCLEXR=2024", "DCLTPD=TRF", "DCLSER=2024", "DCLNDC=2", "DCLLIN=1", "DCLART=S1", "DCLQT2=2" });
+            Assert.True(cPrimavera.pDocStock(Transferencia("2"), dcl, dct, null, drVendedor, null, sVersao, out sMsg), sMsg);
+            origem = Erp.Inventario.Transferencias.Edita("TRF", 2, "000", "2024").LinhasOrigem.GetEdita(1);
+            Assert.Equal(("L2", 2, true), (origem.Lote, origem.NumerosSerie.NumItens, Erp.Inventario.ArtigosLotes.Existe("S1", "L2")));
         }
 
         [Fact]

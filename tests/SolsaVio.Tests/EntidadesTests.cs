@@ -120,20 +120,22 @@ namespace SolsaVio.Tests
         {
             Mapa("CLI", 1, "CLIVIS", "Clientes.CDU_Visitas");
             Mapa("CLI", 2, "CLINOT", "Clientes.Observacoes");
+            Mapa("CLI", 3, "CLIDSC", "Clientes.Desconto");
+            Mapa("CLI", 4, "CLILCV", "Clientes.LimiteCredValor");
             Empresa.DefineCampoUtil<BasBECliente>("CDU_Visitas", StdBETipos.EnumTipoCampo.ettiInteiro);
             Empresa.DefineCampoUtil<BasBEFornecedor>("CDU_Visitas", StdBETipos.EnumTipoCampo.ettiInteiro);
             Erp.Base.Fornecedores.Actualiza(new BasBEFornecedor { Fornecedor = "77" });
 
-            Assert.True(cPrimavera.pCliente(Cli("C", "C1", "CLIVIS=7", "CLINOT=Mapeada"), drVendedor, null, sVersao, out string sMsg), sMsg);
-            Assert.True(cPrimavera.pFornecedor(Cli("F", "F.77", "CLIVIS=7", "CLINOT=Mapeada"), drVendedor, null, sVersao, out sMsg), sMsg);
+            Assert.True(cPrimavera.pCliente(Cli("C", "C1", "CLIVIS=7", "CLINOT=Mapeada", "CLIDSC=7.5", "CLILCV=1"), drVendedor, null, sVersao, out string sMsg), sMsg);
+            Assert.True(cPrimavera.pFornecedor(Cli("F", "F.77", "CLIVIS=7", "CLINOT=Mapeada", "CLIDSC=7.5", "CLILCV=1"), drVendedor, null, sVersao, out sMsg), sMsg);
 
             BasBECliente cliente = Erp.Base.Clientes.Edita("C1");
             Assert.Equal((object)7, (object)Assert.Single(cliente.CamposUtil).Valor);
-            Assert.Equal("Mapeada", cliente.Observacoes);
+            Assert.Equal(("Mapeada", 7.5, true), (cliente.Observacoes, cliente.Desconto, cliente.LimiteCredValor));
             BasBEFornecedor fornecedor = Erp.Base.Fornecedores.Edita("77");
             StdBECampo campo = Assert.Single(fornecedor.CamposUtil);
             Assert.Equal(("CDU_Visitas", StdBETipos.EnumTipoCampo.ettiInteiro, (object)7), (campo.Nome, campo.Tipo, (object)campo.Valor));
-            Assert.Equal("Mapeada", fornecedor.Observacoes);
+            Assert.Equal(("Mapeada", 7.5), (fornecedor.Observacoes, fornecedor.Desconto));
         }
 
         [Fact]

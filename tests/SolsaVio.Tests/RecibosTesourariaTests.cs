@@ -84,7 +84,7 @@ namespace SolsaVio.Tests
             TesBEDocumentoTesouraria oDoc = Erp.Tesouraria.Documentos.Edita("000", "MCX", "2024", 1);
             Assert.Equal(Liquidacao("5").ID, oDoc.IdDocOrigem);
             Assert.Equal(150, oDoc.TotalDebito);
-            Assert.Equal("Documento de Conta Corrente RE Nº 5/2024", oDoc.Observacoes);
+            Assert.Equal("Documento de Conta Corrente RE Nº 5/A", oDoc.Observacoes);
             TesBELinhaDocTesouraria oNumerario = oDoc.Linhas.GetEdita(1), oCheque = oDoc.Linhas.GetEdita(2);
             Assert.Equal(("NUM", "CX", 100.0), (oNumerario.MovimentoBancario, oNumerario.Conta, oNumerario.Debito));
             Assert.Equal(("CHQ", "CX", 50.0), (oCheque.MovimentoBancario, oCheque.Conta, oCheque.Debito));
@@ -110,6 +110,17 @@ namespace SolsaVio.Tests
             Assert.Equal(oTransf.ID, oDoc.IdDocOrigem);
             TesBELinhaDocTesouraria oCheque = oDoc.Linhas.Single();
             Assert.Equal(("CX", 150.0, "77", false), (oCheque.Conta, oCheque.Debito, oCheque.Numero, oCheque.PreDatado));
+
+            // A sale, without or with a transfer, posts from the sale's header row.
+            TipoDocumento("VD", sCateg: "3");
+            VndBEDocumentoVenda oVenda = new VndBEDocumentoVenda { Filial = "000", Tipodoc = "VD", Serie = "A", NumDoc = 7, ID = "V7", TipoEntidade = "C", Entidade = "C1", DataDoc = new DateTime(2024, 3, 15), TotalDocumento = 150 };
+            DataRow dtDCC = Linha("DCC", "DCCTPD=VD", "DCCSER=A", "DCCNDC=7", "DCCDTA=20240315");
+            DataRow[] dtDCP = Linhas("DCP", new[] { "DCPTIP=NUM", "DCPVLD=150" });
+            Assert.True(cPrimavera.pDocTesourariaTrans(null, dtDCC, dtDCP, drVendedor, out sMsg, oVenda), sMsg);
+            Assert.True(cPrimavera.pDocTesourariaTrans(oTransf, dtDCC, dtDCP, drVendedor, out sMsg, oVenda), sMsg);
+            TesBEDocumentoTesouraria[] oDocsVenda = Erp.Tesouraria.Documentos.Todos.Where(d => d.Observacoes == "Documento de Venda VD A/7").ToArray();
+            Assert.Equal(new[] { ("C1", 150.0, "V7", "CX", 150.0), ("C1", 150.0, "V7", "CX", 150.0) },
+                oDocsVenda.Select(d => (d.Entidade, d.TotalDebito, d.IdDocOrigem, d.Linhas.Single().Conta, d.Linhas.Single().Debito)));
         }
 
         [Fact]

@@ -138,15 +138,33 @@ namespace SolsaVio.Tests
             Empresa.DefineCampoUtil<VndBEDocumentoVenda>("CDU_Obra", StdBETipos.EnumTipoCampo.ettiTexto);
             Empresa.DefineCampoUtil<VndBELinhaDocumentoVenda>("CDU_Caixas", StdBETipos.EnumTipoCampo.Integer);
             Mapa("DCC", 1, "DCCOBR", "CabecDoc.CDU_Obra");
+            Mapa("DCC", 2, "DCCDFN", "CabecDoc.DescFinanceiro");
+            Mapa("DCC", 3, "DCCIVC", "CabecDoc.TrataIvaCaixa");
             Mapa("DCL", 15, "DCLOBS", "LinhasDoc.Descricao");
             Mapa("DCL", 16, "DCLCXS", "LinhasDoc.CDU_Caixas");
-            DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "A1", "2", "50", "23", "100", "23", "DCLCXS=3"), LinhaFatura(2, "A2", "1", "50", "6", "50", "3", "DCLOBS=Porca inox M8", "DCLCXS="));
-            Assert.True(Integra(Cabecalho("DCCOBR=Obra 7"), dcl, out string sMsg), sMsg);
+            Mapa("DCL", 17, "DCLCOM", "LinhasDoc.Comissao");
+            DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "A1", "2", "50", "23", "100", "23", "DCLCXS=3", "DCLCOM=2.5"), LinhaFatura(2, "A2", "1", "50", "6", "50", "3", "DCLOBS=Porca inox M8", "DCLCXS=", "DCLCOM="));
+            Assert.True(Integra(Cabecalho("DCCOBR=Obra 7", "DCCDFN=1.5", "DCCIVC=1"), dcl, out string sMsg), sMsg);
 
             VndBEDocumentoVenda doc = Documento();
-            Assert.Equal("Obra 7", doc.CamposUtil["CDU_Obra"].Valor);
+            Assert.Equal(("Obra 7", 1.5, true, 2.5), ((string)doc.CamposUtil["CDU_Obra"].Valor, doc.DescFinanceiro, doc.TrataIvaCaixa, doc.Linhas.GetEdita(1).Comissao));
             Assert.Equal(new[] { "A1 da app", "Porca inox M8" }, doc.Linhas.Select(l => l.Descricao).ToArray());
             Assert.Equal(new object[] { 3, "" }, doc.Linhas.Select(l => (object)l.CamposUtil["CDU_Caixas"].Valor).ToArray());
+        }
+
+        [Fact]
+        public void pDocVendas_ArtigoComSerieLevaOLoteDasSuasLinhasDCT()
+        {
+            Parametro("CFGCriaLoteDoc", "1");
+            Parametro("CFGLoteAsSerialNumber", "0");
+            Erp.Base.Artigos.Actualiza(new BasBEArtigo { Artigo = "S1", Descricao = "Caldeira", UnidadeBase = "UN", TrataNumerosSerie = true });
+            DataTable dct = Linhas("DCT", new[] { "DCTEXR=2024", "DCTTPD=FA", "DCTSER=A", "DCTNDC=7", "DCTLIN=1", "DCTLOT=L1", "DCTNSR=NS1" })[0].Table;
+            DataRow[] dcl = Linhas("DCL", LinhaFatura(1, "S1", "1", "50", "23", "50", "11.5", "DCLEXR=2024", "DCLTPD=FA", "DCLSER=A", "DCLNDC=7"));
+
+            Assert.True(cPrimavera.pDocVendas(Cabecalho("DCCVLI=50", "DCCVIV=11.5", "DCCTDC=61.5"), dcl, dct, null, null, drVendedor, null, sVersao, out string sMsg), sMsg);
+
+            VndBELinhaDocumentoVenda linha = Documento().Linhas.GetEdita(1);
+            Assert.Equal(("L1", "NS1", true), (linha.Lote, linha.NumerosSerie.Single().NumeroSerie, Erp.Inventario.ArtigosLotes.Existe("S1", "L1")));
         }
 
         [Fact]
@@ -251,6 +269,19 @@ namespace SolsaVio.Tests
                 (tes.Tipodoc, tes.Serie, tes.TipoEntidade, tes.Entidade, tes.ModuloOrigem, tes.IdDocOrigem, tes.ValorMovimento, tes.Observacoes));
             TesBELinhaDocTesouraria linha = Assert.Single(tes.Linhas);
             Assert.Equal(("NUM", "CX", 176.0, 0.0, new DateTime(2024, 3, 15)), (linha.MovimentoBancario, linha.Conta, linha.Debito, linha.Credito, linha.DataMovimento));
+
+            // An invoice paid in the app, with no settlement, posts from the sale.
+            Erp.Vendas.TabVendas.Actualiza(new VndBETabVenda { Documento = "FA", SAFTTipoDocumento = "FT", DocumentoLiqAGerar = "RE", DocTesAGerar = "MOV" });
+            Assert.True(Integra(Cabecalho(), LinhasFatura(), out sMsg, dcp), sMsg);
+            tes = Erp.Tesouraria.Documentos.Todos.Single(t => t.Observacoes == "Documento de Venda FA A/7");
+            Assert.Equal(("M", "", 176.0), (tes.ModuloOrigem, tes.IdDocOrigem, tes.ValorMovimento));
+
+            // The settlement that the sale generated is found by its own type and posted.
+            Erp.Base.Series.Actualiza(new BasBESerie { Modulo = "M", TipoDocumento = "RE", Serie = "2024", SeriePorDefeito = true, Numerador = 1 });
+            Erp.PagamentosRecebimentos.Liquidacoes.Actualiza(new CctBE100.CctBEDocumentoLiq { ID = "LIQ1", Filial = "000", Tipodoc = "RE", Serie = "2024", NumDoc = "1",
+                TipoEntidade = "C", Entidade = "C1", DataDoc = new DateTime(2024, 3, 15), ValorRec = 176 });
+            Assert.True(Integra(Cabecalho("DCCTPD=VD", "DCCNDC=8"), LinhasFatura(), out sMsg, dcp), sMsg);
+            Assert.Equal("LIQ1", Erp.Tesouraria.Documentos.Todos.Single(t => t.Observacoes == "Documento de Venda VD A/8").IdDocOrigem);
         }
     }
 }

@@ -202,10 +202,13 @@ namespace SolsaVio.Tests
         }
 
         [Fact]
-        public void pDocDespesa_RecusaPorNaoEstarImplementado()
+        public void pDocDespesa_RecusaPorNaoEstarImplementadoSemDesfazerATransaccaoDoChamador()
         {
+            Erp.IniciaTransaccao();
+            Erp.Base.Clientes.Actualiza(new BasBE100.BasBECliente { Cliente = "C1" });
             Assert.False(cPrimavera.pDocDespesa(null, drVendedor, null, sVersao, out string sMsg));
             Assert.Equal("Integração de depesas ainda não está implementado", sMsg);
+            Assert.True(Erp.Base.Clientes.Existe("C1"));
         }
     }
 }
