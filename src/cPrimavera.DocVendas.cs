@@ -99,10 +99,10 @@ namespace SolsaVio
 
                 string moduleV = "V";
                 BasBESerie objSerie = null;
-                StdBELista objVendedores = null;
+                StdBELista objConsulta = null;
                 string sqlAux = "";
                 dynamic valor = null;
-                string dCond = "";
+                string sTipoSAFT = "";
 
                 // An existing document is cancelled when the app says so and it is still active.
                 // Otherwise it may only be re-integrated when date and signature match, and its
@@ -135,7 +135,7 @@ namespace SolsaVio
                 string sFtLocal = dtDCC["DCCLOC"].ToString();
                 string sFtCPostal = dtDCC["DCCCPT"].ToString();
                 string sFtCntb = dtDCC["DCCNCT"].ToString();
-                string ecoFinNaturePrim = "D";
+                string sModoDesbloqueio = "D";
                 sFtEntidade = "";
                 int iCreditMode = 0;
                 double dCreditValue = 0;
@@ -162,11 +162,11 @@ namespace SolsaVio
                 // block was lifted so it can be restored before commit.
                 if (objPriCliente != null)
                 {
-                    ecoFinNaturePrim = cDatabase.pGetParValue("CFGPriIntDocCliBlock");
-                    if (ecoFinNaturePrim == "")
-                        ecoFinNaturePrim = "D";
+                    sModoDesbloqueio = cDatabase.pGetParValue("CFGPriIntDocCliBlock");
+                    if (sModoDesbloqueio == "")
+                        sModoDesbloqueio = "D";
 
-                    if ((ecoFinNaturePrim == "D") && (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 30, cStrings.sMSSSEPACL) != ""))
+                    if ((sModoDesbloqueio == "D") && (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 30, cStrings.sMSSSEPACL) != ""))
                     {
                         // Only one block is lifted: suspension first, then the value limit, then
                         // the ageing limit.
@@ -230,7 +230,7 @@ namespace SolsaVio
                         }
                     }
 
-                    if (ecoFinNaturePrim == "S")
+                    if (sModoDesbloqueio == "S")
                     {
 
                         if (objPriCliente.TipoCredito == "2")
@@ -420,12 +420,12 @@ namespace SolsaVio
 
                     sqlAux = "SELECT SAFTTipoDocumento AS TP FROM DocumentosVenda WITH (NOLOCK) ";
                     sqlAux += "WHERE Documento = '" + PriDoc.Tipodoc.ToString().Replace("'", "''") + "' AND ISNULL(SAFTTipoDocumento, '') <> ''";
-                    objVendedores = PrimaveraApp.Consulta(sqlAux);
-                    if (!objVendedores.Vazia())
+                    objConsulta = PrimaveraApp.Consulta(sqlAux);
+                    if (!objConsulta.Vazia())
                     {
-                        objVendedores.Inicio();
-                        valor = objVendedores.Valor("TP");                        
-                        dCond = valor;
+                        objConsulta.Inicio();
+                        valor = objConsulta.Valor("TP");                        
+                        sTipoSAFT = valor;
                     }
 
                     BasBECargaDescarga objCD = new BasBECargaDescarga();
@@ -445,7 +445,7 @@ namespace SolsaVio
                             objCD.PaisCarga = cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 19, cStrings.sMSSSEPACL);
                             objCD.CodPostalLocalidadeCarga = cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 17, cStrings.sMSSSEPACL);
                         }
-                        else if (dCond == "NC")
+                        else if (sTipoSAFT == "NC")
                         {
                             objCD.MoradaCarga = dtDCC["DCCMOR"].ToString();
                             objCD.LocalidadeCarga = dtDCC["DCCLOC"].ToString();
@@ -790,7 +790,7 @@ namespace SolsaVio
                     }
 
 
-                    string sVar1 = PrimaveraApp.Base.Artigos.DaValorAtributo(sArtigo, "FormulaSaidas");
+                    string sFormula = PrimaveraApp.Base.Artigos.DaValorAtributo(sArtigo, "FormulaSaidas");
                     string sField = "";
                     double dQtdVarA = 0;
                     double dQtdVarB = 0;
@@ -800,7 +800,7 @@ namespace SolsaVio
                     // configured value that is not a column name is parsed as a number. When none
                     // is configured, they are taken from length, width, height or weight according
                     // to the line type, and a wrong setup throws.
-                    if (sVar1 != "")
+                    if (sFormula != "")
                     {
                         Boolean lVarFormula = false;
 
@@ -1017,8 +1017,8 @@ namespace SolsaVio
                     // The factor is reset to 1 here and may be overwritten by the unit logic
                     // further down.
                     PriDocLin.FactorConv = 1;
-                    DateTime ecoFinIvaInc = cConversions.sysMSSDateTimeToDateTime(dtDCC["DCCDTA"].ToString() + dtDCC["DCCHOR"].ToString());
-                    PriDocLin.DataStock = ecoFinIvaInc;
+                    DateTime dDataStock = cConversions.sysMSSDateTimeToDateTime(dtDCC["DCCDTA"].ToString() + dtDCC["DCCHOR"].ToString());
+                    PriDocLin.DataStock = dDataStock;
 
                     // For category "2" documents, when reservation is enabled, the reserved
                     // quantity is capped at current stock. Example: stock 3, quantity 5 reserves
@@ -1030,11 +1030,11 @@ namespace SolsaVio
                         sqlAux = "SELECT stkactual FROM artigoarmazem WHERE Artigo = '" + sArtigo.Replace("'", "''") + "'and Armazem = '" + sArmz.Replace("'", "''") + "'";
                         if (sClLote != "")
                             sqlAux = sqlAux + " and Lote = '" + sClLote.Replace("'", "''") + "'";
-                        objVendedores = PrimaveraApp.Consulta(sqlAux);
-                        if (!objVendedores.Vazia())
+                        objConsulta = PrimaveraApp.Consulta(sqlAux);
+                        if (!objConsulta.Vazia())
                         {
-                            objVendedores.Inicio();
-                            stockinic = objVendedores.Valor("stkactual");
+                            objConsulta.Inicio();
+                            stockinic = objConsulta.Valor("stkactual");
                         }
                         else { stockinic = 0; }
 
@@ -1069,16 +1069,16 @@ namespace SolsaVio
                             sqlAux += "RIGHT JOIN STP_Intervencoes Inter WITH (NOLOCK) ON Pro.ID = Inter.ProcessoID ";
                             sqlAux += "RIGHT JOIN STP_ArtigosIntervencao AI WITH (NOLOCK) ON Inter.ID = AI.IntervencaoID ";
                             sqlAux += "WHERE AI.LinhaStkID = '" + PriLinSoft.IdLinha + "'";
-                            objVendedores = PrimaveraApp.Consulta(sqlAux);
-                            if (!objVendedores.Vazia())
+                            objConsulta = PrimaveraApp.Consulta(sqlAux);
+                            if (!objConsulta.Vazia())
                             {
-                                objVendedores.Inicio();
-                                sNumDoc = objVendedores.Valor("ID");
-                                iLinDoc = objVendedores.Valor("iLinha");
+                                objConsulta.Inicio();
+                                sNumDoc = objConsulta.Valor("ID");
+                                iLinDoc = objConsulta.Valor("iLinha");
                             }
                         }
 
-                        if (dCond == "FT" || dCond == "FS" || dCond == "FR" || dCond == "ND" || dCond == "NC")
+                        if (sTipoSAFT == "FT" || sTipoSAFT == "FS" || sTipoSAFT == "FR" || sTipoSAFT == "ND" || sTipoSAFT == "NC")
                             OTrec = true;
                         else
                             OTrec = false;
@@ -1127,7 +1127,7 @@ namespace SolsaVio
 
                     }
 
-                    if (sVar1 != "")
+                    if (sFormula != "")
                         PriDocLin.QuantFormula = qtd;
 
                     if (atStock)
@@ -1139,9 +1139,9 @@ namespace SolsaVio
                             PriDocLin.PrecUnit = preco;
                     }
 
-                    float dummyf = (float)cConversions.sysStringToDouble(Linha["DCLTXI"].ToString());
+                    float fTaxaIvaLinha = (float)cConversions.sysStringToDouble(Linha["DCLTXI"].ToString());
                     string strTaxaIVA = Linha["DCLIVA"].ToString();
-                    PriDocLin.TaxaIva = dummyf;
+                    PriDocLin.TaxaIva = fTaxaIvaLinha;
 
                     //IVA voltar a calcular caso seja documento migrado no zero
                     Boolean lTxAlterada = false;
@@ -1173,7 +1173,7 @@ namespace SolsaVio
                     
 
                     // Groups this line into one of the four header VAT slots by comparing the text
-                    // of the header rate with dummyf.ToString(). If the header stores "23.00" and
+                    // of the header rate with fTaxaIvaLinha.ToString(). If the header stores "23.00" and
                     // the float prints "23", no slot matches and the line is left out of the
                     // summary.
                     for (i = 0; i < 4; i++)
@@ -1184,10 +1184,10 @@ namespace SolsaVio
                         // accumulated VAT. Only the base and VAT blocks are pre-filled with "0" so
                         // they can be summed. Code and rate stay null until a line lands in the
                         // slot, and a null code tells the summary builder to skip that slot.
-                        if (dtDCC["DCCTX" + (i + 1)].ToString() == dummyf.ToString())
+                        if (dtDCC["DCCTX" + (i + 1)].ToString() == fTaxaIvaLinha.ToString())
                         {
                             Taxas[i] = strTaxaIVA;
-                            Taxas[i + 4] = dummyf.ToString();
+                            Taxas[i + 4] = fTaxaIvaLinha.ToString();
                             Taxas[i + 8] = (cConversions.sysStringToDouble(Taxas[i + 8]) +
                                             cConversions.sysStringToDouble(cStrings.sysExtractString(Linha["DCLACL"].ToString(), 3, cStrings.sMSSSEPACL))).ToString();
                             Taxas[i + 12] = (cConversions.sysStringToDouble(Taxas[i + 12]) + cConversions.sysStringToDouble(cStrings.sysExtractString(Linha["DCLACL"].ToString(), 26, cStrings.sMSSSEPACL))).ToString();
@@ -1324,14 +1324,14 @@ namespace SolsaVio
                     if (totalIEC > 0)
                     {
                         PriDocLin.CodIvaIEC = strTaxaIVA;
-                        PriDocLin.TaxaIvaIEC = dummyf;
+                        PriDocLin.TaxaIvaIEC = fTaxaIvaLinha;
                         PriDocLin.ValorIEC = totalIEC;
                     }
 
                     if (totalEco > 0)
                     {
                         PriDocLin.CodIvaEcotaxa = strTaxaIVA;
-                        PriDocLin.TaxaIvaEcotaxa = dummyf;
+                        PriDocLin.TaxaIvaEcotaxa = fTaxaIvaLinha;
                         PriDocLin.Ecotaxa = totalEco;
                         PriDocLin.TotalEcotaxa = totalEco1;
                     }
@@ -1459,12 +1459,12 @@ namespace SolsaVio
                     }
 
                     PriDocLin.Vendedor = svendedor;
-                    VndBEVendedor objEcoFinVendCfgInicial = null;
+                    VndBEVendedor objVendedor = null;
                     if ((svendedor != null) && (svendedor != ""))
-                        objEcoFinVendCfgInicial = PrimaveraApp.Vendas.Vendedores.Edita(svendedor);
+                        objVendedor = PrimaveraApp.Vendas.Vendedores.Edita(svendedor);
 
-                    if ((objEcoFinVendCfgInicial != null) && (objEcoFinVendCfgInicial.Comissao > 0))
-                        PriDocLin.Comissao = objEcoFinVendCfgInicial.Comissao;
+                    if ((objVendedor != null) && (objVendedor.Comissao > 0))
+                        PriDocLin.Comissao = objVendedor.Comissao;
                     
                     // A line delivery date is used only when it differs from the header one.
                     // Otherwise the header date is used, if present.
@@ -1497,7 +1497,7 @@ namespace SolsaVio
                     // ACL field 16 is moved to this line's warehouse and location.
                     if (cStrings.sysExtractString(Linha["DCLACL"].ToString(), 15, cStrings.sMSSSEPACL) == "F")
                     {
-                        for (int k = 1, loopTo7 = PriDoc.Linhas.NumItens; k <= loopTo7; k++)
+                        for (int k = 1, iTotalLinhas = PriDoc.Linhas.NumItens; k <= iTotalLinhas; k++)
                         {
                             PriDocLin = PriDoc.Linhas.GetEdita(k);
                             if (PriDocLin.Artigo == cStrings.sysExtractString(Linha["DCLACL"].ToString(), 16, cStrings.sMSSSEPACL))

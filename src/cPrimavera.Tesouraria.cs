@@ -57,30 +57,30 @@ namespace SolsaVio
                 }
 
                 //Tipo Doc Tesouraria from Lancamento Rapido Parametros
-                string sTDT_CCorrente = PrimaveraApp.Tesouraria.Parametros.Edita().LancRapidoBancosDocTes;
+                string sDocTes = PrimaveraApp.Tesouraria.Parametros.Edita().LancRapidoBancosDocTes;
 
                 //Tipo Doc Tesouraria from Documentos de Venda
-                if (sTDT_CCorrente == string.Empty)
+                if (sDocTes == string.Empty)
                 {
                     //Name Doc Tes
                     if (dtCab.Table.TableName == "RCC")
                     {
                         // RCC header rows are settlement documents and read RCCTPD. Any other
                         // table is treated as a sales header and reads DCCTPD.
-                        sTDT_CCorrente = PrimaveraApp.PagamentosRecebimentos.TabCCorrentes.DaValorAtributo(dtCab["RCCTPD"].ToString(), "DocTesAGerar");
+                        sDocTes = PrimaveraApp.PagamentosRecebimentos.TabCCorrentes.DaValorAtributo(dtCab["RCCTPD"].ToString(), "DocTesAGerar");
                     }
                     else
                     {
-                        sTDT_CCorrente = PrimaveraApp.Vendas.TabVendas.DaValorAtributo(dtCab["DCCTPD"].ToString(), "DocTesAGerar");
+                        sDocTes = PrimaveraApp.Vendas.TabVendas.DaValorAtributo(dtCab["DCCTPD"].ToString(), "DocTesAGerar");
                     }
                     //Existe Doc Tes?
-                    if (sTDT_CCorrente == string.Empty)
+                    if (sDocTes == string.Empty)
                     {
                         throw new Exception("Documento de Tesouraria não configurado [Lançamento Bancos].");
                     }
                 }
 
-                myDocumentoTesouraria.Tipodoc = sTDT_CCorrente;
+                myDocumentoTesouraria.Tipodoc = sDocTes;
 
                 System.DateTime dtDocDate = System.DateTime.Now;
 
@@ -98,7 +98,7 @@ namespace SolsaVio
 
                 // The default series of module "B" for the chosen type, valid on the document
                 // date. The launch type below is read from this same series.
-                string sSerie = PrimaveraApp.Base.Series.DaSerieDefeito("B", sTDT_CCorrente, dtDocDate);
+                string sSerie = PrimaveraApp.Base.Series.DaSerieDefeito("B", sDocTes, dtDocDate);
                 myDocumentoTesouraria.Serie = sSerie;
 
                 System.DateTime dtData = System.DateTime.Today;
@@ -172,7 +172,7 @@ namespace SolsaVio
                 myDocumentoTesouraria.Observacoes = sObs;
 
                 //Tipo Lancamento
-                string sTipoLanc = PrimaveraApp.Base.Series.DaValorAtributo("B", sTDT_CCorrente, sSerie, "TipoLancamento");
+                string sTipoLanc = PrimaveraApp.Base.Series.DaValorAtributo("B", sDocTes, sSerie, "TipoLancamento");
                 myDocumentoTesouraria.TipoLancamento = sTipoLanc;
 
                 string sSalesMan = string.Empty;
@@ -182,13 +182,13 @@ namespace SolsaVio
                 {
                     foreach (DataRow drLinhaPag in dtPag)
                     {
-                        string sDescricao_CCorrente = "Descricao";
-                        string sNumDias_CCorrente = "NumDias";
-                        string sMovBanco_CCorrente = "TipoMv";
-                        string sCheque_CCorrente = "Cheque";
-                        string sDinheiro_CCorrente = "Numerario";
-                        string sCartao_CCorrente = "CartaoCredito";
-                        string sOutro_CCorrente = "Outro";
+                        string sDescricaoAtr = "Descricao";
+                        string sNumDiasAtr = "NumDias";
+                        string sTipoMvAtr = "TipoMv";
+                        string sChequeAtr = "Cheque";
+                        string sNumerarioAtr = "Numerario";
+                        string sCartaoCreditoAtr = "CartaoCredito";
+                        string sOutroAtr = "Outro";
 
                         sSalesMan = cDatabase.sSalesMan;
 
@@ -208,17 +208,17 @@ namespace SolsaVio
                                 sSalesMan = cDatabase.sSalesMan;
                         }
 
-                        System.DateTime dtDocTes_CCorrente = new DateTime();
+                        System.DateTime dtDataMovimento = new DateTime();
 
                         // Payment columns are named after their table, so the same code reads any
                         // payment table whose columns follow the prefix plus suffix pattern (TIP,
                         // VLD, VLC, VLO, BAN, NMC, DTC).
-                        string sLinCCID_CCorrente = drLinhaPag[drLinhaPag.Table.TableName + "TIP"].ToString();
+                        string sMovimentoBancario = drLinhaPag[drLinhaPag.Table.TableName + "TIP"].ToString();
 
-                        string sDescricaoLin_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sDescricao_CCorrente);
-                        string sNumDias_CCorrenteLin_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sNumDias_CCorrente).ToString();
+                        string sDescricaoMovimento = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sDescricaoAtr);
+                        string sNumDias = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sNumDiasAtr).ToString();
 
-                        System.DateTime dtDocValor_CCorrente = new DateTime();
+                        System.DateTime dtDataValor = new DateTime();
                         double dbCambio = 0;
                         double dbMoedaAlt = 0;
                         double dbMoedaBase = 0;
@@ -226,10 +226,10 @@ namespace SolsaVio
                         if (mDocLiq != null)
                         {
                             sDocVendaGUID = mDocLiq.ID;
-                            dtDocTes_CCorrente = mDocLiq.DataDoc;
+                            dtDataMovimento = mDocLiq.DataDoc;
                             // The value date is the movement date plus the NumDias of the bank
                             // movement. NumDias is parsed from its attribute text.
-                            dtDocValor_CCorrente = mDocLiq.DataDoc.AddDays(cConversions.sysStringToDouble(sNumDias_CCorrenteLin_CCorrente));
+                            dtDataValor = mDocLiq.DataDoc.AddDays(cConversions.sysStringToDouble(sNumDias));
                             dbCambio = mDocLiq.Cambio;
                             dbMoedaAlt = mDocLiq.CambioMAlt;
                             dbMoedaBase = mDocLiq.CambioMBase;
@@ -237,15 +237,15 @@ namespace SolsaVio
                         else
                         {
                             sDocVendaGUID = DocVenda.ID;
-                            dtDocTes_CCorrente = DocVenda.DataDoc;
-                            dtDocValor_CCorrente = DocVenda.DataDoc.AddDays(cConversions.sysStringToDouble(sNumDias_CCorrenteLin_CCorrente));
+                            dtDataMovimento = DocVenda.DataDoc;
+                            dtDataValor = DocVenda.DataDoc.AddDays(cConversions.sysStringToDouble(sNumDias));
                             dbCambio = DocVenda.Cambio;
                             dbMoedaAlt = DocVenda.CambioMAlt;
                             dbMoedaBase = DocVenda.CambioMBase;
                         }
 
 
-                        string stNumCC_CCorrente_Lin_CCorrente = string.Empty;
+                        string sContaLiquidez = string.Empty;
                         string sBanco_cheque = string.Empty;
                         bool boPreDatado = false;
                         double dbValor = 0;
@@ -253,14 +253,14 @@ namespace SolsaVio
                         // The line is added with an empty account and zero value. Account,
                         // amounts, dates and rates are filled in afterwards on the line fetched
                         // back from the collection.
-                        PrimaveraApp.Tesouraria.Documentos.AdicionaLinha(myDocumentoTesouraria, sLinCCID_CCorrente, stNumCC_CCorrente_Lin_CCorrente, stMoeda, dbValor, stTipoEntidade, stEntidade, sBanco_cheque, sDescricaoLin_CCorrente, boPreDatado);
+                        PrimaveraApp.Tesouraria.Documentos.AdicionaLinha(myDocumentoTesouraria, sMovimentoBancario, sContaLiquidez, stMoeda, dbValor, stTipoEntidade, stEntidade, sBanco_cheque, sDescricaoMovimento, boPreDatado);
 
                         // The new line is taken as the last item, using NumItens as its index.
                         // This relies on AdicionaLinha appending at the end of the collection.
                         int intLinha_ID = myDocumentoTesouraria.Linhas.NumItens;
                         TesBE100.TesBELinhaDocTesouraria myLinDocTes = myDocumentoTesouraria.Linhas.GetEdita(intLinha_ID);
-                        myLinDocTes.DataMovimento = dtDocTes_CCorrente;
-                        myLinDocTes.DataValor = dtDocValor_CCorrente;
+                        myLinDocTes.DataMovimento = dtDataMovimento;
+                        myLinDocTes.DataValor = dtDataValor;
 
                         myLinDocTes.Cambio = dbCambio;
                         myLinDocTes.CambioMAlt = dbMoedaAlt;
@@ -273,103 +273,103 @@ namespace SolsaVio
                         myDocumentoTesouraria.CambioMAlt = dbMoedaAlt;
                         myDocumentoTesouraria.CambioMBase = dbMoedaBase;
 
-                        bool boNumerario_CCorrenteTipo_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sDinheiro_CCorrente);
-                        bool boCheque_CCorrenteTipo_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sCheque_CCorrente);
-                        bool boCreditoTipo_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sCartao_CCorrente);
-                        bool boOutroTipo_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sOutro_CCorrente);
+                        bool bNumerario = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sNumerarioAtr);
+                        bool bCheque = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sChequeAtr);
+                        bool bCartao = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sCartaoCreditoAtr);
+                        bool bOutro = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sOutroAtr);
 
-                        string sBanco_CCorrenteID_CCorrente;
+                        string sNatureza;
 
                         //Dinheiro --> Caixa
                         //Cheque --> Caixa
                         //Cartao Credito --> Banco
                         //Outro --> Banco
-                        if (boNumerario_CCorrenteTipo_CCorrente == true | boCheque_CCorrenteTipo_CCorrente == true)
+                        if (bNumerario == true | bCheque == true)
                         {
                             //Caixa
-                            stNumCC_CCorrente_Lin_CCorrente = drCurrentSalesman["USRContaNumer"].ToString();
-                            if (stNumCC_CCorrente_Lin_CCorrente == string.Empty)
+                            sContaLiquidez = drCurrentSalesman["USRContaNumer"].ToString();
+                            if (sContaLiquidez == string.Empty)
                             {
                                 //Caixa
-                                string sBanco_CCorrenteNumCCCCaixa = PrimaveraApp.Tesouraria.Parametros.Edita().ContaCaixaSugestao;
-                                if (sBanco_CCorrenteNumCCCCaixa == string.Empty)
+                                string sContaCaixaDefault = PrimaveraApp.Tesouraria.Parametros.Edita().ContaCaixaSugestao;
+                                if (sContaCaixaDefault == string.Empty)
                                 {
                                     throw new Exception(string.Format("Conta caixa para o vendedor [{0}] não definida.", sSalesMan));
                                 }
                                 else
                                 {
-                                    myLinDocTes.Conta = sBanco_CCorrenteNumCCCCaixa;
+                                    myLinDocTes.Conta = sContaCaixaDefault;
                                 }
                             }
                             else
                             {
                                 // A configured account must exist in ContasBancarias, otherwise
                                 // the whole document fails with a message that names the salesman.
-                                if (!PrimaveraApp.Tesouraria.ContasBancarias.Existe(stNumCC_CCorrente_Lin_CCorrente))
+                                if (!PrimaveraApp.Tesouraria.ContasBancarias.Existe(sContaLiquidez))
                                 {
-                                    throw new Exception(string.Format("Conta caixa [{0}] definida para o vendedor [{1}] não existe.", stNumCC_CCorrente_Lin_CCorrente, sSalesMan));
+                                    throw new Exception(string.Format("Conta caixa [{0}] definida para o vendedor [{1}] não existe.", sContaLiquidez, sSalesMan));
                                 }
                                 else
                                 {
-                                    myLinDocTes.Conta = stNumCC_CCorrente_Lin_CCorrente;
+                                    myLinDocTes.Conta = sContaLiquidez;
                                 }
                             }
                         }
-                        else if (boCreditoTipo_CCorrente == true | boOutroTipo_CCorrente == true)
+                        else if (bCartao == true | bOutro == true)
                         {
                             //Banco
-                            stNumCC_CCorrente_Lin_CCorrente = drCurrentSalesman["USRContaCheque"].ToString();
+                            sContaLiquidez = drCurrentSalesman["USRContaCheque"].ToString();
 
-                            if (stNumCC_CCorrente_Lin_CCorrente == string.Empty)
+                            if (sContaLiquidez == string.Empty)
                             {
                                 //Banco
-                                string sBanco_CCorrenteNumCCCBanco = PrimaveraApp.Tesouraria.Parametros.Edita().ContaOrdemSugestao;
-                                if (sBanco_CCorrenteNumCCCBanco == string.Empty)
+                                string sContaOrdemDefault = PrimaveraApp.Tesouraria.Parametros.Edita().ContaOrdemSugestao;
+                                if (sContaOrdemDefault == string.Empty)
                                 {
                                     throw new Exception(string.Format("Conta Banco para o vendedor [{0}] não definida.", sSalesMan));
                                 }
                                 else
                                 {
-                                    myLinDocTes.Conta = sBanco_CCorrenteNumCCCBanco;
+                                    myLinDocTes.Conta = sContaOrdemDefault;
                                 }
                             }
                             else
                             {
-                                if (!PrimaveraApp.Tesouraria.ContasBancarias.Existe(stNumCC_CCorrente_Lin_CCorrente))
+                                if (!PrimaveraApp.Tesouraria.ContasBancarias.Existe(sContaLiquidez))
                                 {
-                                    throw new Exception(string.Format("Conta Banco [{0}] definida para o vendedor [{1}] não existe.", stNumCC_CCorrente_Lin_CCorrente, sSalesMan));
+                                    throw new Exception(string.Format("Conta Banco [{0}] definida para o vendedor [{1}] não existe.", sContaLiquidez, sSalesMan));
                                 }
                                 else
                                 {
-                                    myLinDocTes.Conta = stNumCC_CCorrente_Lin_CCorrente;
+                                    myLinDocTes.Conta = sContaLiquidez;
                                 }
                             }
                         }
 
                         // The checks run in this order: cash first, then cheque. Everything else,
                         // including card, reads the VLO column.
-                        if (boNumerario_CCorrenteTipo_CCorrente == true)
+                        if (bNumerario == true)
                         {
                             //Numerario
                             dbValor = Math.Abs(MSSDUtils.cConversions.sysStringToDouble(drLinhaPag[drLinhaPag.Table.TableName + "VLD"].ToString()));
                         }
-                        else if (boCheque_CCorrenteTipo_CCorrente == true)
+                        else if (bCheque == true)
                         {
                             //Cheque
-                            string sBanco_CCorrenteCheque = drLinhaPag[drLinhaPag.Table.TableName + "BAN"].ToString();
-                            myLinDocTes.BalcaoCheque = sBanco_CCorrenteCheque;
+                            string sBalcao = drLinhaPag[drLinhaPag.Table.TableName + "BAN"].ToString();
+                            myLinDocTes.BalcaoCheque = sBalcao;
 
-                            string sNum_CCorrenteCheque = drLinhaPag[drLinhaPag.Table.TableName + "NMC"].ToString();
-                            myLinDocTes.Numero = sNum_CCorrenteCheque;
+                            string sNumero = drLinhaPag[drLinhaPag.Table.TableName + "NMC"].ToString();
+                            myLinDocTes.Numero = sNumero;
 
                             // Cheque dates must be exactly yyyyMMdd. Any other text makes
                             // ParseExact throw, and the whole document is then reported as failed.
-                            System.DateTime dtDataDoc_CCorrenteCheque = DateTime.ParseExact(drLinhaPag[drLinhaPag.Table.TableName + "DTC"].ToString(), "yyyyMMdd", CultureInfo.InvariantCulture);
-                            myLinDocTes.DataMovimento = dtDataDoc_CCorrenteCheque;
+                            System.DateTime dtDataCheque = DateTime.ParseExact(drLinhaPag[drLinhaPag.Table.TableName + "DTC"].ToString(), "yyyyMMdd", CultureInfo.InvariantCulture);
+                            myLinDocTes.DataMovimento = dtDataCheque;
                             // The value date is the cheque date plus the bank movement's NumDias.
                             // For example, NumDias "3" puts the value date three days after the
                             // cheque date.
-                            myLinDocTes.DataValor = System.DateTime.ParseExact(drLinhaPag[drLinhaPag.Table.TableName + "DTC"].ToString(), "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(MSSDUtils.cConversions.sysStringToDouble(sNumDias_CCorrenteLin_CCorrente));
+                            myLinDocTes.DataValor = System.DateTime.ParseExact(drLinhaPag[drLinhaPag.Table.TableName + "DTC"].ToString(), "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(MSSDUtils.cConversions.sysStringToDouble(sNumDias));
 
                             // A cheque is pre-dated only when its own date is strictly later than
                             // the document date. A cheque dated on the same day counts as not
@@ -394,12 +394,12 @@ namespace SolsaVio
                             dbValor = Math.Abs(MSSDUtils.cConversions.sysStringToDouble(drLinhaPag[drLinhaPag.Table.TableName + "VLO"].ToString()));
                         }
 
-                        sBanco_CCorrenteID_CCorrente = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sLinCCID_CCorrente, sMovBanco_CCorrente);
-                        myLinDocTes.Natureza = sBanco_CCorrenteID_CCorrente;
+                        sNatureza = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(sMovimentoBancario, sTipoMvAtr);
+                        myLinDocTes.Natureza = sNatureza;
 
                         // Only the exact value "C" is written as a credit. Any other TipoMv value,
                         // including empty, is written as a debit.
-                        if (sBanco_CCorrenteID_CCorrente == "C")
+                        if (sNatureza == "C")
                         {
                             myLinDocTes.Credito = dbValor;
                         }
@@ -408,7 +408,7 @@ namespace SolsaVio
                             myLinDocTes.Debito = dbValor;
                         }
 
-                        myLinDocTes.MovimentoBancario = sLinCCID_CCorrente;
+                        myLinDocTes.MovimentoBancario = sMovimentoBancario;
                     }
                 }
 

@@ -118,7 +118,7 @@ namespace SolsaVio
                         // payment table.
                         string MovimentoBancario = pagamento[pagamento.Table.TableName + "TIP"].ToString();
 
-                        string ContaMovBanco = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, DescricaoAtr);
+                        string DescricaoMovimento = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, DescricaoAtr);
                         DateTime DataLancamento = mDocTesouraria.Data;
                         string sNumDias = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, NumeroDiasAtr).ToString();
                         double NumDias = sysStringToDouble(sNumDias);
@@ -139,7 +139,7 @@ namespace SolsaVio
 
                         // The line is added with a zero amount and an empty account. It is then
                         // fetched by its index as the last line and filled in.
-                        PrimaveraApp.Tesouraria.Documentos.AdicionaLinha(mDocTesouraria, MovimentoBancario, sMapa, mDocTesouraria.Moeda, ValorMovimento, mDocTesouraria.TipoEntidade, mDocTesouraria.Entidade, ContaLiquidez, ContaMovBanco, bPreDatado);
+                        PrimaveraApp.Tesouraria.Documentos.AdicionaLinha(mDocTesouraria, MovimentoBancario, sMapa, mDocTesouraria.Moeda, ValorMovimento, mDocTesouraria.TipoEntidade, mDocTesouraria.Entidade, ContaLiquidez, DescricaoMovimento, bPreDatado);
                         int linha = mDocTesouraria.Linhas.NumItens;
                         TesBE100.TesBELinhaDocTesouraria linhaDocumentoTesouraria = mDocTesouraria.Linhas.GetEdita(linha);
                         linhaDocumentoTesouraria.DataMovimento = DataLancamento;
@@ -156,7 +156,7 @@ namespace SolsaVio
                         bool bNumerario = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, NumerarioAtr);
                         bool bCheque = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, ChequeAtr);
                         bool bCartao = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, CartaoCreditoAtr);
-                        bool Cheque_ = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, OutroAtr);
+                        bool bOutro = PrimaveraApp.Tesouraria.TabBancos.DaValorAtributo(MovimentoBancario, OutroAtr);
 
                         // Cash and cheques go to the salesman's USRContaNumer, else to the
                         // suggested cash account. Card and "other" go to USRContaCheque, else to
@@ -181,7 +181,7 @@ namespace SolsaVio
                                 linhaDocumentoTesouraria.Conta = ContaLiquidez;
                             }
                         }
-                        else if (bCartao || Cheque_)
+                        else if (bCartao || bOutro)
                         {
                             ContaLiquidez = drCurrentSalesman["USRContaCheque"].ToString();
                             if (ContaLiquidez == string.Empty)
