@@ -50,7 +50,7 @@ namespace SolsaVio
                 // The user-field definitions (names and types) come from the first line only, and
                 // every line is assumed to share them. An empty line collection throws here,
                 // before any mapping is read, and the method returns false.
-                StdBE100.StdBECampos aux = Pridoc.Linhas.First().CamposUtil;
+                StdBE100.StdBECampos objStdCampUtil = Pridoc.Linhas.First().CamposUtil;
 
                 if (dtMapLin != null && dtMapLin.Length > 0)
                 {
@@ -177,7 +177,7 @@ namespace SolsaVio
                                     }
                                     else //CDUS
                                     {
-                                        foreach (StdBE100.StdBECampo campo in aux)
+                                        foreach (StdBE100.StdBECampo campo in objStdCampUtil)
                                         {
                                             // Only a field that exists in the first line's
                                             // definitions is written. An unknown CDU_ name is
@@ -467,7 +467,7 @@ namespace SolsaVio
                 DataRow[] dtMapLin = cDriver.pGetCamposUtilizadorTable(sTable, out sMsg);
 
                 // Throws when the sales document has no lines, and the method then returns false.
-                StdBE100.StdBECampos aux = Pridoc.Linhas.First().CamposUtil;
+                StdBE100.StdBECampos objStdCampUtil = Pridoc.Linhas.First().CamposUtil;
 
                 if (dtMapLin != null && dtMapLin.Length > 0)
                 {
@@ -565,7 +565,7 @@ namespace SolsaVio
                                     {
                                         // Field types come from the first line's definitions.
                                         // Names not found there are skipped.
-                                        foreach (StdBE100.StdBECampo campo in aux)
+                                        foreach (StdBE100.StdBECampo campo in objStdCampUtil)
                                         {
                                             if (campo.Nome == sCampoFmap)
                                             {

@@ -28,7 +28,7 @@ namespace SolsaVio
             sMsg = "";
             bool bIsEditMode = false;
             bool bTransactionOpened = false;
-            String sLoteAnterior = "";
+            String sCampoObs = "";
             try
             {
                 //vê-se se o tipo documento sendo recebido é incompativel com o tipo documento recebido
@@ -241,7 +241,7 @@ namespace SolsaVio
                 string sLote = "", sNumeroSerie = "";
                 string sArmazemGuarda = "", sLocGuarda = "";
                 //Preenche as linhas do documento
-                String sCampos = "DCTEXR = '{0}' AND DCTTPD = '{1}' AND DCTSER = '{2}' AND DCTNDC = '{3}' AND DCTLIN = '{4}'";
+                String FilterDCT = "DCTEXR = '{0}' AND DCTTPD = '{1}' AND DCTSER = '{2}' AND DCTNDC = '{3}' AND DCTLIN = '{4}'";
                 int iNumLinha = 0;
                 DataRow[] drDCTs = null;
                 if (bIsEditMode)
@@ -274,7 +274,7 @@ namespace SolsaVio
                     {
                         // The filter values are put into the quotes as they are. A value that
                         // contains an apostrophe would break the Select expression.
-                        drDCTs = dtDCT.Select(string.Format(sCampos, drDCL["DCLEXR"].ToString(), drDCL["DCLTPD"].ToString(), drDCL["DCLSER"].ToString(), drDCL["DCLNDC"].ToString(), drDCL["DCLLIN"].ToString()));
+                        drDCTs = dtDCT.Select(string.Format(FilterDCT, drDCL["DCLEXR"].ToString(), drDCL["DCLTPD"].ToString(), drDCL["DCLSER"].ToString(), drDCL["DCLNDC"].ToString(), drDCL["DCLLIN"].ToString()));
                         if (drDCTs != null && drDCTs.Count() > 0)
                         {
 
@@ -398,14 +398,14 @@ namespace SolsaVio
                     bool bBloqPrecUnit = false;
                     bool bBloqDscGlobal = false;
                     bool bIncluiValorIvaDoPrecoUnitario = drDCL["DCLIVI"].ToString() == "S";
-                    string sSqlCmd;
+                    string sFormula;
                     string sFieldExtraDocLin;
                     double dFldVariavelA = 0;
                     double dFldVariavelB = 0;
                     double dFldVariavelC = 0;
-                    sSqlCmd = PrimaveraApp.Base.Artigos.DaValorAtributo(sArtigo, "FormulaEntradas");
+                    sFormula = PrimaveraApp.Base.Artigos.DaValorAtributo(sArtigo, "FormulaEntradas");
                     sFieldExtraDocLin = "";
-                    if (sSqlCmd != "")
+                    if (sFormula != "")
                     {
                         // Each parameter names either a DCL column to read the value from or a
                         // literal number. When a column with that name exists, its value is used.
@@ -517,7 +517,7 @@ namespace SolsaVio
                     //quando os aritogos são do tipo pesado os valores dos descontos não podem ser alterados acima de uma dada altura.
                     //então altera-se apenas depois dos artigos estarem definidos todos
 
-                    if (sSqlCmd != "")//so se houver formula de entrada é que é acrescentada a qtd no documento
+                    if (sFormula != "")//so se houver formula de entrada é que é acrescentada a qtd no documento
                     {
                         LinhaDoc.QuantFormula = dQuantidade;
                     }
@@ -637,13 +637,13 @@ namespace SolsaVio
                     // this DCL field.
                     dt = cDatabase.BO_RunQryWithResult("select FMDefValue from BOERPFieldMaps where FMTableID = 'DCL' and FMNSQL = 11 and FMFldRowId = 15", out sMsg);
                     if (dt.Rows.Count == 0)
-                        sLoteAnterior = "";
+                        sCampoObs = "";
                     else
-                        sLoteAnterior = dt.Rows[0][0].ToString();
+                        sCampoObs = dt.Rows[0][0].ToString();
 
                     //imprime as linhas extras com a observação da linha
 
-                    if (sLoteAnterior == "" || sLoteAnterior == null)
+                    if (sCampoObs == "" || sCampoObs == null)
                     {
                         if (drDCL["DCLOBS"].ToString() != "")
                         {

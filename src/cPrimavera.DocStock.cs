@@ -21,7 +21,7 @@ namespace SolsaVio
         public static bool pDocStock(DataRow dtDCC, DataRow[] dtDCL, DataTable dtDCT, DataTable dtDCG, DataRow drCurrentSalesman,
             cSQLiteDatabase srv_database, string sMSSProductVersion, out string sMsg)
         {
-            DataRow drDCL = null;
+            DataRow drDCT = null;
             sMsg = "";
             bool bEmTransaccao = false;
             try
@@ -120,16 +120,16 @@ namespace SolsaVio
                     throw new System.Exception("A Direção do documento não pode estar preenchida com o valor nenhum");
                 }
 
-                StdBECampos oCampClineRodape = new StdBECampos();
-                StdBECampos oCamposRodape = Doc.CamposUtil;
+                StdBECampos oCamposUtilCab = new StdBECampos();
+                StdBECampos oCamposUtilCabSource = Doc.CamposUtil;
                 // Header user fields go into a new collection; they replace Doc.CamposUtil only
                 // when at least one was filled. A non-empty sMsg is treated as failure even when
                 // the call returns true.
-                if (PreencheCamposUtilizador(dtDCC, ref oCampClineRodape, ref oCamposRodape, Doc, Doc.GetType().GetProperties(), "DCC", srv_database, sMSSProductVersion, "S", out sMsg))
+                if (PreencheCamposUtilizador(dtDCC, ref oCamposUtilCab, ref oCamposUtilCabSource, Doc, Doc.GetType().GetProperties(), "DCC", srv_database, sMSSProductVersion, "S", out sMsg))
                 {
-                    if (oCampClineRodape.NumItens > 0)
+                    if (oCamposUtilCab.NumItens > 0)
                     {
-                        Doc.CamposUtil = oCampClineRodape;
+                        Doc.CamposUtil = oCamposUtilCab;
                     }
                 }
                 if(sMsg != "")
@@ -147,17 +147,17 @@ namespace SolsaVio
                 DateTime dataValidade;
                 string sCodigoForn = "";
                 string sMorada = "";
-                StdBECampos oCamposClineLinha;
+                StdBECampos oCamposUtilLin;
                 BasBE100.BasBEArtigo oArtigo = null;
                 BasBE100.BasBENumeroSerie oNumeroSerie = null;
                 BasBE100.BasBENumerosSerie oNumerosSerie = null;
 
                 string sNumerosSerieArt = "S";
-                // drDCL, lot, serial and the serial list are reset on every line so values from
+                // drDCT, lot, serial and the serial list are reset on every line so values from
                 // the previous line never carry over.
                 foreach (System.Data.DataRow row in dtDCL)
                 {
-                    drDCL = null;
+                    drDCT = null;
                     sLoteSaida = "";
                     sNserieSaida = "";
                     oNumerosSerie = null;
@@ -173,13 +173,13 @@ namespace SolsaVio
                         rowsLot = dtDCT.Select(string.Format(FilterDCT, row["DCLEXR"].ToString(), row["DCLTPD"].ToString(), row["DCLSER"].ToString(), row["DCLNDC"].ToString(), row["DCLLIN"].ToString()));
                         if (rowsLot != null && rowsLot.Count() > 0)
                         {
-                            drDCL = rowsLot[0];
+                            drDCT = rowsLot[0];
 
                             // When the item tracks serial numbers, every matching row with a
                             // serial adds one entry, so one line can carry several serials;
                             // sNserieSaida is cleared so the single-serial branch below does not
                             // add one again. In lot mode the first row's DCTLOT is the line's lot.
-                            if (drDCL["DCTNSR"].ToString() != "" && oArtigo.TrataNumerosSerie)
+                            if (drDCT["DCTNSR"].ToString() != "" && oArtigo.TrataNumerosSerie)
                             {
                                 oNumerosSerie = new BasBE100.BasBENumerosSerie();
                                 foreach (DataRow row2 in rowsLot)
@@ -195,25 +195,25 @@ namespace SolsaVio
                                 }                                
                                 sNserieSaida = "";
                                 if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
-                                    sLoteSaida = drDCL["DCTLOT"].ToString();
+                                    sLoteSaida = drDCT["DCTLOT"].ToString();
                             }
                             else if (rowsLot.Length == 1)
                             {
-                                drDCL = rowsLot[0];
+                                drDCT = rowsLot[0];
                                 // With "0" DCTLOT is the lot and DCTNSR the serial; otherwise
                                 // DCTLOT holds the serial and the lot, if any, comes from DCTOBS.
                                 if (cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
                                 {
-                                    sLoteSaida = drDCL["DCTLOT"].ToString();
-                                    sNserieSaida = drDCL["DCTNSR"].ToString();
+                                    sLoteSaida = drDCT["DCTLOT"].ToString();
+                                    sNserieSaida = drDCT["DCTNSR"].ToString();
                                 }
                                 else
                                 {
-                                    if (drDCL["DCTOBS"].ToString() != "" && drDCL["DCTOBS"].ToString() != null)
+                                    if (drDCT["DCTOBS"].ToString() != "" && drDCT["DCTOBS"].ToString() != null)
                                     {
-                                        sLoteSaida = drDCL["DCTOBS"].ToString();
+                                        sLoteSaida = drDCT["DCTOBS"].ToString();
                                     }
-                                    sNserieSaida = drDCL["DCTLOT"].ToString();
+                                    sNserieSaida = drDCT["DCTLOT"].ToString();
                                 }
                             }
                             else if (rowsLot.Length > 1)
@@ -231,20 +231,20 @@ namespace SolsaVio
                     // manufacture date falls back to the document date when DCTDTL is empty.
                     if (cDatabase.pGetParValue("CFGCriaLoteDoc") == "1" && cDatabase.pGetParValue("CFGLoteAsSerialNumber ") == "0")
                     {
-                        if (drDCL != null)
+                        if (drDCT != null)
                         {
                             try
                             {
-                                if (drDCL["DCTDTL"].ToString() != "")
+                                if (drDCT["DCTDTL"].ToString() != "")
                                 {
-                                    dataFabrico = cConversions.sysMSSDateToDateTime(drDCL["DCTDTL"].ToString());
+                                    dataFabrico = cConversions.sysMSSDateToDateTime(drDCT["DCTDTL"].ToString());
                                 }
                                 else
                                 {
                                     dataFabrico = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                                 }
 
-                                dataValidade = cConversions.sysMSSDateToDateTime(drDCL["DCTDVL"].ToString());
+                                dataValidade = cConversions.sysMSSDateToDateTime(drDCT["DCTDVL"].ToString());
 
                                 if (PrimaveraApp.Inventario.ArtigosLotes.Existe(sCodArtigo, sLoteSaida) == false)
                                 {
@@ -365,13 +365,13 @@ namespace SolsaVio
                     oLinhaDestinoTransf.DataStock = dtData;
                     oLinhaDestinoTransf.FactorConv = 1.0;
 
-                    string sUnMarg = "";
-                    sUnMarg = PrimaveraApp.Base.Artigos.Edita(row["DCLART"].ToString()).UnidadeBase;
+                    string sUnidadeBaseArtigo = "";
+                    sUnidadeBaseArtigo = PrimaveraApp.Base.Artigos.Edita(row["DCLART"].ToString()).UnidadeBase;
                     if (row["DCLUN2"].ToString() != "")
                     {
                         // The second unit is sent when integrating by base unit is on, or when it
                         // differs from either the line unit or the item's base unit.
-                        if (cDatabase.pGetParValue("CFGIntegraPelaUnidadeBase") == "1" || row["DCLUND"].ToString() != row["DCLUN2"].ToString() || sUnMarg != row["DCLUN2"].ToString())
+                        if (cDatabase.pGetParValue("CFGIntegraPelaUnidadeBase") == "1" || row["DCLUND"].ToString() != row["DCLUN2"].ToString() || sUnidadeBaseArtigo != row["DCLUN2"].ToString())
                         {
                             oLinhaOrigemTransf.Unidade = row["DCLUN2"].ToString();
                             oLinhaDestinoTransf.Unidade = row["DCLUN2"].ToString();
@@ -434,19 +434,19 @@ namespace SolsaVio
                     }
 
                     // The conversion factor is rounded to 2 decimal places on both sides.
-                    double dNumCasasDesconto = 2;
-                    oLinhaOrigemTransf.ArredFConv = (int)dNumCasasDesconto;
-                    oLinhaDestinoTransf.ArredFConv = (int)dNumCasasDesconto;
+                    double dNumCasasFactorConv = 2;
+                    oLinhaOrigemTransf.ArredFConv = (int)dNumCasasFactorConv;
+                    oLinhaDestinoTransf.ArredFConv = (int)dNumCasasFactorConv;
 
-                    oCamposClineLinha = new StdBECampos();
-                    StdBECampos oCamposClineLinha2 = oLinhaOrigemTransf.CamposUtil;
+                    oCamposUtilLin = new StdBECampos();
+                    StdBECampos oCamposUtilLinSource = oLinhaOrigemTransf.CamposUtil;
                     // Line user fields are read against the destination line's properties but
                     // stored only on the origin line.
-                    if (PreencheCamposUtilizador(row, ref oCamposClineLinha, ref oCamposClineLinha2, oLinhaDestinoTransf, oLinhaDestinoTransf.GetType().GetProperties(), "DCL", srv_database, sMSSProductVersion, "S", out sMsg))
+                    if (PreencheCamposUtilizador(row, ref oCamposUtilLin, ref oCamposUtilLinSource, oLinhaDestinoTransf, oLinhaDestinoTransf.GetType().GetProperties(), "DCL", srv_database, sMSSProductVersion, "S", out sMsg))
                     {
-                        if (oCamposClineLinha.NumItens > 0)
+                        if (oCamposUtilLin.NumItens > 0)
                         {
-                            oLinhaOrigemTransf.CamposUtil = oCamposClineLinha;
+                            oLinhaOrigemTransf.CamposUtil = oCamposUtilLin;
                         }
                     }
 

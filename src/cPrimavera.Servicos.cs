@@ -176,17 +176,17 @@ namespace SolsaVio
                                     myEquip.UltimaManut = cConversions.sysLORREVEXDateToDateTime(drSEQ["SEQUDS"].ToString());
                                 }
 
-                                StdBE100.StdBECampos primavera_custom_fields_new = new StdBE100.StdBECampos();
-                                StdBE100.StdBECampos primavera_custom_fields_locker = myEquip.CamposUtil;
+                                StdBE100.StdBECampos CamposUtilEquip = new StdBE100.StdBECampos();
+                                StdBE100.StdBECampos CamposUtilDefEquip = myEquip.CamposUtil;
 
                                 // Custom fields are built into a new collection starting from the
                                 // current ones. They replace the entity's collection only when at
                                 // least one item was produced; otherwise the existing values stay.
-                                if (PreencheCamposUtilizador(drSEQ, ref primavera_custom_fields_new, ref primavera_custom_fields_locker, myEquip, myEquip.GetType().GetProperties(), "SEQ", srv_database, sLORREVEXProductVersion, out sMsg))
+                                if (PreencheCamposUtilizador(drSEQ, ref CamposUtilEquip, ref CamposUtilDefEquip, myEquip, myEquip.GetType().GetProperties(), "SEQ", srv_database, sLORREVEXProductVersion, out sMsg))
                                 {
-                                    if (primavera_custom_fields_new.NumItens > 0)
+                                    if (CamposUtilEquip.NumItens > 0)
                                     {
-                                        myEquip.CamposUtil = primavera_custom_fields_new;
+                                        myEquip.CamposUtil = CamposUtilEquip;
                                     }
                                 }
 
@@ -263,7 +263,7 @@ namespace SolsaVio
 
                                 // Date plus time is padded with trailing zeros until it has more
                                 // than 14 characters. For example "20150608" + "0930" (12 chars)
-                                // becomes "202506080930000"-style 15 characters, so short times
+                                // becomes "201506080930000"-style 15 characters, so short times
                                 // get zero seconds.
                                 for (; sDataHoraRecolha.Length <= 14; sDataHoraRecolha += "0") { }
 
@@ -354,14 +354,14 @@ namespace SolsaVio
                                     myProc.Observacoes = dtSRV["SRVRPT"].ToString();
                                 }
 
-                                StdBE100.StdBECampos primavera_custom_fields_new = new StdBE100.StdBECampos();
-                                StdBE100.StdBECampos primavera_custom_fields_locker = myProc.CamposUtil;
+                                StdBE100.StdBECampos CamposUtilProc = new StdBE100.StdBECampos();
+                                StdBE100.StdBECampos CamposUtilDefProc = myProc.CamposUtil;
 
-                                if (PreencheCamposUtilizador(dtSRV, ref primavera_custom_fields_new, ref primavera_custom_fields_locker, myProc, myProc.GetType().GetProperties(), "SRV", srv_database, sLORREVEXProductVersion, out sMsg))
+                                if (PreencheCamposUtilizador(dtSRV, ref CamposUtilProc, ref CamposUtilDefProc, myProc, myProc.GetType().GetProperties(), "SRV", srv_database, sLORREVEXProductVersion, out sMsg))
                                 {
-                                    if (primavera_custom_fields_new.NumItens > 0)
+                                    if (CamposUtilProc.NumItens > 0)
                                     {
-                                        myProc.CamposUtil = primavera_custom_fields_new;
+                                        myProc.CamposUtil = CamposUtilProc;
                                     }
                                 }
 
@@ -428,21 +428,21 @@ namespace SolsaVio
                             {
                                 foreach (string item in sArrFileList)
                                 {
-                                    string syLineNum;
+                                    string sNumLinha;
                                     // The line number is cut out by locating the name prefix in
                                     // the full path and then taking the text up to the first dot
                                     // that follows. A name with no number there makes int.Parse
                                     // throw and aborts the sync.
-                                    syLineNum = item.Substring(item.IndexOf(sInfoFileName.Substring(0, sInfoFileName.Length - 1)));
-                                    syLineNum = syLineNum.Substring(sInfoFileName.Length - 1);
-                                    syLineNum = syLineNum.Substring(0, syLineNum.IndexOf("."));
+                                    sNumLinha = item.Substring(item.IndexOf(sInfoFileName.Substring(0, sInfoFileName.Length - 1)));
+                                    sNumLinha = sNumLinha.Substring(sInfoFileName.Length - 1);
+                                    sNumLinha = sNumLinha.Substring(0, sNumLinha.IndexOf("."));
                                     // An existing attachment line only gets its file path
                                     // replaced. A new line is inserted with a fresh GUID and
                                     // today's date.
-                                    if (PrimaveraApp.ServicosTecnicos.Anexos.ExisteProcessoLinha(sProcID, (short)int.Parse(syLineNum)))
+                                    if (PrimaveraApp.ServicosTecnicos.Anexos.ExisteProcessoLinha(sProcID, (short)int.Parse(sNumLinha)))
                                     {
                                         myAttachs = PrimaveraApp.ServicosTecnicos.Anexos.Edita(sProcID);
-                                        StpBE100.StpBEAnexo TheRightAttach = myAttachs.GetEdita(int.Parse(syLineNum));
+                                        StpBE100.StpBEAnexo TheRightAttach = myAttachs.GetEdita(int.Parse(sNumLinha));
                                         TheRightAttach.Ficheiro = item;
                                         PrimaveraApp.ServicosTecnicos.Anexos.Actualiza(myAttachs, sMsg);
                                     }
@@ -454,7 +454,7 @@ namespace SolsaVio
                                         myAttach.Ficheiro = item;
                                         myAttach.ID = PrimaveraApp.DSO.Plat.FuncoesGlobais.CriaGuid(true);
                                         myAttach.EmModoEdicao = false;
-                                        myAttach.NumLinha = (short)int.Parse(syLineNum);
+                                        myAttach.NumLinha = (short)int.Parse(sNumLinha);
                                         myAttach.ProcessoID = sProcID;
                                         myAttach.Gravado = false;
                                         myAttach.Login = cDatabase.pGetParValue("CFGToPCUserName");
@@ -492,11 +492,11 @@ namespace SolsaVio
                                         // SITACL is a separator-delimited list. Field 6 is the
                                         // intervention type, field 2 the terminal user, fields 9
                                         // and 10 the planned and real durations.
-                                        string drSITVRIANTE = cStrings.sysExtractString(drSIT["SITACL"].ToString(), 6, cStrings.sMSSSEPACL);
+                                        string sTipoIntervencao = cStrings.sysExtractString(drSIT["SITACL"].ToString(), 6, cStrings.sMSSSEPACL);
 
-                                        if (drSITVRIANTE != "")
+                                        if (sTipoIntervencao != "")
                                         {
-                                            myInterv.TipoIntervencao = drSITVRIANTE;
+                                            myInterv.TipoIntervencao = sTipoIntervencao;
                                         }
                                         else
                                         {
@@ -605,17 +605,17 @@ namespace SolsaVio
                                     myInterv.MoedaDaUEM = true;
                                     myInterv.Cambio = 1;
 
-                                    StdBE100.StdBECampos _primavera_custom_fields_new;
-                                    StdBE100.StdBECampos _primavera_custom_fields_locker;
+                                    StdBE100.StdBECampos CamposUtilInterv;
+                                    StdBE100.StdBECampos CamposUtilDefInterv;
 
-                                    _primavera_custom_fields_new = new StdBE100.StdBECampos();
-                                    _primavera_custom_fields_locker = myInterv.CamposUtil;
+                                    CamposUtilInterv = new StdBE100.StdBECampos();
+                                    CamposUtilDefInterv = myInterv.CamposUtil;
 
-                                    if (PreencheCamposUtilizador(drSIT, ref _primavera_custom_fields_new, ref _primavera_custom_fields_locker, myInterv, myInterv.GetType().GetProperties(), "SIT", srv_database, sLORREVEXProductVersion, out sMsg))
+                                    if (PreencheCamposUtilizador(drSIT, ref CamposUtilInterv, ref CamposUtilDefInterv, myInterv, myInterv.GetType().GetProperties(), "SIT", srv_database, sLORREVEXProductVersion, out sMsg))
                                     {
-                                        if (_primavera_custom_fields_new.NumItens > 0)
+                                        if (CamposUtilInterv.NumItens > 0)
                                         {
-                                            myInterv.CamposUtil = _primavera_custom_fields_new;
+                                            myInterv.CamposUtil = CamposUtilInterv;
                                         }
                                     }
 
@@ -640,13 +640,13 @@ namespace SolsaVio
                                         drSMTLines = dtSMT.Select(string.Format(sFilt, "SMT", drSIT["SITEXR"].ToString(), drSIT["SITSER"].ToString(), drSIT["SITNDC"].ToString(), drSIT["SITLIN"].ToString()));
                                     }
 
-                                    int iBonus;
+                                    int iNumLinhaMat;
                                     if (drSMTLines != null)
                                     {
-                                        iBonus = 0;
+                                        iNumLinhaMat = 0;
                                         foreach (DataRow drSMT in drSMTLines)
                                         {
-                                            iBonus = iBonus + 1;
+                                            iNumLinhaMat = iNumLinhaMat + 1;
                                             // Billing state precedence: ACL field 1 "S" means
                                             // invoiced, type "O" extra-warranty, type "B" warranty
                                             // or open depending on a parameter, and anything else
@@ -656,17 +656,17 @@ namespace SolsaVio
                                             else if (drSMT["SMTTPL"].ToString() == "B") { if (cDatabase.pGetParValue("CFGPRIBonusComoGarantia") == "1") { myFact = StpBE100.StpBETipos.StpEstadoFacturacaoLinha.Garantia; } else { myFact = StpBE100.StpBETipos.StpEstadoFacturacaoLinha.EmAberto; } }
                                             else { myFact = StpBE100.StpBETipos.StpEstadoFacturacaoLinha.EmAberto; }
 
-                                            // iBonus is the line's position within this
+                                            // iNumLinhaMat is the line's position within this
                                             // intervention's materials. For example, with 2
                                             // existing lines, the third terminal line is inserted
                                             // as line 3.
-                                            if (iBonus > iLinhasMat)
+                                            if (iNumLinhaMat > iLinhasMat)
                                             {
                                                 StpBE100.StpBEArtigoIntervencao myMat = new StpBE100.StpBEArtigoIntervencao();
 
                                                 BasBE100.BasBEArtigo myArt = PrimaveraApp.Base.Artigos.Edita(drSMT["SMTART"].ToString());
 
-                                                myMat.NumLinha = (short)iBonus;
+                                                myMat.NumLinha = (short)iNumLinhaMat;
                                                 myMat.TipoLinha = myArt.TipoArtigo;
                                                 myMat.Artigo = drSMT["SMTART"].ToString();
                                                 myMat.Descricao = myArt.Descricao;
@@ -726,17 +726,17 @@ namespace SolsaVio
                                                 myMat.ID = PrimaveraApp.DSO.Plat.FuncoesGlobais.CriaGuid(true);
                                                 myMat.IntervencaoID = myInterv.ID;
 
-                                                StdBE100.StdBECampos _primavera_custom_fields_new_1;
-                                                StdBE100.StdBECampos _primavera_custom_fields_locker_1;
+                                                StdBE100.StdBECampos CamposUtilMat;
+                                                StdBE100.StdBECampos CamposUtilDefMat;
 
-                                                _primavera_custom_fields_new_1 = new StdBE100.StdBECampos();
-                                                _primavera_custom_fields_locker_1 = myMat.CamposUtil;
+                                                CamposUtilMat = new StdBE100.StdBECampos();
+                                                CamposUtilDefMat = myMat.CamposUtil;
 
-                                                if (PreencheCamposUtilizador(drSMT, ref _primavera_custom_fields_new_1, ref _primavera_custom_fields_locker_1, myMat, myMat.GetType().GetProperties(), "SMT", srv_database, sLORREVEXProductVersion, out sMsg))
+                                                if (PreencheCamposUtilizador(drSMT, ref CamposUtilMat, ref CamposUtilDefMat, myMat, myMat.GetType().GetProperties(), "SMT", srv_database, sLORREVEXProductVersion, out sMsg))
                                                 {
-                                                    if (_primavera_custom_fields_new_1.NumItens > 0)
+                                                    if (CamposUtilMat.NumItens > 0)
                                                     {
-                                                        myMat.CamposUtil = _primavera_custom_fields_new_1;
+                                                        myMat.CamposUtil = CamposUtilMat;
                                                     }
                                                 }
 
@@ -770,17 +770,17 @@ namespace SolsaVio
                                                             mySLN.Lote = drSLN["SLNLOT"].ToString();
                                                             mySLN.NumSerie = drSLN["SLNNSR"].ToString();
 
-                                                            StdBE100.StdBECampos _primavera_custom_fields_new_2;
-                                                            StdBE100.StdBECampos _primavera_custom_fields_locker_2;
+                                                            StdBE100.StdBECampos CamposUtilSLN;
+                                                            StdBE100.StdBECampos CamposUtilDefSLN;
 
-                                                            _primavera_custom_fields_new_2 = new StdBE100.StdBECampos();
-                                                            _primavera_custom_fields_locker_2 = mySLN.CamposUtil;
+                                                            CamposUtilSLN = new StdBE100.StdBECampos();
+                                                            CamposUtilDefSLN = mySLN.CamposUtil;
 
-                                                            if (PreencheCamposUtilizador(drSLN, ref _primavera_custom_fields_new_2, ref _primavera_custom_fields_locker_2, mySLN, mySLN.GetType().GetProperties(), "SLN", srv_database, sLORREVEXProductVersion, out sMsg))
+                                                            if (PreencheCamposUtilizador(drSLN, ref CamposUtilSLN, ref CamposUtilDefSLN, mySLN, mySLN.GetType().GetProperties(), "SLN", srv_database, sLORREVEXProductVersion, out sMsg))
                                                             {
-                                                                if (_primavera_custom_fields_new_2.NumItens > 0)
+                                                                if (CamposUtilSLN.NumItens > 0)
                                                                 {
-                                                                    mySLN.CamposUtil = _primavera_custom_fields_new_2;
+                                                                    mySLN.CamposUtil = CamposUtilSLN;
                                                                 }
                                                             }
 
@@ -807,7 +807,7 @@ namespace SolsaVio
                                                 // terminal marks them invoiced.
                                                 if ((myFact != StpBE100.StpBETipos.StpEstadoFacturacaoLinha.Facturado))
                                                 {
-                                                    myInterv.ArtigosIntervencao.GetEdita(iBonus).EstadoFacturacao = myFact;
+                                                    myInterv.ArtigosIntervencao.GetEdita(iNumLinhaMat).EstadoFacturacao = myFact;
                                                 }
                                             }
                                         }

@@ -56,9 +56,9 @@ namespace SolsaVio
                 {
                     // The seventh field of RTVACL gives the entity kind; an empty value is treated
                     // as a client.
-                    string sEntityTypeExtractString = cStrings.sysExtractString(dtRTV["RTVACL"].ToString(), 7, cStrings.sMSSSEPACL); //Cliente/Fornecedor
+                    string sTipoEntidade = cStrings.sysExtractString(dtRTV["RTVACL"].ToString(), 7, cStrings.sMSSSEPACL); //Cliente/Fornecedor
 
-                    switch (sEntityTypeExtractString)
+                    switch (sTipoEntidade)
                     {
                         case "":
                             oActividade.TipoEntidadePrincipal = "C";
@@ -167,10 +167,10 @@ namespace SolsaVio
                 }
 
                 DateTime dStart = cConversions.sysLORREVEXDateTimeToDateTime(sStart);
-                DateTime DEnd = cConversions.sysLORREVEXDateTimeToDateTime(sEnd);
+                DateTime dEnd = cConversions.sysLORREVEXDateTimeToDateTime(sEnd);
 
                 oActividade.DataInicio = dStart;
-                oActividade.DataFim = DEnd;
+                oActividade.DataFim = dEnd;
 
                 string sObsSign = "";
                 if (dtRTV["RTVDSC"].ToString() != "")
