@@ -278,7 +278,7 @@ namespace SolsaVio
                         if (drDCTs != null && drDCTs.Count() > 0)
                         {
 
-                            drDCT = (DataRow)drDCTs[0];
+                            drDCT = drDCTs[0];
                             // When the item tracks serial numbers, every matching DCT row with a
                             // non-empty DCTNSR adds one serial number to a new collection.
                             // sNumeroSerie is then cleared, so the single-serial branch further
@@ -306,7 +306,7 @@ namespace SolsaVio
                             }
                             else if (drDCTs.Length == 1)
                             {
-                                drDCT = (DataRow)drDCTs[0];
+                                drDCT = drDCTs[0];
                                 // With "0", DCTLOT is the lot and DCTNSR is the serial number. With
                                 // any other value, DCTLOT is the serial number and DCTOBS becomes
                                 // the lot.
@@ -579,11 +579,11 @@ namespace SolsaVio
                                     // When the item has no specific conversion factor, the generic
                                     // unit conversion is used. Quantity is scaled by the factor.
                                     // For example, 3 boxes with a factor of 12 give 36.
-                                    double dFactorConversao = (double)PrimaveraApp.Base.ArtigosUnidades.DaValorAtributo(sArtigo, drDCL["DCLUN2"].ToString(), sUnidadeBase.ToString(), sAtributo);
+                                    double dFactorConversao = (double)PrimaveraApp.Base.ArtigosUnidades.DaValorAtributo(sArtigo, drDCL["DCLUN2"].ToString(), sUnidadeBase, sAtributo);
                                     if (dFactorConversao == 0)
                                     {
                                         //caso não esteja preenchido o fator de converão, procuro nas unidades de conversao genericas.
-                                        dFactorConversao = (double)PrimaveraApp.Base.UnidadesConversao.DaValorAtributo(drDCL["DCLUN2"].ToString(), sUnidadeBase.ToString(), sAtributo);
+                                        dFactorConversao = (double)PrimaveraApp.Base.UnidadesConversao.DaValorAtributo(drDCL["DCLUN2"].ToString(), sUnidadeBase, sAtributo);
                                     }
                                     LinhaDoc.FactorConv = dFactorConversao;
                                     LinhaDoc.Quantidade = dQuantidade*dFactorConversao;

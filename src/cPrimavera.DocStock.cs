@@ -365,8 +365,7 @@ namespace SolsaVio
                     oLinhaDestinoTransf.DataStock = dtData;
                     oLinhaDestinoTransf.FactorConv = 1.0;
 
-                    string sUnidadeBaseArtigo = "";
-                    sUnidadeBaseArtigo = PrimaveraApp.Base.Artigos.Edita(row["DCLART"].ToString()).UnidadeBase;
+                    string sUnidadeBaseArtigo = PrimaveraApp.Base.Artigos.Edita(row["DCLART"].ToString()).UnidadeBase;
                     if (row["DCLUN2"].ToString() != "")
                     {
                         // The second unit is sent when integrating by base unit is on, or when it
@@ -434,9 +433,9 @@ namespace SolsaVio
                     }
 
                     // The conversion factor is rounded to 2 decimal places on both sides.
-                    double dNumCasasFactorConv = 2;
-                    oLinhaOrigemTransf.ArredFConv = (int)dNumCasasFactorConv;
-                    oLinhaDestinoTransf.ArredFConv = (int)dNumCasasFactorConv;
+                    int iNumCasasFactorConv = 2;
+                    oLinhaOrigemTransf.ArredFConv = iNumCasasFactorConv;
+                    oLinhaDestinoTransf.ArredFConv = iNumCasasFactorConv;
 
                     oCamposUtilLin = new StdBECampos();
                     StdBECampos oCamposUtilLinSource = oLinhaOrigemTransf.CamposUtil;

@@ -29,7 +29,6 @@ namespace SolsaVio
             string sFtEntidade;
             BasBECliente objPriCliente = null;
             CrmBEEntidadeExterna objPriEntidadeExterna = null;
-            double dummy;
             List<linhareferencia> listaLinhas = new List<linhareferencia>();
             int iOT = 0;
             int iContaNL;
@@ -101,7 +100,6 @@ namespace SolsaVio
                 BasBESerie objSerie = null;
                 StdBELista objConsulta = null;
                 string sqlAux = "";
-                dynamic valor = null;
                 string sTipoSAFT = "";
 
                 // An existing document is cancelled when the app says so and it is still active.
@@ -203,7 +201,7 @@ namespace SolsaVio
                             double DCambio = 1;
                             string sqlAux4 = "select venda from moedas WITH (nolock) where Moeda=" + cStrings.sysQuotedStr(MoedaBase);
                             StdBELista objList4 = PrimaveraApp.Consulta(sqlAux4);
-                            if (Convert.ToBoolean(objList4.Valor("venda").ToString() != ""))
+                            if (objList4.Valor("venda").ToString() != "")
                                 DCambio = objList4.Valor("venda");
                             else
                                 DCambio = 1;
@@ -262,7 +260,7 @@ namespace SolsaVio
                             double DCambio = 1;
                             string sqlAux4 = "select venda from moedas WITH (nolock) where Moeda=" + cStrings.sysQuotedStr(MoedaBase);
                             StdBELista objList4 = PrimaveraApp.Consulta(sqlAux4);
-                            if (Convert.ToBoolean(objList4.Valor("venda").ToString() != ""))
+                            if (objList4.Valor("venda").ToString() != "")
                                 DCambio = objList4.Valor("venda");
                             else
                                 DCambio = 1;
@@ -393,11 +391,9 @@ namespace SolsaVio
                     }
                     PriDoc.DataVenc = venc;
 
-                    dummy = cConversions.sysStringToDouble(dtDCC["DCCDCG"].ToString());
-                    PriDoc.DescEntidade = dummy;
+                    PriDoc.DescEntidade = cConversions.sysStringToDouble(dtDCC["DCCDCG"].ToString());
 
-                    dummy = cConversions.sysStringToDouble(dtDCC["DCCDPP"].ToString());
-                    PriDoc.DescFinanceiro = dummy;
+                    PriDoc.DescFinanceiro = cConversions.sysStringToDouble(dtDCC["DCCDPP"].ToString());
 
                     string sObs = dtDCC["DCCOBS"].ToString();
                     PriDoc.Observacoes = sObs;
@@ -419,13 +415,12 @@ namespace SolsaVio
                     PriDoc.Responsavel = svendedor;
 
                     sqlAux = "SELECT SAFTTipoDocumento AS TP FROM DocumentosVenda WITH (NOLOCK) ";
-                    sqlAux += "WHERE Documento = '" + PriDoc.Tipodoc.ToString().Replace("'", "''") + "' AND ISNULL(SAFTTipoDocumento, '') <> ''";
+                    sqlAux += "WHERE Documento = '" + PriDoc.Tipodoc.Replace("'", "''") + "' AND ISNULL(SAFTTipoDocumento, '') <> ''";
                     objConsulta = PrimaveraApp.Consulta(sqlAux);
                     if (!objConsulta.Vazia())
                     {
                         objConsulta.Inicio();
-                        valor = objConsulta.Valor("TP");                        
-                        sTipoSAFT = valor;
+                        sTipoSAFT = objConsulta.Valor("TP");
                     }
 
                     BasBECargaDescarga objCD = new BasBECargaDescarga();
@@ -965,7 +960,7 @@ namespace SolsaVio
                                     PriDoc.DescricaoMotivoEmissao = PrimaveraApp.Base.MotivosEstorno.Edita(PriDoc.MotivoEmissao).Descricao;
 
                             }
-                            if (cDatabase.pGetParValue("CFGIgnoraTransformacaoPRI").ToString() != "S" || (cDatabase.pGetParValue("CFGIgnoraTransformacaoPRI").ToString() == "S" && PriLinSoft.Quantidade - PriLinSoft.QuantSatisfeita >= qtd))
+                            if (cDatabase.pGetParValue("CFGIgnoraTransformacaoPRI") != "S" || (cDatabase.pGetParValue("CFGIgnoraTransformacaoPRI") == "S" && PriLinSoft.Quantidade - PriLinSoft.QuantSatisfeita >= qtd))
                                 PrimaveraApp.Vendas.Documentos.AdicionaLinhaTransformada(PriDoc, sOLTipo, sOLNum, iOLLinha, ref sCompany, ref sOLSerie, qtd);
                             else
                                 PrimaveraApp.Vendas.Documentos.AdicionaLinha(PriDoc, sArtigo, ref qtd, ref sArmz, ref sLocaliza, preco, desconto, sClLote, dQtdVarA, dQtdVarB, dQtdVarC, 0, 0, 0, 0, lMantemPreco, bIvaIncluido);
@@ -1087,7 +1082,7 @@ namespace SolsaVio
                         string sOTSerie = Linha["DCLOSR"].ToString();
                         string iOTNDoc = Linha["DCLOND"].ToString();
                         StpBEProcesso objPriOT = null;
-                        StpBETipos.StpEstadoFacturacaoLinha eFactLin = (StpBETipos.StpEstadoFacturacaoLinha)1;
+                        StpBETipos.StpEstadoFacturacaoLinha eFactLin = StpBETipos.StpEstadoFacturacaoLinha.Facturado;
                         if (sNumDoc != "")
                             objPriOT = PrimaveraApp.ServicosTecnicos.Processos.EditaId(sNumDoc);
                         else
@@ -1111,7 +1106,7 @@ namespace SolsaVio
                             throw new Exception("O processo " + sOTDoc + "/" + sCompany + "/" + sOTSerie + "/" + iOTNDoc + " não existe no ERP!");
                         StpBEIntervencao objPriOTIntv = PrimaveraApp.ServicosTecnicos.Intervencoes.EditaNumero(objPriOT.ID, cConversions.sysStringToInt(cStrings.sysExtractString(Linha["DCLACL"].ToString(), 23, cStrings.sMSSSEPACL)));
                         if (OTrec == false)
-                            eFactLin = (StpBETipos.StpEstadoFacturacaoLinha)0;
+                            eFactLin = StpBETipos.StpEstadoFacturacaoLinha.EmAberto;
                         if (objPriOTIntv != null)
                         {
                             objPriOTIntv.ArtigosIntervencao.GetEdita(iLinDoc).EstadoFacturacao = eFactLin;
@@ -1274,7 +1269,7 @@ namespace SolsaVio
                                     if (dTempIEC == 0)
                                         dTempIEC = PrimaveraApp.Base.UnidadesConversao.DaValorAtributo(Linha["DCLUN2"].ToString(), UN1aux, UN2aux);
 
-                                    totalEco = totalEco + Math.Round(dTemp / (double)dTempIEC, 6);
+                                    totalEco = totalEco + Math.Round(dTemp / dTempIEC, 6);
                                     totalEco1 = totalEco1 + Math.Round(dTemp * qtd, 2);
                                 }
                                 else
@@ -1309,7 +1304,7 @@ namespace SolsaVio
                                     if (dTempIEC == 0)
                                         dTempIEC = PrimaveraApp.Base.UnidadesConversao.DaValorAtributo(Linha["DCLUN2"].ToString(), UN1aux, UN2aux);
 
-                                    totalEco = totalEco + Math.Round(dTemp / (double)dTempIEC, 6);
+                                    totalEco = totalEco + Math.Round(dTemp / dTempIEC, 6);
                                     totalEco1 = totalEco1 + Math.Round(dTemp * qtd, 2);
                                 }
                                 else
@@ -1590,14 +1585,14 @@ namespace SolsaVio
                         {
                             objPriResumoIva = new BasBEResumoIva();
                             objPriResumoIva.Modulo = moduleV;
-                            objPriResumoIva.TaxaIva = cConversions.sysStringToDouble(Taxas[j + 4].ToString());
-                            objPriResumoIva.Incidencia = cConversions.sysStringToDouble(Taxas[j + 8].ToString());
-                            objPriResumoIva.Valor = cConversions.sysStringToDouble(Taxas[j + 12].ToString());
+                            objPriResumoIva.TaxaIva = cConversions.sysStringToDouble(Taxas[j + 4]);
+                            objPriResumoIva.Incidencia = cConversions.sysStringToDouble(Taxas[j + 8]);
+                            objPriResumoIva.Valor = cConversions.sysStringToDouble(Taxas[j + 12]);
                             objPriResumoIva.Filial = sCompany;
                             objPriResumoIva.Tipodoc = sDocCode;
                             objPriResumoIva.Serie = sdocSerie;
                             objPriResumoIva.NumDoc = iDocNum;
-                            objPriResumoIva.CodIva = Taxas[j].ToString();
+                            objPriResumoIva.CodIva = Taxas[j];
                             objPriResumoIva.ID = PrimaveraApp.DSO.Plat.FuncoesGlobais.CriaGuid(true);
                             objPriResumoIvas.Insere(objPriResumoIva);
                             objPriResumoIva = null;
@@ -1691,7 +1686,7 @@ namespace SolsaVio
                             // Only acts when the previous line is the one that generated this
                             // discount. Both its IdLinha and its 1-based position must match. If a
                             // comment or extra line came in between, nothing is restored.
-                            if (listaLinhas.Exists(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)))
+                            if (listaLinhas.Exists(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1))
                             {
                                 double dValorDesconto = 0, dValorDescontoIVA = 0, dDescontoIVA = 0, dVTotalIVA = 0;
                                 bool bIvaInc = false;
@@ -1700,12 +1695,12 @@ namespace SolsaVio
 
                                 // Each query scans for the same match. If several entries matched,
                                 // the last one would win for every field.
-                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)).ToList().ForEach(s => dValorDesconto = s.dVDesconto);
-                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)).ToList().ForEach(s => dValorDescontoIVA = s.dVDescontoIVA);
-                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)).ToList().ForEach(s => dVTotalIVA = s.dVTotalIVA);
-                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)).ToList().ForEach(s => fTaxaIva = (float)s.dTaxaIva);
-                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)).ToList().ForEach(s => sCodIva = (string)s.sCodIva);
-                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IdLinha && x.iidx == (int)(objPriLinhas[k].iIndice - 1)).ToList().ForEach(s => bIvaInc = (bool)s.bIvaInc);
+                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1).ToList().ForEach(s => dValorDesconto = s.dVDesconto);
+                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1).ToList().ForEach(s => dValorDescontoIVA = s.dVDescontoIVA);
+                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1).ToList().ForEach(s => dVTotalIVA = s.dVTotalIVA);
+                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1).ToList().ForEach(s => fTaxaIva = (float)s.dTaxaIva);
+                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1).ToList().ForEach(s => sCodIva = s.sCodIva);
+                                listaLinhas.Where(x => x.idLinhaOrigem == PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IdLinha && x.iidx == objPriLinhas[k].iIndice - 1).ToList().ForEach(s => bIvaInc = s.bIvaInc);
 
                                 // calcular o IVA do desconto
                                 if (bIvaInc == false)
@@ -1726,9 +1721,9 @@ namespace SolsaVio
                                 // discount's VAT.
                                 double dVTotalIVATemp = dVTotalIVA + dDescontoIVA;
 
-                                PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice-1)).ValorLiquidoDesconto = dValorDesconto;
-                                PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).IvaValorDesconto = dDescontoIVA;
-                                PriDoc.Linhas.GetEdita((int)(objPriLinhas[k].iIndice - 1)).TotalIva = dVTotalIVATemp;
+                                PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice-1).ValorLiquidoDesconto = dValorDesconto;
+                                PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).IvaValorDesconto = dDescontoIVA;
+                                PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice - 1).TotalIva = dVTotalIVATemp;
 
                                 PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice).TotalIva = dDescontoIVA;
                                 PriDoc.Linhas.GetEdita(objPriLinhas[k].iIndice).TaxaIva = fTaxaIva;
@@ -1778,14 +1773,14 @@ namespace SolsaVio
                         {
                             objPriResumoIva = new BasBEResumoIva();
                             objPriResumoIva.Modulo = moduleV;
-                            objPriResumoIva.TaxaIva = cConversions.sysStringToDouble(Taxas[j + 4].ToString());
-                            objPriResumoIva.Incidencia = cConversions.sysStringToDouble(Taxas[j + 8].ToString());
-                            objPriResumoIva.Valor = cConversions.sysStringToDouble(Taxas[j + 12].ToString());
+                            objPriResumoIva.TaxaIva = cConversions.sysStringToDouble(Taxas[j + 4]);
+                            objPriResumoIva.Incidencia = cConversions.sysStringToDouble(Taxas[j + 8]);
+                            objPriResumoIva.Valor = cConversions.sysStringToDouble(Taxas[j + 12]);
                             objPriResumoIva.Filial = sCompany;
                             objPriResumoIva.Tipodoc = sDocCode;
                             objPriResumoIva.Serie = sdocSerie;
                             objPriResumoIva.NumDoc = iDocNum;
-                            objPriResumoIva.CodIva = Taxas[j].ToString();
+                            objPriResumoIva.CodIva = Taxas[j];
                             objPriResumoIva.ID = PrimaveraApp.DSO.Plat.FuncoesGlobais.CriaGuid(true);
                             objPriResumoIvas.Insere(objPriResumoIva);
                             objPriResumoIva = null;
@@ -1945,7 +1940,6 @@ namespace SolsaVio
                     if ((cDatabase.pGetParValue("CFGLancaTesouraria") == "1") && dtDCC["DCCANU"].ToString() != "S")
                     {
                         string sDocLiq = "DocumentoLiqAGerar";
-                        string SFtiDRec = sCompany;
 
                         string sSerieTes = PrimaveraApp.Vendas.TabVendas.DaValorAtributo(sDocCode, sDocLiq).ToString();
 
@@ -1954,7 +1948,7 @@ namespace SolsaVio
                             string sSerieTesSel = PrimaveraApp.Base.Series.DaSerieDefeito("M", sSerieTes, PriDoc.DataDoc);
                             int iDocNumTes = PrimaveraApp.Base.Series.ProximoNumero("M", sSerieTes, sSerieTesSel, false) - 1;
 
-                            pDocTesouraria(PrimaveraApp.PagamentosRecebimentos.Liquidacoes.Edita(SFtiDRec, sSerieTes, sSerieTesSel, iDocNumTes), dtDCC, dtDCP, drCurrentSalesman, out sMsg, PriDoc);
+                            pDocTesouraria(PrimaveraApp.PagamentosRecebimentos.Liquidacoes.Edita(sCompany, sSerieTes, sSerieTesSel, iDocNumTes), dtDCC, dtDCP, drCurrentSalesman, out sMsg, PriDoc);
                             if (sMsg != "")
                                 throw new Exception(sMsg);
                         }

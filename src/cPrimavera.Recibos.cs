@@ -39,7 +39,7 @@ namespace SolsaVio
             // Running remainder of the header discount RCCVLD. Each line takes its rounded share
             // from it, and the last line takes whatever is left, so rounding differences end up
             // there.
-            double dPendenteAliquidar = MSSDUtils.cConversions.sysStringToDouble(dtRCC["RCCVLD"].ToString()); ;
+            double dPendenteAliquidar = MSSDUtils.cConversions.sysStringToDouble(dtRCC["RCCVLD"].ToString());
 
             int iNumLinha = 1;
 

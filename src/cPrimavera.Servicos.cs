@@ -32,8 +32,7 @@ namespace SolsaVio
                 StpBE100.StpBEIntervencao myInterv = null;
                 StpBE100.StpBETipos.StpEstadoFacturacaoLinha myFact = StpBE100.StpBETipos.StpEstadoFacturacaoLinha.EmAberto;
 
-                StpBE100.StpBEParametros parconfig = new StpBE100.StpBEParametros();
-                parconfig = PrimaveraApp.ServicosTecnicos.Parametros.Edita();
+                StpBE100.StpBEParametros parconfig = PrimaveraApp.ServicosTecnicos.Parametros.Edita();
 
                 string sFilial = PrimaveraApp.Base.Filiais.CodigoFilial;
                 string sTipoDoc = "SRVC";
@@ -285,9 +284,7 @@ namespace SolsaVio
                                     myProc.DataHoraAbertura = cConversions.sysLORREVEXDateTimeToDateTime(sDataHoraRecolha);
                                 }
 
-                                BasBE100.BasBECliente myCli = new BasBE100.BasBECliente();
-
-                                myCli = PrimaveraApp.Base.Clientes.Edita(myProc.Cliente);
+                                BasBE100.BasBECliente myCli = PrimaveraApp.Base.Clientes.Edita(myProc.Cliente);
 
                                 // The expected end comes from the ERP's time rules for this
                                 // customer, equipment, process type, priority and customer zone,

@@ -38,7 +38,7 @@ namespace SolsaVio
                 {
                     CrmBE100.CrmBETipoActividade _TipoActividade = new CrmBE100.CrmBETipoActividade();
                     _TipoActividade.TipoActividade = dtRTV["RTVTPV"].ToString();
-                    _TipoActividade.Descricao = pGetVisitaValue(dtRTV["RTVTPV"].ToString(), dtMTV, iTerminal); ;
+                    _TipoActividade.Descricao = pGetVisitaValue(dtRTV["RTVTPV"].ToString(), dtMTV, iTerminal);
                     PrimaveraApp.CRM.TiposActividade.Actualiza(_TipoActividade);
                 }
 

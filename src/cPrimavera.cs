@@ -135,7 +135,7 @@ namespace SolsaVio
                     }
                     else
                     {
-                        myObjPriCLI = (BasBECliente)PrimaveraApp.Base.Clientes.Edita(strValue);
+                        myObjPriCLI = PrimaveraApp.Base.Clientes.Edita(strValue);
                         bEdit = true;
                     }
                     // Atualizar campos
@@ -183,7 +183,7 @@ namespace SolsaVio
                     strValue = dtCLI["CLINCT"].ToString();
                     myObjPriCLI.NumContribuinte = strValue;
                     // Site
-                    strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+                    strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
                     myObjPriCLI.EnderecoWeb = strValue;
                     // For new and edited customers alike, CLIACL field 9 equal to "A" keeps the
                     // sales-app creation timestamp. Otherwise the creation date becomes the
@@ -210,7 +210,7 @@ namespace SolsaVio
                     // Zone and notes are only overwritten when the app sends a value, so an empty
                     // field keeps what the ERP already holds.
                     if (strValue != null && strValue != "")
-                        myObjPriCLI.Zona = strValue; ;
+                        myObjPriCLI.Zona = strValue;
                     // Observações
                     strValue = dtCLI["CLIOBS"].ToString();
                     if (strValue != null && strValue != "")
@@ -227,7 +227,7 @@ namespace SolsaVio
                     // Gravar
                     PrimaveraApp.Base.Clientes.Actualiza(myObjPriCLI);
                     // Gravar UDF's se existirem
-                    myObjPriCLI = (BasBECliente)PrimaveraApp.Base.Clientes.Edita(dtCLI["CLICOD"].ToString());
+                    myObjPriCLI = PrimaveraApp.Base.Clientes.Edita(dtCLI["CLICOD"].ToString());
                     // User-defined fields are applied to a fresh copy reloaded after the first
                     // save, then saved again. A false result with an empty message is not treated
                     // as an error.
@@ -301,7 +301,7 @@ namespace SolsaVio
                     strValue = dtCLI["CLINCT"].ToString();
                     myObjPriEE.NumContrib = strValue;
                     // Site
-                    strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+                    strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
                     myObjPriEE.EnderecoWeb = strValue;
                     // Zona
                     strValue = dtCLI["CLIZON"].ToString();
@@ -365,7 +365,7 @@ namespace SolsaVio
                 }
                 else
                 {
-                    myObjPriLE = (BasBEMoradaAlternativa)PrimaveraApp.Base.MoradasAlternativas.Edita("C", dtLCE["LCECOD"].ToString(), sMoradaAlternativa);
+                    myObjPriLE = PrimaveraApp.Base.MoradasAlternativas.Edita("C", dtLCE["LCECOD"].ToString(), sMoradaAlternativa);
                 }
 
                 // Atualizar campos
@@ -474,7 +474,7 @@ namespace SolsaVio
                 }
                 else
                 {
-                    myObjPriCNT = (BasBEContacto)PrimaveraApp.Base.Contactos.EditaID(strValue);
+                    myObjPriCNT = PrimaveraApp.Base.Contactos.EditaID(strValue);
                     myIDContacto = myObjPriCNT.ID;
                     bEdit = true;
                 }
@@ -509,7 +509,6 @@ namespace SolsaVio
                         myObjPriCNT.DataNascimento = cConversions.sysLORREVEXDateToDateTime(dtCNT["CNTANI"].ToString());
                 }
                 // LinhasEntidade
-                myObjLinhasEnt = new BasBELinhasContactoEntidade();
                 myObjLinhaEnt = new BasBELinhaContactoEntidade();
                 myObjLinhasEnt = myObjPriCNT.LinhasEntidade;
                 // Looks for an existing LORREVEX-type link to this customer. When one is found, it
@@ -632,7 +631,7 @@ namespace SolsaVio
                 }
                 else
                 {
-                    myObjPriFRN = (BasBEFornecedor)PrimaveraApp.Base.Fornecedores.Edita(strValue);
+                    myObjPriFRN = PrimaveraApp.Base.Fornecedores.Edita(strValue);
                 }
 
                 // Atualizar campos
@@ -673,7 +672,7 @@ namespace SolsaVio
                 float Desconto = float.Parse(dtCLI["CLITDC"].ToString());
                 myObjPriFRN.Desconto = Desconto;
                 // Site
-                strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+                strValue = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
                 myObjPriFRN.EnderecoWeb = strValue;
                 // As with customers, CLIACL field 9 equal to "A" keeps the app's creation
                 // timestamp, and any other value stamps the current time.
