@@ -199,22 +199,22 @@ namespace SolsaVio
                             if (MoedaBase == "")
                                 MoedaBase = "EUR";
                             double DCambio = 1;
-                            string sqlAux4 = "select venda from moedas WITH (nolock) where Moeda=" + cStrings.sysQuotedStr(MoedaBase);
-                            StdBELista objList4 = PrimaveraApp.Consulta(sqlAux4);
-                            if (objList4.Valor("venda").ToString() != "")
-                                DCambio = objList4.Valor("venda");
+                            string sqlMoeda = "select venda from moedas WITH (nolock) where Moeda=" + cStrings.sysQuotedStr(MoedaBase);
+                            StdBELista objListMoeda = PrimaveraApp.Consulta(sqlMoeda);
+                            if (objListMoeda.Valor("venda").ToString() != "")
+                                DCambio = objListMoeda.Valor("venda");
                             else
                                 DCambio = 1;
                             // Overdue balance older than the allowed days is converted to base
                             // currency using the sale rate. The limit is lifted only when that
                             // balance exceeds the allowed value and at least one overdue row
                             // exists.
-                            string sqlAux2 = "SELECT MIN(DATAVENC) as DataVenc, SUM(valorpendente * " + DCambio + " / cambio) as valorPend " +
+                            string sqlPendentes = "SELECT MIN(DATAVENC) as DataVenc, SUM(valorpendente * " + DCambio + " / cambio) as valorPend " +
                                 " FROM PENDENTES WITH (NOLOCK) WHERE ENTIDADE='" + sFtCliente.Replace("'", "''") + "' AND TIPOENTIDADE='C' AND VALORPENDENTE <> 0 and DATEDIFF(DAY, Pendentes.DataVenc, GETDATE()) > " + objPriCliente.LimiteIdadeSaldo;
-                            StdBELista objList2 = PrimaveraApp.Consulta(sqlAux2);
-                            if (objList2.Valor("DataVenc").ToString() != "" && objList2.Valor("valorPend").ToString() != "")
+                            StdBELista objListPendentes = PrimaveraApp.Consulta(sqlPendentes);
+                            if (objListPendentes.Valor("DataVenc").ToString() != "" && objListPendentes.Valor("valorPend").ToString() != "")
                             {
-                                double valorPendente = objList2.Valor("valorPend");
+                                double valorPendente = objListPendentes.Valor("valorPend");
                                 if (valorPendente > objPriCliente.LimiteValorSaldo)
                                 {
                                     iCreditIdade = objPriCliente.LimiteIdadeSaldo;
@@ -258,18 +258,18 @@ namespace SolsaVio
                             if (MoedaBase == "")
                                 MoedaBase = "EUR";
                             double DCambio = 1;
-                            string sqlAux4 = "select venda from moedas WITH (nolock) where Moeda=" + cStrings.sysQuotedStr(MoedaBase);
-                            StdBELista objList4 = PrimaveraApp.Consulta(sqlAux4);
-                            if (objList4.Valor("venda").ToString() != "")
-                                DCambio = objList4.Valor("venda");
+                            string sqlMoeda = "select venda from moedas WITH (nolock) where Moeda=" + cStrings.sysQuotedStr(MoedaBase);
+                            StdBELista objListMoeda = PrimaveraApp.Consulta(sqlMoeda);
+                            if (objListMoeda.Valor("venda").ToString() != "")
+                                DCambio = objListMoeda.Valor("venda");
                             else
                                 DCambio = 1;
-                            string sqlAux2 = "SELECT MIN(DATAVENC) as DataVenc, SUM(valorpendente * " + DCambio + " / cambio) as valorPend " +
+                            string sqlPendentes = "SELECT MIN(DATAVENC) as DataVenc, SUM(valorpendente * " + DCambio + " / cambio) as valorPend " +
                                 " FROM PENDENTES WITH (NOLOCK) WHERE ENTIDADE='" + sFtCliente.Replace("'", "''") + "' AND TIPOENTIDADE='C' AND VALORPENDENTE <> 0 and DATEDIFF(DAY, Pendentes.DataVenc, GETDATE()) > " + objPriCliente.LimiteIdadeSaldo;
-                            StdBELista objList2 = PrimaveraApp.Consulta(sqlAux2);
-                            if (objList2.Valor("DataVenc").ToString() != "" && objList2.Valor("valorPend").ToString() != "")
+                            StdBELista objListPendentes = PrimaveraApp.Consulta(sqlPendentes);
+                            if (objListPendentes.Valor("DataVenc").ToString() != "" && objListPendentes.Valor("valorPend").ToString() != "")
                             {
-                                double valorPendente = objList2.Valor("valorPend");
+                                double valorPendente = objListPendentes.Valor("valorPend");
                                 if (valorPendente > objPriCliente.LimiteValorSaldo)
                                 {
                                     iCreditIdade = objPriCliente.LimiteIdadeSaldo;
